@@ -5,7 +5,7 @@ using System.IO;
 /// Converts between DateTime and Unix timestamps in seconds or milliseconds, and reads timestamps
 /// from file names.
 /// </summary>
-internal class TimeHelper
+public class TimeHelper
 {
     public static long GetTimestamp(DateTime dt, bool bAddMilliseconds)
     {
