@@ -1,5 +1,4 @@
 using Quatetec.AppBase;
-using System;
 
 namespace Quatetec.Cloud
 {

@@ -50,8 +50,8 @@ namespace Quatetec.Cloud
                         // ClientSecret comes back empty.
                         case OperatingSystem.Linux: idKey = "clientid_windows"; secretKey = null; break;
                         case OperatingSystem.Android: idKey = "clientid_android"; secretKey = "clientsecret_android"; break;
-                        case OperatingSystem.IOS:
-                        case OperatingSystem.MacOS: idKey = "clientid_ios"; secretKey = "clientsecret_ios"; break;
+                        case OperatingSystem.iOS:
+                        case OperatingSystem.macOS: idKey = "clientid_ios"; secretKey = "clientsecret_ios"; break;
                         default: return null;
                     }
                     break;
@@ -67,8 +67,8 @@ namespace Quatetec.Cloud
                         // Android reads the same id key as iOS and macOS, and none of them reads a
                         // secret.
                         case OperatingSystem.Android: idKey = "clientid_ios"; secretKey = null; break;
-                        case OperatingSystem.IOS:
-                        case OperatingSystem.MacOS: idKey = "clientid_ios"; secretKey = null; break;
+                        case OperatingSystem.iOS:
+                        case OperatingSystem.macOS: idKey = "clientid_ios"; secretKey = null; break;
                         default: return null;
                     }
                     break;

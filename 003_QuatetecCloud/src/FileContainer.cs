@@ -207,7 +207,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception ex)
             {
-                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "FileContainer.Create", LogLevel.ERROR);
+                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "FileContainer.Create", LogLevel.Error);
                 _ResetAfterFailedCreate(false);
                 return false;
             }
@@ -258,7 +258,7 @@ namespace Quatetec.Cloud
                             }
                             catch (IOException fe)
                             {
-                                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, fe, "Read/Write entry " + nErrCount.ToString(), LogLevel.ERROR);
+                                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, fe, "Read/Write entry " + nErrCount.ToString(), LogLevel.Error);
                                 nErrCount++;
                             }
                         } while (nErrCount < 3);
@@ -273,7 +273,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception ex)
             {
-                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Cannot write init file.", LogLevel.ERROR);
+                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Cannot write init file.", LogLevel.Error);
             }
             finally
             {
@@ -302,7 +302,7 @@ namespace Quatetec.Cloud
                     File.Delete(_filePathContainer);
                 }
                 catch (Exception ex) {
-                    AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Cannot delete partial init file.", LogLevel.ERROR);
+                    AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Cannot delete partial init file.", LogLevel.Error);
                     _items = new Dictionary<string, Item>();
                     _itemslist = new List<Item>();
                     return;
@@ -360,7 +360,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception ex)
             {
-                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Cannot read or open file.", LogLevel.ERROR);
+                AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Cannot read or open file.", LogLevel.Error);
             }
             finally
             {
@@ -463,7 +463,7 @@ namespace Quatetec.Cloud
                         }
                         catch (Exception fe)
                         {
-                            AppBase.AppBase.Singleton.Logging.Exception(fe, "extracting entry " + i.ToString() + " Errorcount " + nErrCount.ToString(), LogLevel.ERROR);
+                            AppBase.AppBase.Singleton.Logging.Exception(fe, "extracting entry " + i.ToString() + " Errorcount " + nErrCount.ToString(), LogLevel.Error);
                             nErrCount++;
                         }
                     } while (nErrCount < 3);
@@ -473,7 +473,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception ex)
             {
-                AppBase.AppBase.Singleton.Logging.Exception(ex, "Container: Cannot read or open file.", LogLevel.ERROR);
+                AppBase.AppBase.Singleton.Logging.Exception(ex, "Container: Cannot read or open file.", LogLevel.Error);
                 return bExtracted;
             }
             finally

@@ -136,7 +136,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception e)
             {
-                AppBase.AppBase.Singleton.Logging.Exception(e, "FileModifiedTimes.Save", LogLevel.ERROR);
+                AppBase.AppBase.Singleton.Logging.Exception(e, "FileModifiedTimes.Save", LogLevel.Error);
                 return;
             }
         }
@@ -272,7 +272,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception e)
             {
-                AppBase.AppBase.Singleton.Logging.Exception(e, "FileModifiedTimes.Load", LogLevel.ERROR);
+                AppBase.AppBase.Singleton.Logging.Exception(e, "FileModifiedTimes.Load", LogLevel.Error);
             }
         }
 

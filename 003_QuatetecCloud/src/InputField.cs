@@ -15,12 +15,12 @@ public class InputField
     /// <summary>
     /// Fields are required and have no default unless given.
     /// </summary>
-    public InputField(string id, string labelResourceId, InputFieldType type, bool isOptional = false, string defaultValue = null)
+    public InputField(string id, string labelResourceId, InputFieldType type, bool isMandatory = true, string predefinedContent = null)
     {
         Id              = id;
         LabelResourceId = labelResourceId;
         Type            = type;
-        IsOptional      = isOptional;
-        DefaultValue    = defaultValue;
+        IsOptional      = !isMandatory;
+        DefaultValue    = predefinedContent;
     }
 }

@@ -1,5 +1,4 @@
 using Quatetec.AppBase;
-using Quatetec.UtilEx;
 using System;
 using System.Collections.Generic;
 using System.IO;

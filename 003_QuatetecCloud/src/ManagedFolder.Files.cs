@@ -192,7 +192,7 @@ namespace Quatetec.Cloud
 
             if (folder.IsCloudAvailable)
             {
-                FolderCloudActionResult deleteresult = await _manager.Access.DeleteFolderAsync(folder.CloudFolder.ID);
+                CloudActionResult deleteresult = await _manager.Access.DeleteFolderAsync(folder.CloudFolder.ID);
                 if (deleteresult == null)
                 {
                     _manager.Log("DeleteSubFolderDirect: cloud delete failed for '" + folder.Name + "': " + (_manager.Access.LastActionError != null ? _manager.Access.LastActionError.Message : "<not authorized>"));

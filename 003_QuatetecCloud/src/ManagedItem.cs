@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Quatetec.AppBase;
-using Quatetec.UtilEx;
 using System;
 
 namespace Quatetec.Cloud

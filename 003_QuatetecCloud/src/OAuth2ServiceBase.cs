@@ -537,12 +537,12 @@ namespace Quatetec.Cloud
             if (_oauthState != OAuthState.TemporaryCredentials)
                 throw new InvalidOperationException();
 
-			string url = _urls["authnz.oauth2.authorize"] + "?client_id=" + _clientId + "&response_type=" + _responseType + "&scope=" + UrlQueryParam.PercentEncode(_requestedScope) + "&redirect_uri=" + UrlQueryParam.PercentEncode(_redirectUrl);
+			string url = _urls["authnz.oauth2.authorize"] + "?client_id=" + _clientId + "&response_type=" + _responseType + "&scope=" + UrlQueryParams.PercentEncode(_requestedScope) + "&redirect_uri=" + UrlQueryParams.PercentEncode(_redirectUrl);
 			if (_userState)
-				url = url + "&state=" + UrlQueryParam.PercentEncode(_stateParam);
+				url = url + "&state=" + UrlQueryParams.PercentEncode(_stateParam);
 
 			if (_useClaims)
-				url = url + "&claims=" + UrlQueryParam.PercentEncode(_claims);
+				url = url + "&claims=" + UrlQueryParams.PercentEncode(_claims);
 
 			return url;
         }

@@ -29,17 +29,17 @@ namespace Quatetec.Cloud
         public bool IsExpired { get; }
         public bool IsClientRetired { get; set; } = false;
 
-        public RefreshTokenFailedException(string message, bool isSimulated = false, bool isExpired = false) : base(message)
+        public RefreshTokenFailedException(string message, bool exhausted = false, bool expired = false) : base(message)
         {
-            IsSimulated = isSimulated;
-            IsExpired = isExpired;
+            IsSimulated = exhausted;
+            IsExpired = expired;
         }
 
-        public RefreshTokenFailedException(string message, Exception innerException, bool isSimulated = false, bool isExpired = false)
+        public RefreshTokenFailedException(string message, Exception innerException, bool exhausted = false, bool expired = false)
             : base(message, innerException)
         {
-            IsSimulated = isSimulated;
-            IsExpired = isExpired;
+            IsSimulated = exhausted;
+            IsExpired = expired;
         }
     }
 
@@ -86,7 +86,7 @@ namespace Quatetec.Cloud
 
             // Mobile and macOS builds receive the authorization code through a custom URI scheme,
             // so their redirect URL must match that scheme exactly.
-            if (AuthPlatform.Current.IsMobile || AuthPlatform.Current.OperatingSystem == Quatetec.AppBase.OperatingSystem.MacOsx)
+            if (AuthPlatform.Current.IsMobile || AuthPlatform.Current.OperatingSystem == Quatetec.AppBase.OperatingSystem.macOS)
             {
                 var sRedirectUrl = "com.quatetec.passwordmanager://Dropbox2/";
                 SetRedirectUrl(sRedirectUrl);

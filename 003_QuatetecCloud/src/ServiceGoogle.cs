@@ -72,7 +72,7 @@ namespace Quatetec.Cloud
 
             // macOS follows the mobile path because it uses the iOS OAuth client, whose redirect
             // is a reverse-DNS URL scheme.
-            if (AuthPlatform.Current.IsMobile || (AuthPlatform.Current.OperatingSystem == AppBase.OperatingSystem.MacOS))
+            if (AuthPlatform.Current.IsMobile || (AuthPlatform.Current.OperatingSystem == AppBase.OperatingSystem.macOS))
             {
                 // mobile app authorization and reverse DNS, e.g.
                 // com.googleusercontent.apps.123456789-abcdefg

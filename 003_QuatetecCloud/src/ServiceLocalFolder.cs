@@ -33,7 +33,7 @@ namespace Quatetec.Cloud {
         public bool IsReadOnly => _readOnly;
 
         public Quatetec.Util.OnlineState Availability =>
-            Directory.Exists(_root) ? OnlineState.Online : OnlineState.NotFound;
+            Directory.Exists(_root) ? OnlineState.Ready : OnlineState.NotFound;
 
         public string Name => SERVICENAME;
         public string DisplayName => _root;

@@ -54,7 +54,7 @@ namespace Quatetec.Cloud
             _discoveryUrl = ""; // no discovery
             SetUrls();
             // Mobile platforms use the msal custom scheme redirect; desktop uses a local loopback.
-            if (AuthPlatform.Current.IsMobile || AuthPlatform.Current.OperatingSystem == AppBase.OperatingSystem.OSXMobile)
+            if (AuthPlatform.Current.IsMobile || AuthPlatform.Current.OperatingSystem == AppBase.OperatingSystem.iOS)
             {
                 string msalRedirect = "msal" + clientId + "://auth";
                 SetRedirectUrl(msalRedirect);

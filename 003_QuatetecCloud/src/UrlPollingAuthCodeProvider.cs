@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using Quatetec.UtilEx.Network;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading;

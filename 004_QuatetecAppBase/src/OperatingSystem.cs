@@ -18,5 +18,6 @@ namespace Quatetec.AppBase
         /// Win32 also satisfies IsWindows and IsDesktop.
         /// </summary>
         Win32 = 6,
+        Linux = 7,
     }
 }

@@ -459,7 +459,7 @@ namespace Quatetec
                 }
                 catch(Exception ex)
                 {
-                    AppBase.AppBase.Singleton.Logging.Exception(ex, "DemoKeychain.Totp", LogLevel.Warning);
+                    AppBase.AppBase.Singleton.Logging.Exception(ex, "DemoKeychain.Totp", LogLevel.Warn);
                     return null;
                 }
             }

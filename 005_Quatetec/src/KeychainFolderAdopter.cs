@@ -219,7 +219,7 @@ namespace Quatetec
       }
       catch (Exception ex)
       {
-        ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(_LOGTAG, ex, "KeychainFolderAdopter._TryDelete", Util.LogLevel.WARNING);
+        ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(_LOGTAG, ex, "KeychainFolderAdopter._TryDelete", Util.LogLevel.Warn);
       }
     }
 

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Quatetec.AppBase.Persona;
 using Quatetec.Util;
 
 namespace Quatetec

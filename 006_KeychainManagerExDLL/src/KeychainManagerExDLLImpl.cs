@@ -1503,7 +1503,7 @@ namespace KeychainManagerExDLL
                     // register OAuth credential selection
                     SpmAppCredentials.Register();
                     AppBase.AppBase.Singleton.Logging.IsWebLogEnabled = AppBase.AppBase.Singleton.Settings.GetBoolValue("IsWeblogEnabled", false);
-                    AppBase.AppBase.Singleton.Logging.LogLevel = AppBase.AppBase.Singleton.Settings.GetEnumValue<Util.LogLevel>("LogLevel", Util.LogLevel.WARN);
+                    AppBase.AppBase.Singleton.Logging.LogLevel = AppBase.AppBase.Singleton.Settings.GetEnumValue<Util.LogLevel>("LogLevel", Util.LogLevel.Warn);
 
                     // language passed by the host
                     string spmLanguage = AppBase.AppBase.Singleton.Args.GetStringOption("-SpmLanguage");

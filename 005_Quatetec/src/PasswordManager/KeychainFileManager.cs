@@ -8,7 +8,6 @@ using Quatetec.AppBase;
 using Quatetec.Cloud;
 using Quatetec.Encryption;
 using Quatetec.Util;
-using Quatetec.Util.coder;
 
 namespace Quatetec.PasswordManager
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Quatetec.AppBase;
 using Quatetec.Cloud;
-using Quatetec.Util.coder;
 
 namespace Quatetec.PasswordManager
 {

@@ -2,7 +2,6 @@ using System.IO;
 using Quatetec.AppBase;
 using Quatetec.Cloud;
 using Quatetec.Util;
-using Quatetec.Util.coder;
 
 namespace Quatetec.PasswordManager
 {

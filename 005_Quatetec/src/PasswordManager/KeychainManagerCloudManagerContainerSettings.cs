@@ -1,6 +1,5 @@
 using Quatetec.Cloud;
 using Quatetec.Util;
-using Quatetec.Util.coder;
 
 namespace Quatetec.PasswordManager
 {

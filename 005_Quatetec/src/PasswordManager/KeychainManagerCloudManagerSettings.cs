@@ -1,7 +1,6 @@
 using Quatetec.AppBase;
 using Quatetec.Cloud;
 using Quatetec.Util;
-using Quatetec.Util.coder;
 
 namespace Quatetec.PasswordManager
 {
