@@ -10,6 +10,10 @@ namespace Quatetec.Cloud
         LocalOnly,
         LocalAndRemote,
         RemoteOnly,
-        Unknown
+        Unknown,
+        /// <summary>Not known before the first cloud refresh.</summary>
+        Pending,
+        /// <summary>Cloud authorized, but its listing not known yet.</summary>
+        ReadOnly
     }
 }

@@ -790,7 +790,9 @@ namespace Quatetec.AppBase
             if( result.IndexOf( '{' ) != -1 )
                 throw new InvalidOperationException( "Unresolved token in path template: " + template + " -> " + result );
 
-            return result;
+            // The templates separate folders with a backslash; other platforms take that as a
+            // file name character.
+            return result.Replace( '\\', System.IO.Path.DirectorySeparatorChar );
         }
 
         /// <summary>

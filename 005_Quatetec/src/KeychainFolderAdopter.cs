@@ -22,7 +22,7 @@ namespace Quatetec
     /// <summary>
     /// Uebernimmt den fremden Ordner <paramref name="sourceDir"/> als lokalen Keychain
     /// <paramref name="name"/> (Sync + Swap-In) ODER fuehrt ihn bei
-    /// <see cref="AdoptMode.MergeIntoExisting"/> in den bestehenden lokalen Ordner.
+    /// <see cref="AdoptMode.Merge"/> in den bestehenden lokalen Ordner.
     /// </summary>
     /// <param name="name">Keychain-Name (ohne Endung).</param>
     /// <param name="sourceDir">Der fremde Keychain-Ordner (HASH_&lt;name&gt; sitzt direkt darin).</param>
@@ -57,7 +57,7 @@ namespace Quatetec
 
         string existingMerge = _FindExisting(targetRoot, name);
         // Ein anderer Keychain unter demselben Namen wird nicht gemischt.
-        if (existingMerge != null && mode == AdoptMode.MergeIntoExisting)
+        if (existingMerge != null && mode == AdoptMode.Merge)
         {
           string incomingHeader = Path.Combine(staging, FileKeychainStorage.HeaderFileName(name));
           // The header name comes from the folder's actual name, not from name. _FindExisting

@@ -114,12 +114,12 @@ namespace Quatetec
     {
       // Both flags are plain bools, so the non-short-circuit & gives the same result as &&.
       if (isLocalAvailable & isCloudAvailable)
-        return BasicSyncState.FileSynced;
+        return BasicSyncState.LocalAndRemote;
       else if (isLocalAvailable)
-        return BasicSyncState.LocalFileOnly;
+        return BasicSyncState.LocalOnly;
       else if (isCloudAvailable)
-        return BasicSyncState.CloudFileOnly;
-      return BasicSyncState.Indefinite;
+        return BasicSyncState.RemoteOnly;
+      return BasicSyncState.Unknown;
     }
     /// <summary>
     /// Only the KeychainInfoEx subtype counts as using the new format. The header bytes are not

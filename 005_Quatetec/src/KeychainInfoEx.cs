@@ -1463,7 +1463,7 @@ namespace Quatetec
                 }
                 // Only a header that is newer locally or was never synced can diverge. Every other
                 // state skips the download.
-                if (header.SyncState != SyncState.NewerLocal && header.SyncState != SyncState.NeverSynced)
+                if (header.SyncState != SyncState.RemoteOutdated && header.SyncState != SyncState.LocalOnly)
                 {
                     return false;
                 }

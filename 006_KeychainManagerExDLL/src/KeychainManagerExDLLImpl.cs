@@ -81,7 +81,7 @@ namespace KeychainManagerExDLL
                 info.BackupRetentionDays = _BackupRetentionDays;
 
                 // record changes that happened while backup recording was off
-                int baselined = info.BackupJournal.EnsureBaseline(info.Path);
+                int baselined = info.BackupJournal.EnsureBaseline(info.Path, null);
 
                 // import app-generated dump files
                 int imported = 0;
@@ -132,19 +132,19 @@ namespace KeychainManagerExDLL
             if (FileKeychainStorage.TryParseEntryId(fileName, info.Name, out entryId))
             {
                 if (deleted)
-                    journal.RecordEntryDeleted(entryId, filepath);
+                    journal.RecordEntryDeleted(entryId, filepath, BackupOrigin.Local);
                 else
-                    journal.RecordEntrySaved(entryId, filepath);
+                    journal.RecordEntrySaved(entryId, filepath, BackupOrigin.Local, null, 0);
             }
             else if (FileKeychainStorage.TryParseAttachmentId(fileName, info.Name, out entryId))
             {
                 if (deleted)
-                    journal.RecordAttachmentDeleted(entryId, filepath);
+                    journal.RecordAttachmentDeleted(entryId, filepath, BackupOrigin.Local);
                 else
-                    journal.RecordAttachmentSaved(entryId, filepath);
+                    journal.RecordAttachmentSaved(entryId, filepath, BackupOrigin.Local);
             }
             else if (!deleted && fileName == FileKeychainStorage.HeaderFileName(info.Name))
-                journal.RecordHeaderSaved(filepath);
+                journal.RecordHeaderSaved(filepath, BackupOrigin.Local, HeaderChangeReason.Saved);
         }
 
         /// <summary>
@@ -509,7 +509,7 @@ namespace KeychainManagerExDLL
             {
                 // A baseline is taken first so the current state is itself in the journal before
                 // being overwritten; this is what lets a later restore go back to "now".
-                journal.EnsureBaseline(info.Path);
+                journal.EnsureBaseline(info.Path, null);
 
                 Dictionary<string, BackupEvent> entriesAtInstant = journal.GetEntryStateAsOf(asOfUtc.Value);
                 // These are entry ids present on disk before the restore. The set is compared
@@ -639,7 +639,7 @@ namespace KeychainManagerExDLL
                 : argPath;
             try
             {
-                journal.EnsureBaseline(info.Path);
+                journal.EnsureBaseline(info.Path, null);
                 LegacyDumpImportResult r = LegacyBackupDumpImporter.Import(journal, info.Path, folder);
                 JObject result = new JObject();
                 result["path"] = folder;
@@ -1712,7 +1712,7 @@ namespace KeychainManagerExDLL
             JObject result = new JObject();
             result.Add(new JProperty("name", info.Name));
             // A keychain with no local file reports an empty path.
-            result.Add(new JProperty("path", info.BasicSyncState == BasicSyncState.NoLocalFile ? "" : info.FilePath));
+            result.Add(new JProperty("path", info.BasicSyncState == BasicSyncState.RemoteOnly ? "" : info.FilePath));
             result.Add(new JProperty("type", new JValue(info.UseNewEncryptionFormat ? "new" : "old")));
             result.Add(new JProperty("syncstate", info.BasicSyncState.ToString()));
             result.Add(new JProperty("location", info.Location.ToString()));
