@@ -406,9 +406,9 @@ namespace Quatetec
                 }
                 // PASSWORD_WRONG is reported as a wrong password. Every other failure goes through
                 // _CreateOpenError so a legacy container can be reported by its format.
-                if (resultOpen != Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS)
+                if (resultOpen != Quatetec.Encryption.ResultCode.RESULT_SUCCESS)
                 {
-                    if (resultOpen == Quatetec.Encryption.ResultCode.QUATETEC_PASSWORD_WRONG)
+                    if (resultOpen == Quatetec.Encryption.ResultCode.RESULT_PASSWORD_WRONG)
                     {
                         _LogWrongPassword("SyncAndOpenAsync.OpenHeader", "password");
                         return KeychainOpenResult.CreateWrongPassword();
@@ -572,7 +572,7 @@ namespace Quatetec
                     keychain.SetDerivedKey((byte[])derivedKey.Clone());
                     // Every result except PASSWORD_WRONG counts as a pass, including other open
                     // errors.
-                    return keychain.OpenHeader() != Quatetec.Encryption.ResultCode.QUATETEC_PASSWORD_WRONG;
+                    return keychain.OpenHeader() != Quatetec.Encryption.ResultCode.RESULT_PASSWORD_WRONG;
                 }
                 finally
                 {
@@ -625,7 +625,7 @@ namespace Quatetec
                     keychain.SetPassword(password);
                     // Only a full success counts. Any other result, and any exception, rejects the
                     // password.
-                    return keychain.OpenHeader() == Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS;
+                    return keychain.OpenHeader() == Quatetec.Encryption.ResultCode.RESULT_SUCCESS;
                 }
                 finally
                 {
@@ -665,13 +665,13 @@ namespace Quatetec
             {
                 keychain.SetPassword(password);
                 Quatetec.Encryption.ResultCode result = keychain.OpenHeader();
-                if (result != Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS)
+                if (result != Quatetec.Encryption.ResultCode.RESULT_SUCCESS)
                 {
                     return "OpenHeader: " + result.ToString() + (keychain.LastActionError != null ? " - " + keychain.LastActionError.Message : "");
                 }
                 // The salt can only be regenerated once the header is open with the same password.
                 result = keychain.RegenerateSalt(password);
-                if (result != Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS)
+                if (result != Quatetec.Encryption.ResultCode.RESULT_SUCCESS)
                 {
                     return "RegenerateSalt: " + result.ToString() + (keychain.LastActionError != null ? " - " + keychain.LastActionError.Message : "");
                 }
@@ -815,9 +815,9 @@ namespace Quatetec
                 {
                     infos["error_open_header"] = m_aKeychain.LastActionError.Message;
                 }
-                if (resultOpen != Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS)
+                if (resultOpen != Quatetec.Encryption.ResultCode.RESULT_SUCCESS)
                 {
-                    if (resultOpen == Quatetec.Encryption.ResultCode.QUATETEC_PASSWORD_WRONG)
+                    if (resultOpen == Quatetec.Encryption.ResultCode.RESULT_PASSWORD_WRONG)
                     {
                         _LogWrongPassword("SyncAndOpenWithDerivedKeyAsync.OpenHeader", "derived key");
                         return KeychainOpenResult.CreateWrongPassword();
@@ -888,9 +888,9 @@ namespace Quatetec
                 {
                     infos["error_open_header"] = m_aKeychain.LastActionError.Message;
                 }
-                if (resultOpen != Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS)
+                if (resultOpen != Quatetec.Encryption.ResultCode.RESULT_SUCCESS)
                 {
-                    if (resultOpen == Quatetec.Encryption.ResultCode.QUATETEC_PASSWORD_WRONG)
+                    if (resultOpen == Quatetec.Encryption.ResultCode.RESULT_PASSWORD_WRONG)
                     {
                         _LogWrongPassword("SyncAndOpenWithKeyDeviceAsync.OpenHeader", "key device");
                         return KeychainOpenResult.CreateWrongPassword();
@@ -944,7 +944,7 @@ namespace Quatetec
                 OnKeychainActivityInfoChanged(new KeychainActivityInfoChangedEventArgs(KeychainActivityInfoChangedEventArgs.StateType.OpenHeader));
                 // PASSWORD_WRONG sets RemotePasswordChangeDetected and stops here, so the entries
                 // are never synced with a header that no longer opens.
-                if (await _ReopenHeaderAsync("ReSyncAndReopenAsync") != Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS)
+                if (await _ReopenHeaderAsync("ReSyncAndReopenAsync") != Quatetec.Encryption.ResultCode.RESULT_SUCCESS)
                 {
                     return false;
                 }
@@ -987,7 +987,7 @@ namespace Quatetec
             }
             // The reopen uses the key material already set on m_aKeychain, so m_aKeychain must
             // exist, which means an earlier open.
-            return await _ReopenHeaderAsync("PullHeaderAndReopenAsync") == Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS;
+            return await _ReopenHeaderAsync("PullHeaderAndReopenAsync") == Quatetec.Encryption.ResultCode.RESULT_SUCCESS;
         }
 
         private async Task<Quatetec.Encryption.ResultCode> _ReopenHeaderAsync(string context)
@@ -996,7 +996,7 @@ namespace Quatetec
             _CheckLastError(context + ".ReopenHeader result=" + result.ToString());
             // Only PASSWORD_WRONG marks a remote password change. Other failures just return their
             // code.
-            if (result != Quatetec.Encryption.ResultCode.QUATETEC_SUCCESS && result == Quatetec.Encryption.ResultCode.QUATETEC_PASSWORD_WRONG)
+            if (result != Quatetec.Encryption.ResultCode.RESULT_SUCCESS && result == Quatetec.Encryption.ResultCode.RESULT_PASSWORD_WRONG)
             {
                 RemotePasswordChangeDetected = true;
                 AppBase.AppBase.Singleton.Logging.Warn("KeychainInfoEx." + context, "header re-open failed with PASSWORD_WRONG — keychain was re-keyed by another client");
