@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using KeychainManagerExDLL;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Quatetec.Encryption;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Quatetec.Tests
+{
+    /// <summary>
+    /// Drives the DLL the way the host example does. The tests run with their own HOME
+    /// (test.runsettings); what an earlier run left there is removed before the first Init.
+    /// </summary>
+    public static class Dll
+    {
+        public const string PASSWORD = "host password";
+        public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        public static readonly string Documents = Path.Combine(Home, "Quatetec Password Manager");
+        public static readonly IKeychainManagerExDLL Instance = _Start();
+
+        private static IKeychainManagerExDLL _Start()
+        {
+            Assert.StartsWith(Path.GetTempPath(), Home + "/");
+            foreach (string dir in new[] { Documents, Path.Combine(Home, ".config"), Path.Combine(Home, ".mono") })
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
+            IKeychainManagerExDLL dll = new KeychainManagerExDLLImpl();
+            dll.Init(new[] { "-SpmLanguage", "en" });
+            return dll;
+        }
+
+        public static JObject Exec(string command, object args = null)
+        {
+            IntPtr pCommand = Marshal.StringToHGlobalUni(command);
+            IntPtr pArgs = args == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(args is string s ? s : JObject.FromObject(args).ToString());
+            try
+            {
+                IntPtr result = Instance.Execute(pCommand, pArgs);
+                string json = Marshal.PtrToStringBSTR(result);
+                Marshal.FreeBSTR(result);
+                return JObject.Parse(json);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pCommand);
+                if (pArgs != IntPtr.Zero)
+                    Marshal.FreeHGlobal(pArgs);
+            }
+        }
+
+        /// <summary>Runs a command that must succeed and returns its data.</summary>
+        public static JToken Ok(string command, object args = null)
+        {
+            JObject result = Exec(command, args);
+            Assert.True((string)result["status"] != "failed", command + ": " + result);
+            return result["data"];
+        }
+
+        public static void Fails(string code, string command, object args = null)
+        {
+            JObject result = Exec(command, args);
+            Assert.True((string)result["code"] == code, command + ": " + result);
+        }
+
+        /// <summary>A new-format keychain with one entry in the documents folder.</summary>
+        public static GenericEntry CreateKeychain(string name, string folder = null)
+        {
+            Keychain kc = new Keychain();
+            kc.CreateNew(Path.Combine(folder ?? Documents, name), name, PASSWORD);
+            GenericEntry entry = AddEntry(kc, "first");
+            kc.Close();
+            return entry;
+        }
+
+        public static GenericEntry AddEntry(Keychain kc, string title, byte[] attachment = null)
+        {
+            GenericEntry entry = new GenericEntry(1) { Title = title };
+            entry.SetData("username", title + "-user");
+            kc.AttachEntry(entry);
+            if (attachment != null)
+                entry.Attach(attachment, title + ".txt");
+            Assert.True(entry.Save(true, false));
+            return entry;
+        }
+
+        public static Keychain Open(string headerPath)
+        {
+            Keychain kc = KeychainFileExtensions.FromFile(headerPath);
+            kc.SetPassword(PASSWORD);
+            Assert.Equal(ResultCode.RESULT_SUCCESS, kc.OpenHeader());
+            kc.OpenEntries();
+            return kc;
+        }
+
+        public static string HeaderPath(string name) => Path.Combine(Documents, name, FileKeychainStorage.HeaderFileName(name));
+    }
+}

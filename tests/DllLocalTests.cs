@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Quatetec.Encryption;
+using Xunit;
+
+namespace Quatetec.Tests
+{
+    /// <summary>The DLL's local jobs, through Execute as the host calls it.</summary>
+    public class DllLocalTests
+    {
+        [Fact]
+        public void InitAndLogSettings()
+        {
+            Assert.Equal("en", AppBase.AppBase.Singleton.LanguageID);
+            Dll.Ok("setLogLevel", new { level = "error" });
+            Dll.Ok("setWeblogEnabled", new { enable = false });
+            JToken settings = Dll.Ok("getLogSettings");
+            Assert.Equal("ERROR", (string)settings["level"]);
+            Assert.False((bool)settings["weblogEnabled"]);
+            Dll.Fails("invalid_loglevel", "setLogLevel", new { level = "VERBOSE" });
+            Dll.Ok("setLogLevel", new { level = "warn" });
+            Dll.Fails("invalid_command", "getcloudstate");
+            Assert.False((bool)Dll.Ok("getCloudState")["isConnected"]);
+        }
+
+        [Fact]
+        public void ListsNewAndRegisteredOldKeychains_AndSelects()
+        {
+            Dll.CreateKeychain("Listed");
+            // old-format keychains are found through the registry profiles of both generations
+            string legacyDir = Path.Combine(Dll.Home, "legacy");
+            foreach (string generation in new[] { "22", "26" })
+            {
+                string name = "Old" + generation;
+                Dll.CreateKeychain(name, legacyDir);
+                string header = Path.Combine(legacyDir, name, name + ".spm");
+                using (FileStream s = File.OpenWrite(header))
+                    s.Write(new byte[] { (byte)'E', (byte)'C', (byte)'0', (byte)'2' }, 0, 4);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Quatetec\PasswordManager\" + generation + @"\Profiles"))
+                    key.SetValue(name, header);
+            }
+
+            JArray list = (JArray)Dll.Ok("getList", new { })["keychains"];
+            JToken listed = list.Single(k => (string)k["name"] == "Listed");
+            Assert.Equal("new", (string)listed["type"]);
+            Assert.Equal(Dll.HeaderPath("Listed"), (string)listed["path"]);
+            Assert.Equal("Documents", (string)listed["location"]);
+            Assert.Equal("old", (string)list.Single(k => (string)k["name"] == "Old22")["type"]);
+            Assert.Equal("old", (string)list.Single(k => (string)k["name"] == "Old26")["type"]);
+
+            Assert.Equal("Listed", (string)Dll.Ok("selectKeychain", new { name = "Listed" })["name"]);
+            Dll.Fails("invalid_keychainname", "selectKeychain", new { name = "listed" });
+            Dll.Fails("invalid_keychain_selected", "selectKeychain", new { name = "Old22" });
+        }
+    }
+}
