@@ -13,7 +13,7 @@ namespace Quatetec.Tests
 {
     /// <summary>
     /// Drives the DLL the way the host example does. The tests run with their own HOME
-    /// (test.runsettings); what an earlier run left there is removed before the first Init.
+    /// (tests/bin/home), which `dotnet test` empties before the run.
     /// </summary>
     public static class Dll
     {
@@ -24,10 +24,6 @@ namespace Quatetec.Tests
 
         private static IKeychainManagerExDLL _Start()
         {
-            Assert.StartsWith(Path.GetTempPath(), Home + "/");
-            foreach (string dir in new[] { Documents, Path.Combine(Home, ".config"), Path.Combine(Home, ".mono") })
-                if (Directory.Exists(dir))
-                    Directory.Delete(dir, true);
             IKeychainManagerExDLL dll = new KeychainManagerExDLLImpl();
             dll.Init(new[] { "-SpmLanguage", "en" });
             return dll;

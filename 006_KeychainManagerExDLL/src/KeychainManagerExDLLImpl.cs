@@ -1824,6 +1824,11 @@ namespace KeychainManagerExDLL
                 if(checkerrorresult != null)
                     return checkerrorresult;
             }
+            catch(AggregateException) when (_cancellationTokenSource.IsCancellationRequested)
+            {
+                // the cloud layer stops a cancelled run by throwing
+                return _CreateCancelledResult();
+            }
             finally
             {
                 if(_cancellationTokenSource != null)
@@ -1852,6 +1857,10 @@ namespace KeychainManagerExDLL
                 JObject jresult = new JObject();
                 jresult.Add("haveLocalItemsBeenChanged", haveLocalItemsBeenChanged);
                 return _CreateSuccessResult(jresult);
+            }
+            catch(AggregateException) when (_cancellationTokenSource.IsCancellationRequested)
+            {
+                return _CreateCancelledResult();
             }
             finally
             {
