@@ -25,8 +25,8 @@ namespace Quatetec.Tests
         private static IKeychainManagerExDLL _Start()
         {
             Assert.StartsWith(Path.GetTempPath(), Home + "/");
-            foreach (string dir in new[] { Documents, Path.Combine(Home, ".config"), Path.Combine(Home, ".mono") })
-                if (Directory.Exists(dir))
+            if (Directory.Exists(Home))
+                foreach (string dir in Directory.GetDirectories(Home))
                     Directory.Delete(dir, true);
             IKeychainManagerExDLL dll = new KeychainManagerExDLLImpl();
             dll.Init(new[] { "-SpmLanguage", "en" });
@@ -95,6 +95,9 @@ namespace Quatetec.Tests
             kc.OpenEntries();
             return kc;
         }
+
+        /// <summary>The selected keychain's history, newest first.</summary>
+        public static JArray Events(object args = null) => (JArray)Ok("getBackupHistory", args)["events"];
 
         public static string HeaderPath(string name) => Path.Combine(Documents, name, FileKeychainStorage.HeaderFileName(name));
     }
