@@ -1,12 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Quatetec.Encryption;
 using Xunit;
 
 namespace Quatetec.Tests
 {
-    /// <summary>The host's save and delete notifications, read back from the journal and the folder's sync files.</summary>
+    /// <summary>Jobs on the local keychain files: the host's notifications (read back from the journal and the folder's sync files), detach and delete.</summary>
     public class DllNotificationTests
     {
         [Fact]
@@ -58,6 +59,28 @@ namespace Quatetec.Tests
             var local = Dll.Events().Where(e => (string)e["origin"] == "local").Select(e => e["kind"] + ":" + (e["entryguid"] ?? e["detail"]));
             Assert.Equal(new[] { "entry.deleted:" + b, "entry.deleted:" + a, "attachment.deleted:" + a, "entry.saved:" + b,
                 "header.saved:PasswordChanged", "entry.saved:" + a }, local);
+        }
+
+        [Fact]
+        public void DetachesAndDeletesLocalCopies()
+        {
+            string title = Dll.CreateKeychain("Kept").Title;
+            Dll.CreateKeychain("Doomed");
+            Dll.Ok("getList", new { });
+            Dll.Fails("keychain_exists", "detachLocalKeychain", new { name = "Kept", newName = "doomed" });
+            Dll.Fails("invalid_newname", "detachLocalKeychain", new { name = "Kept", newName = ".hidden" });
+            Assert.Equal("Detached", (string)Dll.Ok("detachLocalKeychain", new { name = "Kept", newName = "Detached" })["newName"]);
+            Assert.False(Directory.Exists(Path.Combine(Dll.Documents, "Kept")));
+            Keychain kc = Dll.Open(Dll.HeaderPath("Detached"));
+            Assert.NotNull(kc.GetEntry(title));
+            kc.Close();
+
+            Dll.Ok("deleteKeychain", new { name = "Doomed" });
+            Assert.False(Directory.Exists(Path.Combine(Dll.Documents, "Doomed")));
+            var names = ((JArray)Dll.Ok("getList", new { })["keychains"]).Select(k => (string)k["name"]).ToList();
+            Assert.Contains("Detached", names);
+            Assert.DoesNotContain("Kept", names);
+            Assert.DoesNotContain("Doomed", names);
         }
     }
 }
