@@ -96,6 +96,31 @@ namespace Quatetec.Tests
             return kc;
         }
 
+        /// <summary>Lists the keychains and selects one, with backup recording on or off.</summary>
+        public static void Select(string name, bool recording)
+        {
+            Ok("setBackupSettings", new { enabled = recording });
+            Ok("getList", new { });
+            Ok("selectKeychain", new { name });
+        }
+
+        /// <summary>The host gives an entry a new title, saves it and tells the DLL.</summary>
+        public static void Rename(string name, string guid, string title, string modified = null)
+        {
+            Keychain kc = Open(HeaderPath(name));
+            kc.Entries[guid].Title = title;
+            Assert.True(kc.Entries[guid].Save(true, false));
+            kc.Close();
+            Ok("onEntrySaved", new { entryguid = guid, modified });
+        }
+
+        /// <summary>The host gives the keychain a new password and saves its header.</summary>
+        public static void ChangePassword(Keychain kc)
+        {
+            Assert.Equal(ResultCode.RESULT_SUCCESS, kc.ChangePassword("new password"));
+            Assert.True(kc.SaveHeader());
+        }
+
         /// <summary>The selected keychain's history, newest first.</summary>
         public static JArray Events(object args = null) => (JArray)Ok("getBackupHistory", args)["events"];
 

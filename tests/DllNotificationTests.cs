@@ -20,9 +20,7 @@ namespace Quatetec.Tests
             string a = Dll.AddEntry(kc, "a", new byte[] { 1, 2, 3 }).Guid;
             string b = Dll.AddEntry(kc, "b").Guid;
             kc.Close();
-            Dll.Ok("setBackupSettings", new { enabled = true });
-            Dll.Ok("getList", new { });
-            Dll.Ok("selectKeychain", new { name });
+            Dll.Select(name, true);
 
             // the host saves both entries and a new password, then tells the DLL
             kc = Dll.Open(Dll.HeaderPath(name));
@@ -31,8 +29,7 @@ namespace Quatetec.Tests
                 kc.Entries[guid].SetData("username", "changed");
                 Assert.True(kc.Entries[guid].Save(true, false));
             }
-            Assert.Equal(ResultCode.RESULT_SUCCESS, kc.ChangePassword("new password"));
-            Assert.True(kc.SaveHeader());
+            Dll.ChangePassword(kc);
             kc.Close();
             const string modified = "2024-05-01T10:00:00Z";
             string fileA = FileKeychainStorage.EntryFileName(name, a), fileB = FileKeychainStorage.EntryFileName(name, b);
