@@ -91,6 +91,22 @@ namespace Quatetec.Util
 			return map;
 		}
 
+		/// <summary>
+		/// The environment variable QUATETEC_HOST_MAP ("https://api.dropboxapi.com=http://127.0.0.1:8181,...")
+		/// sends requests for the origins it names to other hosts, e.g. stand-in servers for tests.
+		/// When it is unset, URLs are used as they are.
+		/// </summary>
+		static Uri _MapUri(string url)
+		{
+			foreach (string pair in (Environment.GetEnvironmentVariable("QUATETEC_HOST_MAP") ?? "").Split(','))
+			{
+				string[] fromTo = pair.Split(new[] { '=' }, 2);
+				if (fromTo.Length == 2 && url.StartsWith(fromTo[0] + "/", StringComparison.OrdinalIgnoreCase))
+					return new Uri(fromTo[1] + url.Substring(fromTo[0].Length));
+			}
+			return new Uri(url);
+		}
+
 		static string _MapHeaderName(string name)
 		{
 			string mapped;
@@ -113,7 +129,7 @@ namespace Quatetec.Util
 				// which also accepts "Content-Type".
 				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] : "text/plain";
 
-				HttpRequestMessage message = new HttpRequestMessage(method, new Uri(url));
+				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
 				message.Headers.Clear();
 
@@ -211,7 +227,7 @@ namespace Quatetec.Util
 				// This mirrors _RequestStringAsync.
 				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] : "text/plain";
 
-				HttpRequestMessage message = new HttpRequestMessage(method, new Uri(url));
+				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
 				message.Headers.Clear();
 
@@ -294,7 +310,7 @@ namespace Quatetec.Util
 
 			try
 			{
-				HttpRequestMessage message = new HttpRequestMessage(method, new Uri(url));
+				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				if (data != null) message.Content = new StreamContent(data);
 				// Content must be attached before _SetHeaders, which writes to
 				// message.Content.Headers.
@@ -329,7 +345,7 @@ namespace Quatetec.Util
 			{
 				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] : "text/plain";
 
-				HttpRequestMessage message = new HttpRequestMessage(method, new Uri(url));
+				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
 				message.Headers.Clear();
 
