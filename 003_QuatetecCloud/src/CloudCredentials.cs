@@ -45,6 +45,7 @@ namespace Quatetec.Cloud
                     baseName = DROPBOX;
                     switch (os)
                     {
+                        case OperatingSystem.Win32:
                         case OperatingSystem.Windows:
                         // Linux reuses the Windows Dropbox client, which carries no secret, so its
                         // ClientSecret comes back empty.
@@ -60,6 +61,7 @@ namespace Quatetec.Cloud
                     baseName = GOOGLEDRIVE;
                     switch (os)
                     {
+                        case OperatingSystem.Win32:
                         case OperatingSystem.Windows:
                         // Windows and Linux share the Google desktop-app client, the only Google
                         // variant here that reads a secret.

@@ -1439,7 +1439,15 @@ namespace KeychainManagerExDLL
         #region UI Callbacks
         void ICloudServiceAuthUI.OpenURL(string url)
         {
-            Process.Start(url);
+            try
+            {
+                Process.Start(url);
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // Mono on Linux opens no URL by itself
+                Process.Start("xdg-open", "\"" + url + "\"");
+            }
         }
 
         async Task<Dictionary<string, string>> ICloudServiceAuthUI.RequestCredentials(string titleResourceId, List<InputField> fields, Func<Dictionary<string, string>, Task<string>> validator)
