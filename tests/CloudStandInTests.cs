@@ -50,15 +50,6 @@ namespace Quatetec.Tests
     {
         private static void WaitForTokenExpiry() => Thread.Sleep((StandInServer.TOKEN_SECONDS + 1) * 1000);
 
-        private static void Sync(string name)
-        {
-            Dll.Ok("getList", new { doCloudRefresh = true });
-            Dll.Ok("selectKeychain", new { name });
-            Dll.Ok("refreshCloud");
-            Dll.Ok("syncHeader");
-            Dll.Ok("syncEntries");
-        }
-
         [Theory]
         [InlineData("Dropbox2", "user@example.com")]
         [InlineData("Google", "user@example.com")]
@@ -78,12 +69,12 @@ namespace Quatetec.Tests
                 // up, then down again after the local copy is gone
                 string name = "Via" + service;
                 GenericEntry entry = Dll.CreateKeychain(name);
-                Sync(name);
+                Dll.Sync(name);
                 Dll.Ok("selectKeychain", new { name = "" });
                 Directory.Delete(Path.Combine(Dll.Documents, name), true);
                 JArray list = (JArray)Dll.Ok("getList", new { doCloudRefresh = true })["keychains"];
                 Assert.Equal("RemoteOnly", (string)list.Single(k => (string)k["name"] == name)["syncstate"]);
-                Sync(name);
+                Dll.Sync(name);
                 Keychain kc = Dll.Open(Dll.HeaderPath(name));
                 Assert.Equal(entry.Guid, kc.GetEntry("first").Guid);
                 kc.Close();

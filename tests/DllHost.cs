@@ -120,6 +120,16 @@ namespace Quatetec.Tests
         /// <summary>The selected keychain's history, newest first.</summary>
         public static JArray Events(object args = null) => (JArray)Ok("getBackupHistory", args)["events"];
 
+        /// <summary>Lists with the cloud, selects the keychain and syncs its header and entries.</summary>
+        public static void Sync(string name)
+        {
+            Ok("getList", new { doCloudRefresh = true });
+            Ok("selectKeychain", new { name });
+            Ok("refreshCloud");
+            Ok("syncHeader");
+            Ok("syncEntries");
+        }
+
         public static string HeaderPath(string name) => Path.Combine(Documents, name, FileKeychainStorage.HeaderFileName(name));
     }
 }

@@ -84,15 +84,6 @@ namespace Quatetec.Tests
             Dll.Ok("disconnectCloud");
         }
 
-        private static void Sync(string name)
-        {
-            Dll.Ok("getList", new { doCloudRefresh = true });
-            Dll.Ok("selectKeychain", new { name });
-            Dll.Ok("refreshCloud");
-            Dll.Ok("syncHeader");
-            Dll.Ok("syncEntries");
-        }
-
         [Fact]
         public void ConnectStateAndDisconnect()
         {
@@ -111,7 +102,7 @@ namespace Quatetec.Tests
         {
             // a keychain made locally reaches the server
             GenericEntry first = Dll.CreateKeychain("DavBoth");
-            Sync("DavBoth");
+            Dll.Sync("DavBoth");
             string firstFile = FileKeychainStorage.EntryFileName("DavBoth", first.Guid);
             Assert.True(File.Exists(m_dav.Remote("DavBoth")));
             Assert.True(File.Exists(m_dav.Remote("DavBoth", firstFile)));
@@ -153,13 +144,13 @@ namespace Quatetec.Tests
         public void KeychainOnlyOnTheServerComesDown_AndIsDeletedFromBoth()
         {
             GenericEntry entry = Dll.CreateKeychain("DavDown");
-            Sync("DavDown");
+            Dll.Sync("DavDown");
             Dll.Ok("selectKeychain", new { name = "" });
             Directory.Delete(Path.Combine(Dll.Documents, "DavDown"), true);
 
             JArray list = (JArray)Dll.Ok("getList", new { doCloudRefresh = true })["keychains"];
             Assert.Equal("RemoteOnly", (string)list.Single(k => (string)k["name"] == "DavDown")["syncstate"]);
-            Sync("DavDown");
+            Dll.Sync("DavDown");
             Keychain kc = Dll.Open(Dll.HeaderPath("DavDown"));
             Assert.Equal(entry.Guid, kc.GetEntry("first").Guid);
             kc.Close();
