@@ -14,13 +14,24 @@ namespace Quatetec.Tests
         [Fact]
         public void InitAndLogSettings()
         {
-            Assert.Equal("en", AppBase.AppBase.Singleton.LanguageID);
             Dll.Ok("setLogLevel", new { level = "error" });
+            Assert.Equal("en", AppBase.AppBase.Singleton.LanguageID);
             Dll.Ok("setWeblogEnabled", new { enable = false });
             JToken settings = Dll.Ok("getLogSettings");
             Assert.Equal("ERROR", (string)settings["level"]);
             Assert.False((bool)settings["weblogEnabled"]);
             Dll.Fails("invalid_loglevel", "setLogLevel", new { level = "VERBOSE" });
+
+            // the level gates what reaches the targets
+            var logging = AppBase.AppBase.Singleton.Logging;
+            var seen = new System.Collections.Generic.List<Util.LogLevel>();
+            EventHandler<AppBase.LogEventArgs> record = (sender, e) => seen.Add(e.Level);
+            logging.LogEvent += record;
+            logging.Info("TEST", "info");
+            logging.Warn("TEST", "warn");
+            logging.Error("TEST", "error");
+            logging.LogEvent -= record;
+            Assert.Equal(new[] { Util.LogLevel.Error }, seen.ToArray());
             Dll.Ok("setLogLevel", new { level = "warn" });
             Dll.Fails("invalid_command", "getcloudstate");
             Assert.False((bool)Dll.Ok("getCloudState")["isConnected"]);
