@@ -83,10 +83,10 @@ namespace Quatetec.Tests
             return entry;
         }
 
-        public static Keychain Open(string headerPath)
+        public static Keychain Open(string headerPath, string password = PASSWORD)
         {
             Keychain kc = KeychainFileExtensions.FromFile(headerPath);
-            kc.SetPassword(PASSWORD);
+            kc.SetPassword(password);
             Assert.Equal(ResultCode.RESULT_SUCCESS, kc.OpenHeader());
             kc.OpenEntries();
             return kc;
@@ -128,6 +128,13 @@ namespace Quatetec.Tests
             Ok("refreshCloud");
             Ok("syncHeader");
             Ok("syncEntries");
+        }
+
+        public static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
         }
 
         public static string HeaderPath(string name) => Path.Combine(Documents, name, FileKeychainStorage.HeaderFileName(name));

@@ -121,7 +121,7 @@ namespace Quatetec.Tests
 
             // a change on the server reaches the local copy
             string otherDevice = Path.Combine(Dll.Home, "other-device");
-            CopyFolder(Path.GetDirectoryName(m_dav.Remote("DavBoth")), Path.Combine(otherDevice, "DavBoth"));
+            Dll.CopyFolder(Path.GetDirectoryName(m_dav.Remote("DavBoth")), Path.Combine(otherDevice, "DavBoth"));
             Keychain remote = Dll.Open(Path.Combine(otherDevice, "DavBoth", "DavBoth.spm"));
             GenericEntry remoteEntry = Dll.AddEntry(remote, "remote");
             remote.Close();
@@ -194,13 +194,6 @@ namespace Quatetec.Tests
             Assert.Equal("warning", (string)result["status"]);
             Assert.Equal("cloud_unreachable", (string)result["code"]);
             Dll.Ok("connectCloud", m_dav.Credentials());
-        }
-
-        private static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
         }
     }
 }
