@@ -145,4 +145,50 @@ namespace Quatetec.Tests
             }
         }
     }
+
+    /// <summary>Re-syncing an open keychain with the WebDAV server, connected as the DLL connects it.</summary>
+    public class LibraryWebDavTests : IClassFixture<WebDavServer>
+    {
+        private readonly WebDavServer m_dav;
+
+        public LibraryWebDavTests(WebDavServer dav)
+        {
+            m_dav = dav;
+        }
+
+        [Fact]
+        public async Task ReSyncsAndPullsTheHeaderOfAnOpenKeychain()
+        {
+            Dll.Ok("connectCloud", m_dav.Credentials());
+            try
+            {
+                string parent = Path.Combine(Dll.Home, "resync"), other = Path.Combine(Dll.Home, "resync-other", "ReSynced");
+                Dll.CreateKeychain("ReSynced", parent);
+                var info = new KeychainInfoEx(Path.Combine(parent, "ReSynced", "ReSynced.spm"));
+                Assert.True((await info.SyncAndOpenAsync(Dll.PASSWORD, false)).IsSuccess);
+                Assert.True(File.Exists(m_dav.Remote("ReSynced")));
+
+                // another device adds an entry on the server
+                Dll.CopyFolder(Path.GetDirectoryName(m_dav.Remote("ReSynced")), other);
+                Keychain kc = Dll.Open(Path.Combine(other, "ReSynced.spm"));
+                GenericEntry added = Dll.AddEntry(kc, "added");
+                string file = FileKeychainStorage.EntryFileName("ReSynced", added.Guid);
+                File.Copy(Path.Combine(other, file), m_dav.Remote("ReSynced", file));
+                Assert.True(await info.ReSyncAndReopenAsync());
+                Assert.Equal("added-user", info.Keychain.GetEntry("added").GetData("username", null));
+
+                // and then gives the keychain a new password
+                Dll.ChangePassword(kc);
+                kc.Close();
+                File.Copy(Path.Combine(other, "ReSynced.spm"), m_dav.Remote("ReSynced"), true);
+                File.SetLastWriteTimeUtc(m_dav.Remote("ReSynced"), DateTime.UtcNow.AddMinutes(1)); // past the sync's tolerance
+                Assert.False(await info.PullHeaderAndReopenAsync());
+                Assert.True(info.RemotePasswordChangeDetected);
+            }
+            finally
+            {
+                Dll.Ok("disconnectCloud");
+            }
+        }
+    }
 }

@@ -1128,6 +1128,10 @@ namespace Quatetec
             {
                 return false;
             }
+            if (doRefresh)
+            {
+                await RefreshAsync();
+            }
             // The conflict state is re-evaluated on every header sync and persists until the next
             // one, blocking entry and attachment syncs meanwhile.
             HasGenerationConflict = false;
