@@ -23,20 +23,30 @@ namespace HostExample
                 if (line.Length == 0)
                     continue;
                 int split = line.IndexOf(' ');
-                IntPtr command = Marshal.StringToHGlobalUni(split < 0 ? line : line.Substring(0, split));
-                IntPtr jsonArgs = split < 0 ? IntPtr.Zero : Marshal.StringToHGlobalUni(line.Substring(split + 1));
-                try
-                {
-                    IntPtr result = dll.Execute(command, jsonArgs);
-                    Console.WriteLine(Marshal.PtrToStringBSTR(result));
-                    Marshal.FreeBSTR(result);
-                }
-                finally
-                {
-                    Marshal.FreeHGlobal(command);
-                    if (jsonArgs != IntPtr.Zero)
-                        Marshal.FreeHGlobal(jsonArgs);
-                }
+                Console.WriteLine(split < 0 ? Execute(dll, line, null) : Execute(dll, line.Substring(0, split), line.Substring(split + 1)));
+            }
+        }
+
+        /// <summary>
+        /// One call as the host makes it: UTF-16 strings in, a BSTR with the JSON result out, which
+        /// the caller frees.
+        /// </summary>
+        public static string Execute(IKeychainManagerExDLL dll, string command, string jsonArgs)
+        {
+            IntPtr pCommand = Marshal.StringToHGlobalUni(command);
+            IntPtr pArgs = jsonArgs == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(jsonArgs);
+            try
+            {
+                IntPtr result = dll.Execute(pCommand, pArgs);
+                string json = Marshal.PtrToStringBSTR(result);
+                Marshal.FreeBSTR(result);
+                return json;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pCommand);
+                if (pArgs != IntPtr.Zero)
+                    Marshal.FreeHGlobal(pArgs);
             }
         }
     }

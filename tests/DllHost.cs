@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using KeychainManagerExDLL;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -29,23 +28,10 @@ namespace Quatetec.Tests
             return dll;
         }
 
+        /// <summary>Runs a command through the host example's call.</summary>
         public static JObject Exec(string command, object args = null)
         {
-            IntPtr pCommand = Marshal.StringToHGlobalUni(command);
-            IntPtr pArgs = args == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(args is string s ? s : JObject.FromObject(args).ToString());
-            try
-            {
-                IntPtr result = Instance.Execute(pCommand, pArgs);
-                string json = Marshal.PtrToStringBSTR(result);
-                Marshal.FreeBSTR(result);
-                return JObject.Parse(json);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(pCommand);
-                if (pArgs != IntPtr.Zero)
-                    Marshal.FreeHGlobal(pArgs);
-            }
+            return JObject.Parse(HostExample.Program.Execute(Instance, command, args == null ? null : args is string s ? s : JObject.FromObject(args).ToString()));
         }
 
         /// <summary>Runs a command that must succeed and returns its data.</summary>
