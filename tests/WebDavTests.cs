@@ -161,6 +161,27 @@ namespace Quatetec.Tests
         }
 
         [Fact]
+        public void SameNamedKeychainOfAnotherDeviceGivesAGenerationConflict()
+        {
+            // another device's keychain of the same name is on the server
+            string otherDevice = Path.Combine(Dll.Home, "family-device");
+            Dll.CreateKeychain("DavFamily", otherDevice);
+            Dll.CopyFolder(Path.Combine(otherDevice, "DavFamily"), Path.GetDirectoryName(m_dav.Remote("DavFamily")));
+            byte[] serverHeader = File.ReadAllBytes(m_dav.Remote("DavFamily"));
+            GenericEntry own = Dll.CreateKeychain("DavFamily");
+
+            Dll.Ok("getList", new { doCloudRefresh = true });
+            Dll.Ok("selectKeychain", new { name = "DavFamily" });
+            Dll.Fails("generation_conflict", "syncHeader");
+            Dll.Fails("generation_conflict", "syncEntries");
+
+            Keychain kc = Dll.Open(Dll.HeaderPath("DavFamily"));
+            Assert.Equal(own.Guid, kc.GetEntry("first").Guid);
+            kc.Close();
+            Assert.Equal(serverHeader, File.ReadAllBytes(m_dav.Remote("DavFamily")));
+        }
+
+        [Fact]
         public void CancelStopsASync()
         {
             Dll.CreateKeychain("DavCancel");

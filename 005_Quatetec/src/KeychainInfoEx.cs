@@ -1467,7 +1467,7 @@ namespace Quatetec
                 }
                 // Only a header that is newer locally or was never synced can diverge. Every other
                 // state skips the download.
-                if (header.SyncState != SyncState.RemoteOutdated && header.SyncState != SyncState.LocalOnly)
+                if (header.SyncState != SyncState.RemoteOutdated && header.SyncState != SyncState.LocalOutdated)
                 {
                     return false;
                 }
