@@ -15,6 +15,8 @@ namespace HostExample
         {
             IKeychainManagerExDLL dll = new KeychainManagerExDLLImpl();
             dll.Init(args);
+            // Ctrl+C cancels the running command, as the plug-in host calls Cancel from another thread
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; dll.Cancel(); };
 
             string line;
             while ((line = Console.ReadLine()) != null)
