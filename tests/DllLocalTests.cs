@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quatetec.Encryption;
 using Xunit;
@@ -32,9 +34,45 @@ namespace Quatetec.Tests
             logging.Error("TEST", "error");
             logging.LogEvent -= record;
             Assert.Equal(new[] { Util.LogLevel.Error }, seen.ToArray());
+            // the lowest level lets everything through
+            Dll.Ok("setLogLevel", new { level = "debug" });
+            Assert.Equal("DEBUG", (string)Dll.Ok("getLogSettings")["level"]);
+            logging.LogEvent += record;
+            logging.Log("TEST", "log");
+            logging.LogEvent -= record;
+            Assert.Equal(Util.LogLevel.Log, seen.Last());
             Dll.Ok("setLogLevel", new { level = "warn" });
             Dll.Fails("invalid_command", "getcloudstate");
             Assert.False((bool)Dll.Ok("getCloudState")["isConnected"]);
+        }
+
+        [Fact]
+        public void PortableSettingsOutliveTheProcess()
+        {
+            string home = Path.Combine(Dll.Home, "portable");
+            _StartPortable(home, "setBackupSettings {\"enabled\":true,\"retentionDays\":12}\nsetLogLevel {\"level\":\"error\"}\n");
+            JObject[] read = _StartPortable(home, "getBackupSettings\ngetLogSettings\n");
+            Assert.Equal(12, (int)read[0]["data"]["retentionDays"]);
+            Assert.Equal("ERROR", (string)read[1]["data"]["level"]);
+        }
+
+        /// <summary>Starts the host example with -Portable and its own HOME and reads its results.</summary>
+        private static JObject[] _StartPortable(string home, string input)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostExample.exe") + "\" -Portable")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.EnvironmentVariables["HOME"] = home;
+            using (Process process = Process.Start(start))
+            {
+                process.StandardInput.Write(input);
+                process.StandardInput.Close();
+                var reader = new JsonTextReader(process.StandardOutput) { SupportMultipleContent = true };
+                var results = new System.Collections.Generic.List<JObject>();
+                while (reader.Read())
+                    results.Add(JObject.Load(reader));
+                process.WaitForExit();
+                return results.ToArray();
+            }
         }
 
         [Fact]

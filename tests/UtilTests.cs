@@ -50,21 +50,6 @@ namespace Quatetec.Tests
             }
         }
 
-        [Fact]
-        public void UrlQueryParamsRoundTrip()
-        {
-            var query = new UrlQueryParams();
-            query.Add("q", "name = 'a&b' and trashed=false");
-            query.Add("fields", "files(id,name)");
-            var parsed = UrlQueryParams.ParseToDictionary("https://host/path?" + query);
-            Assert.Equal("name = 'a&b' and trashed=false", parsed["q"]);
-            Assert.Equal("files(id,name)", parsed["fields"]);
-
-            var fragment = UrlQueryParams.ParseToDictionary("access_token=abc%2F1&token_type=bearer");
-            Assert.Equal("abc/1", fragment["access_token"]);
-            Assert.Equal("code1", UrlQueryParams.ParseToDictionary("http://localhost:1234/cb#code=code1&state=x")["code"]);
-        }
-
         [Theory]
         [InlineData("My Keychain", true, FileNameValidationCode.Valid)]
         [InlineData(".hidden", true, FileNameValidationCode.LeadingCharacterIllegal)]

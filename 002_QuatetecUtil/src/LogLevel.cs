@@ -6,6 +6,7 @@ namespace Quatetec.Util
     /// </summary>
     public enum LogLevel
     {
+        Debug,
         Log,
         Info,
         Warn,

@@ -1626,6 +1626,9 @@ namespace KeychainManagerExDLL
                 AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Command " + scommand + " Args " + sArgsSafe, LogLevel.Critical);
                 jresult = _CreateFailedResult("uncaught_exception", ex.ToString());
             }
+            // The host has no shutdown call, so settings a command changed are written here
+            // (portable settings are kept in memory until flushed).
+            AppBase.AppBase.Singleton.FlushSettings();
 
             // A handler returning null would otherwise throw on ToString below and leave the host
             // with no reply.
