@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Quatetec.AppBase;
 using Quatetec.Util;
@@ -41,13 +46,73 @@ namespace Quatetec.Tests
                     Assert.NotNull(stored);
                     Assert.DoesNotContain("s3cret", stored);
                 }
+
+                // a save that failed is retried by the next flush
+                Directory.CreateDirectory(file + ".late");
+                var late = new SettingsStore(new SettingsProviderFile(file + ".late"));
+                late.SetValue("token", "kept");
+                late.Flush();
+                Directory.Delete(file + ".late");
+                late.Flush();
+                Assert.Equal("kept", new SettingsStore(new SettingsProviderFile(file + ".late")).GetValue("token"));
+                // a file that does not load is kept before a flush replaces it
+                File.WriteAllText(file, "<Settings><token>old</token><count>4");
+                late = new SettingsStore(new SettingsProviderFile(file));
+                late.SetValue("token", "new");
+                late.Flush();
+                Assert.Equal("<Settings><token>old</token><count>4", File.ReadAllText(file + ".bak"));
             }
             finally
             {
                 File.Delete(file);
+                File.Delete(file + ".bak");
+                File.Delete(file + ".late");
                 Registry.CurrentUser.DeleteSubKeyTree(regPath, false);
                 Registry.CurrentUser.DeleteSubKeyTree(regPath + "S", false);
             }
+        }
+
+        [Fact]
+        public void WebAccessSendsTheCallersContentType()
+        {
+            var listener = new HttpListener();
+            string url = "http://127.0.0.1:" + WebDavServer.FreePort() + "/";
+            listener.Prefixes.Add(url);
+            listener.Start();
+            // answers each request with the content type it came with
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        byte[] body = Encoding.UTF8.GetBytes(context.Request.ContentType ?? "");
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            });
+            try
+            {
+                var web = new HttpClientAsyncWebAccess();
+                var headers = new Dictionary<string, string> { { "Content-Type", "application/json; charset=utf-8" } };
+                Assert.Equal("application/json; charset=utf-8", web.PostAsync(url, "{}", headers, default).Result);
+                using (var reader = new StreamReader(web._RequestStreamAsync(HttpMethod.Post, url, "{}", headers, default).Result))
+                    Assert.Equal("application/json; charset=utf-8", reader.ReadToEnd());
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void TimestampFromFileName()
+        {
+            Assert.Equal(1700000000L, TimeHelper.GetTimestampFromFilename("backup_1700000000123.json"));
+            Assert.Null(TimeHelper.GetTimestampFromFilename("long_file_name_x.json"));
         }
 
         [Theory]

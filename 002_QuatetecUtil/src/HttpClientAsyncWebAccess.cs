@@ -116,7 +116,7 @@ namespace Quatetec.Util
 
 
 		/// <summary>
-		/// The cancellationToken is accepted but never passed to SendAsync or the reads.
+		/// A cancelled cancellationToken ends the request; LastWasCancelled then reports it.
 		/// </summary>
 		public async Task<string> _RequestStringAsync(HttpMethod method, string url, string data, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
@@ -125,9 +125,9 @@ namespace Quatetec.Util
 
 			try
 			{
-				// Only the enum-style key "ContentType" is looked up here, unlike _SetHeaders,
-				// which also accepts "Content-Type".
-				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] : "text/plain";
+				// Like _SetHeaders, this accepts both "ContentType" and "Content-Type".
+				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
+					(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
 
 				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
@@ -145,10 +145,11 @@ namespace Quatetec.Util
 						message.Headers.TryAddWithoutValidation(headerName, h.Value);
 					}
 
+				// StringContent takes the bare media type and adds the charset of its UTF-8 body itself.
 				if (data != null)
-					message.Content = new StringContent(data, Encoding.UTF8, contentType);
+					message.Content = new StringContent(data, Encoding.UTF8, MediaTypeHeaderValue.Parse(contentType).MediaType);
 
-				HttpResponseMessage response = await _httpClient.SendAsync(message);
+				HttpResponseMessage response = await _httpClient.SendAsync(message, cancellationToken);
 				_lastStatusCode = response.StatusCode;
 				// The body is read before the status check, so failed responses return their body
 				// when exceptions are off.
@@ -225,7 +226,8 @@ namespace Quatetec.Util
 			try
 			{
 				// This mirrors _RequestStringAsync.
-				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] : "text/plain";
+				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
+					(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
 
 				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
@@ -242,9 +244,9 @@ namespace Quatetec.Util
 					}
 
 				if (data != null)
-					message.Content = new StringContent(data, Encoding.UTF8, contentType);
+					message.Content = new StringContent(data, Encoding.UTF8, MediaTypeHeaderValue.Parse(contentType).MediaType);
 
-				HttpResponseMessage response = await _httpClient.SendAsync(message);
+				HttpResponseMessage response = await _httpClient.SendAsync(message, cancellationToken);
 				_lastStatusCode = response.StatusCode;
 				if (!response.IsSuccessStatusCode)
 				{
@@ -316,7 +318,7 @@ namespace Quatetec.Util
 				// message.Content.Headers.
 				_SetHeaders(message, headers);
 
-				HttpResponseMessage response = await _httpClient.SendAsync(message);
+				HttpResponseMessage response = await _httpClient.SendAsync(message, cancellationToken);
 				_lastStatusCode = response.StatusCode;
 				result = await response.Content.ReadAsStringAsync();
 				if (!response.IsSuccessStatusCode)
@@ -343,7 +345,8 @@ namespace Quatetec.Util
 
 			try
 			{
-				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] : "text/plain";
+				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
+					(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
 
 				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
@@ -360,9 +363,9 @@ namespace Quatetec.Util
 					}
 
 				if (data != null)
-					message.Content = new StringContent(data, Encoding.UTF8, contentType);
+					message.Content = new StringContent(data, Encoding.UTF8, MediaTypeHeaderValue.Parse(contentType).MediaType);
 
-				HttpResponseMessage response = await _httpClient.SendAsync(message);
+				HttpResponseMessage response = await _httpClient.SendAsync(message, cancellationToken);
 				_lastStatusCode = response.StatusCode;
 				body = await response.Content.ReadAsStringAsync();
 				// Keep and log the body of a failed response so callers can inspect the error details.
@@ -398,17 +401,19 @@ namespace Quatetec.Util
 					// GetDirectoryName returns null for a root path, which makes CreateDirectory
 					// throw into the catch.
 					Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-					// Any existing file is overwritten. The streams are not closed if the copy
+					// Any existing file is overwritten. The streams are closed also when the copy
 					// throws.
-					FileStream fileStream = new FileStream(filePath, FileMode.Create);
-					await androidWebStream.CopyToAsync(fileStream);
-					fileStream.Close();
-					androidWebStream.Close();
+					using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
+						await androidWebStream.CopyToAsync(fileStream, 81920, cancellationToken);
 				}
 				catch (Exception ex)
 				{
 					_lastException = ex;
 					if (_throwExceotions) throw;
+				}
+				finally
+				{
+					androidWebStream.Close();
 				}
 			}
 		}

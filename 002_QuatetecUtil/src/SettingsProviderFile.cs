@@ -20,9 +20,13 @@ namespace Quatetec.Util
 			m_vSettings = new Hashtable();
 			m_sFileName = filePath;
 
-			// Load settings
-			if (File.Exists(m_sFileName))
-				_LoadSettings(m_sFileName);
+			// Load settings. A file that does not load is kept as .bak, so the next flush does not
+			// destroy the settings that could not be read.
+			if (File.Exists(m_sFileName) && !_LoadSettings(m_sFileName))
+			{
+				try { File.Copy(m_sFileName, m_sFileName + ".bak", true); }
+				catch (Exception) { }
+			}
 		}
 
 		public string OnGetValue(string sValueName, string sDefault = null)
@@ -69,12 +73,11 @@ namespace Quatetec.Util
 
 		public void OnFlush()
 		{
-			// Nothing is written unless something changed. A failed save still clears the dirty
-			// flag, and those changes are then never retried.
+			// Nothing is written unless something changed. A failed save keeps the dirty flag, so
+			// the next flush retries it.
 			if (m_fSettingsDirty)
 			{
-				_SaveSettings(m_sFileName);
-				m_fSettingsDirty = false;
+				m_fSettingsDirty = !_SaveSettings(m_sFileName);
 			}
 		}
 

@@ -69,14 +69,15 @@ namespace Quatetec.Util
                     return false;
             }
             // A null value deletes the entry. Setters map DateTime.MinValue to null, so that value
-            // is stored as missing.
-            if (sValue == null)
-                _aSettings.OnDeleteValue(sValueName);
-            else
-                _aSettings.OnSetValue(sValueName, sValue);
-            if (_cache != null)
+            // is stored as missing. Provider and cache are written under one lock, so concurrent
+            // writes cannot leave them holding different values.
+            lock (_lock)
             {
-                lock (_lock)
+                if (sValue == null)
+                    _aSettings.OnDeleteValue(sValueName);
+                else
+                    _aSettings.OnSetValue(sValueName, sValue);
+                if (_cache != null)
                     _cache[sValueName] = sValue;
             }
             // Raised outside the lock, so a handler may read or write the store again.

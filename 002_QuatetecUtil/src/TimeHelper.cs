@@ -66,8 +66,12 @@ public class TimeHelper
         if (Path.GetFileNameWithoutExtension(sFileName).Length <= nDigits + 2)
             return null;
 
-        // With no '_', LastIndexOf returns -1 and the read starts at index 0.
-        string sTimestamp = sFileName.Substring(sFileName.LastIndexOf('_') + 1, nDigits);	// Length of timestamp
+        // With no '_', LastIndexOf returns -1 and the read starts at index 0. Fewer than 10
+        // characters from there make the name unparsable.
+        int nStart = sFileName.LastIndexOf('_') + 1;
+        if (sFileName.Length - nStart < nDigits)
+            return null;
+        string sTimestamp = sFileName.Substring(nStart, nDigits);	// Length of timestamp
         long nTimestamp = 0L;
         if (!Int64.TryParse(sTimestamp, out nTimestamp))
             return null;
