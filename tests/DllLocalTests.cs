@@ -99,6 +99,8 @@ namespace Quatetec.Tests
             Assert.Equal("Documents", (string)listed["location"]);
             Assert.Equal("old", (string)list.Single(k => (string)k["name"] == "Old22")["type"]);
             Assert.Equal("old", (string)list.Single(k => (string)k["name"] == "Old26")["type"]);
+            // without arguments the list is read as with empty ones
+            Assert.Equal(list.Count, ((JArray)Dll.Ok("getList")["keychains"]).Count);
 
             Assert.Equal("Listed", (string)Dll.Ok("selectKeychain", new { name = "Listed" })["name"]);
             Dll.Fails("invalid_keychainname", "selectKeychain", new { name = "listed" });

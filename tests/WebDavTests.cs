@@ -200,6 +200,23 @@ namespace Quatetec.Tests
                 Dll.Ok("setLogLevel", new { level = "warn" });
             }
             Assert.False(File.Exists(m_dav.Remote("DavCancel")));
+
+            // a connect to a server that never answers ends at the cancel, not at the timeout
+            var silent = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var connect = System.Threading.Tasks.Task.Run(() => Dll.Exec("connectCloud", new { servicename = "WebDAVBasicAuth",
+                    credentials = new { serverUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port, davPath = "/dav/", username = "u", password = "p" } }));
+                Thread.Sleep(2000);
+                Dll.Instance.Cancel();
+                Assert.True(connect.Wait(10000), "the connect ran on after the cancel");
+                Assert.Equal("failed", (string)connect.Result["status"]);
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         [Fact]

@@ -284,6 +284,7 @@ namespace Quatetec.AppBase
                 key.SetValue( "GUID", newGuid );
                 value = newGuid;
             }
+            key.Close();
             return value;
         }
 
@@ -308,9 +309,9 @@ namespace Quatetec.AppBase
 
                 if( key == null )
                 {
-                    // CreateSubKey returns an open key that is discarded here. The key is opened
+                    // CreateSubKey returns an open key that is closed here. The key is opened
                     // again to honour bWriteable.
-                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey( sKeyQuatetec );
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey( sKeyQuatetec ).Close();
                     key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey( sKeyQuatetec, bWriteable );
                 }
             }

@@ -1010,8 +1010,8 @@ namespace KeychainManagerExDLL
         public JObject GetList(JObject args)
         {
             bool doCloudRefresh = false;
-            // doCloudRefresh defaults to false, but args must not be null here.
-            if(args.ContainsKey("doCloudRefresh"))
+            // doCloudRefresh defaults to false, also when the command comes without arguments.
+            if(args?["doCloudRefresh"] != null)
                 doCloudRefresh = (bool)args["doCloudRefresh"];
 
             _cancellationTokenSource = new CancellationTokenSource();
@@ -1165,11 +1165,10 @@ namespace KeychainManagerExDLL
                     backupJournal = null;
             }
 
-            // This inversion is deliberate in effect: the value passed on is the opposite of the
+            // The keychain list asks whether only the local copy is deleted: the opposite of the
             // "deleteAlsoFromCloud" argument. With the argument absent (false), true is passed.
-            // Changing either side changes which copies are removed.
-            bool deleteFromCloud = !deleteAlsoFromCloud;
-            Task<bool> deleteTask = _keychainList.DeleteKeychainAsync(infoBase as KeychainInfoEx, deleteFromCloud);
+            bool deleteOnlyLocalCopy = !deleteAlsoFromCloud;
+            Task<bool> deleteTask = _keychainList.DeleteKeychainAsync(infoBase as KeychainInfoEx, deleteOnlyLocalCopy);
             deleteTask.Wait();
             if(!deleteTask.Result)
                 return _CreateFailedResult("cloud_delete_failed", "Could not delete the keychain from the cloud - nothing was deleted");
@@ -1474,14 +1473,13 @@ namespace KeychainManagerExDLL
         #endregion UI Callbacks
 
         /// <summary>
-        /// Either token may be null when nothing is running; cancelling then does nothing.
+        /// Either token may be null, or just disposed by a command that finishes on another thread,
+        /// when nothing is running; cancelling then does nothing.
         /// </summary>
         void IKeychainManagerExDLL.Cancel()
         {
-            if (_cancellationTokenSource != null)
-                _cancellationTokenSource.Cancel();
-            if (_connectCancellationTokenSource != null)
-                _connectCancellationTokenSource.Cancel();
+            try { _cancellationTokenSource?.Cancel(); } catch (ObjectDisposedException) { }
+            try { _connectCancellationTokenSource?.Cancel(); } catch (ObjectDisposedException) { }
         }
         void IKeychainManagerExDLL.Init(string[] args)
         {
