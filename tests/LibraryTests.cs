@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Quatetec.Cloud;
 using Quatetec.Encryption;
 using Xunit;
 
@@ -118,6 +119,43 @@ namespace Quatetec.Tests
         {
             using (FileStream s = File.OpenRead(headerPath))
                 return Keychain.GetGenerationFingerprint(s);
+        }
+
+        /// <summary>Everything managed and synced, no container, as a folder tree of any depth.</summary>
+        private sealed class SyncAllSettings : ICloudManagerSettings, ICloudFileManagerContainerSettings
+        {
+            public SyncAllSettings(string local) { LocalBaseFolder = local; }
+            public string LocalBaseFolder { get; }
+            public string CloudCompanyBase => "";
+            public string CloudAppBase => "App";
+            public int Depth => -1;
+            public bool IsFileManaged(string pathID) => true;
+            public bool IsFolderManaged(string pathID) => true;
+            public bool ShouldFileBeSynced(ManagedFile file) => true;
+            public bool ShouldFolderBeSynced(ManagedFolder folder) => true;
+            public string ValidateFileContent(string fileName, string filePath) => null;
+            public bool TrackDeletedItems => false;
+            public IFileVersionSink FileVersionSink => null;
+            public bool IsFileIncluded(ManagedFile file) => false;
+            public int CreationThreshold => -1;
+        }
+
+        [Fact]
+        public async Task SyncsAFolderTreeOfUnlimitedDepthBothWays()
+        {
+            string cloud = NewFolder("deep-cloud"), local = NewFolder("deep-local");
+            Directory.CreateDirectory(Path.Combine(cloud, "App", "a", "b", "c"));
+            File.WriteAllText(Path.Combine(cloud, "App", "a", "b", "c", "down.txt"), "down");
+            Directory.CreateDirectory(Path.Combine(local, "x", "y", "z"));
+            File.WriteAllText(Path.Combine(local, "x", "y", "z", "up.txt"), "up");
+            var settings = new SyncAllSettings(local);
+            using (var manager = new CloudFileManager(settings, settings, null, new ServiceLocalFolder(cloud)) { UseCloudFolderCache = false })
+            {
+                await manager.RefreshAsync(-1);
+                Assert.True(await manager.SyncAsync(-1));
+            }
+            Assert.Equal("down", File.ReadAllText(Path.Combine(local, "a", "b", "c", "down.txt")));
+            Assert.Equal("up", File.ReadAllText(Path.Combine(cloud, "App", "x", "y", "z", "up.txt")));
         }
 
         [Fact]

@@ -187,7 +187,7 @@ namespace Quatetec.Cloud
                 CurrentSubStateItemNumber = 0;
             }
 
-            public void Update(string subState, int itemCount = 0)
+            public void Update(string subState, int? itemCount = null)
             {
                 SubState = subState;
                 SubStateItemCount = itemCount;
@@ -660,7 +660,7 @@ namespace Quatetec.Cloud
                 _stateChangedArgs = new StateChangedEventArgs(state);
         }
         
-        internal void OnStateChanged(string subState, int itemCount = 0)
+        internal void OnStateChanged(string subState, int? itemCount = null)
         {
             if (_stateChangedArgs == null)
                 return;

@@ -251,9 +251,8 @@ namespace Quatetec.Cloud
                                 // attempt.
                                 bw.Seek(nFileoffset, SeekOrigin.Begin);
                                 bw.Write(vbSanityCheck);
-                                nFileoffset += vbSanityCheck.Length;
                                 bw.Write(vbFile);
-                                nFileoffset += vbFile.Length;
+                                nFileoffset += vbSanityCheck.Length + vbFile.Length;
                                 break;
                             }
                             catch (IOException fe)
@@ -480,13 +479,11 @@ namespace Quatetec.Cloud
             {
                 if (br != null)
                     br.Close();
-            }
 
-            if (nCountExtracted > 0)
-            {
                 // The times are persisted once for the whole batch, and only when something was
-                // extracted.
-                _modifiedTimes.Save();
+                // extracted, also when the extraction stopped early.
+                if (nCountExtracted > 0)
+                    _modifiedTimes.Save();
             }
             AppBase.AppBase.Singleton.Logging.Log("Container: Extracted  extracted: " + nCountExtracted.ToString() + " / " + nCountTotal.ToString());
             return bExtracted;

@@ -590,10 +590,10 @@ namespace Quatetec.Cloud
             // update subfolders
             foreach (ManagedFolder folder in _folders.Values)
             {
-                // depth -1 means unlimited: it stays negative and keeps matching -1. A positive
-                // depth counts down to 0, where the recursion stops.
+                // depth -1 means unlimited: it is passed on unchanged. A positive depth counts
+                // down to 0, where the recursion stops.
                 if (depth > 0 || depth == -1)
-                    folder.RefreshLocalContent(depth - 1);
+                    folder.RefreshLocalContent(depth == -1 ? -1 : depth - 1);
             }
         }
 
@@ -819,7 +819,7 @@ namespace Quatetec.Cloud
                 // The subfolders are refreshed one after another; each awaits its own GetList
                 // before the next starts.
                 if (depth > 0 || depth == -1)
-                    await folder.RefreshCloudContentAsync(depth - 1);
+                    await folder.RefreshCloudContentAsync(depth == -1 ? -1 : depth - 1);
             }
         }
 
@@ -964,7 +964,7 @@ namespace Quatetec.Cloud
                             ManagedFile file = _files[item.Key];
                             if (file.IsCloudAvailable)
                             {
-                                await _manager.Access.DeleteFolderAsync(file.CloudFile.ID);
+                                await _manager.Access.DeleteFileAsync(file.CloudFile.ID);
                                 _CheckLastAccessResult();
                                 AllCloudFiles.Remove(file.CloudFile);
                                 file.SetCloudFile(null);
@@ -1044,7 +1044,7 @@ namespace Quatetec.Cloud
                 foreach (ManagedFolder folder in _folders.Values)
                 {
                     if (depth > 0 || depth == -1)
-                        haveLocalItemsBeenChanged |= await folder.SyncAsync(depth - 1);
+                        haveLocalItemsBeenChanged |= await folder.SyncAsync(depth == -1 ? -1 : depth - 1);
                 }
             }
             catch (Exception e)
@@ -1156,7 +1156,8 @@ namespace Quatetec.Cloud
             foreach (ManagedItem item in toDelete)
             {
                 _manager.OnStateChanged(i + 1);
-                // A failure is logged per item, and the remaining deletes go on.
+                // A failure is logged per item, and the remaining deletes go on; a cancellation
+                // aborts the pass.
                 try
                 {
                     ManagedFolder folder = item as ManagedFolder;
@@ -1204,6 +1205,7 @@ namespace Quatetec.Cloud
                 }
                 catch (Exception e)
                 {
+                    _CheckLastAccessResult(true);
                     AppBase.AppBase.Singleton.Logging.Exception("SYNC", e, "ManagedFolder.Deletefiles", LogLevel.Error);
                 }
                 i++;
