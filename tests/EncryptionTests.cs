@@ -233,6 +233,25 @@ namespace Quatetec.Tests
         }
 
         [Fact]
+        public void ChangePassword_KeepsEditedData_AfterStringPasswordOpen()
+        {
+            string path = Path.Combine(m_dir, "c.bin");
+            SaveContainer(path, Encoding.UTF8.GetBytes(PW));
+            EncryptedContainer ec = new EncryptedContainer();
+            ec.Bind(new FileContainerStore(path));
+            ec.SetPassword(PW);
+            Assert.Equal(0, ec.Open());
+            ec.SetData(new byte[] { 7 }, 1);
+            Assert.Equal(0, ec.ChangePassword(Encoding.UTF8.GetBytes("second")));
+
+            EncryptedContainer re = new EncryptedContainer();
+            re.Bind(new FileContainerStore(path));
+            re.SetPassword("second");
+            Assert.Equal(0, re.Open());
+            Assert.Equal(new byte[] { 7 }, re.GetData());
+        }
+
+        [Fact]
         public void ContainerSanityCheck_AcceptsOnlyWholeEc04()
         {
             string path = Path.Combine(m_dir, "c.spe");

@@ -15,7 +15,7 @@ namespace Quatetec.Interop
             public byte[] magic;            // "EC01".."EC04"
             public int flags;               // bit 1: key device password, bit 2: two-factor password
             public int headersize;          // always 132
-            public int realdatasize;        // written as 0, the plaintext length comes from the padding
+            public int realdatasize;        // written as 0, the plaintext length comes from the padding; in memory the size of the plaintext held, 0 while none is
             public int rounds;              // PBKDF2 iteration count, 0 for Argon2id
             public byte[] salt;             // 32 bytes
             public byte[] iv;               // 32 bytes, AES uses the first 16

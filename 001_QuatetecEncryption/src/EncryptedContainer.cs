@@ -382,6 +382,8 @@ namespace Quatetec.Encryption
                 if (m_chunk.Length > 0)
                     Array.Clear(m_chunk, 0, m_chunk.Length);
             }
+
+            m_header.realdatasize = 0;
         }
 
         public void Bind(IContainerStore store)
@@ -484,6 +486,7 @@ namespace Quatetec.Encryption
             m_el.SetIV( m_header.iv );
             m_el.SetSalt( m_header.salt );
             m_el.SetPassword(password, password.Length);
+            m_password = Encoding.UTF8.GetBytes(password);
         }
 
         public void SetPassword(byte[] password, bool use_cpassword = false)
@@ -491,14 +494,15 @@ namespace Quatetec.Encryption
             m_el.SetIV(m_header.iv);
             m_el.SetSalt(m_header.salt);
             m_el.SetPassword(password, password.Length);
-            // Only the byte overload remembers the password. ChangePassword and CheckPassword
-            // restore the layer from m_password.
+            // Both overloads remember the password (the string one as its UTF-8 bytes).
+            // ChangePassword and CheckPassword restore the layer from m_password.
             m_password = password;
         }
 
         public void SetData(byte[] data, int len)
         {
             m_data = data;
+            m_header.realdatasize = len;
         }
 
         public byte[] GetData()
@@ -553,6 +557,9 @@ namespace Quatetec.Encryption
         /// </summary>
         public int ChangePassword(byte[] newpassword)
         {
+            // realdatasize is non-zero while m_data holds plaintext. It is taken here because
+            // CheckPassword reads the header again, which sets it back to zero.
+            bool dataloaded = m_data != null && m_header.realdatasize != 0;
             if (m_data != null)
             {
                 // The layer is rebuilt from the stored header and the old password so that
@@ -570,7 +577,7 @@ namespace Quatetec.Encryption
             }
 
             // Loads the plaintext if it is not in memory yet, because Save encrypts m_data.
-            if (m_data == null || m_header.realdatasize == 0)
+            if (!dataloaded)
             {
                 Open();
             }
@@ -650,6 +657,7 @@ namespace Quatetec.Encryption
             ReadHeader(stream, size);
             ReadData(stream);
             m_data = m_el.Decrypt(m_crypt, m_paddedsize);
+            m_header.realdatasize = m_data != null ? m_data.Length : 0;
         }
 
 
@@ -817,14 +825,15 @@ namespace Quatetec.Encryption
         {
             // very simple test cipher that is used internally only
             string provisionalpin = "ruckedigu";
-            m_el = new EncryptionLayer();
+            // A layer of its own, so the container's password, salt and IV stay untouched.
+            EncryptionLayer el = new EncryptionLayer();
 
-            m_el.Init();
+            el.Init();
 
-            m_el.SetPassword(provisionalpin, provisionalpin.Length);
+            el.SetPassword(provisionalpin, provisionalpin.Length);
 
-            byte[] saltvalue = m_el.GetSalt();
-            byte[] ivvalue = m_el.GetIV(); 
+            byte[] saltvalue = el.GetSalt();
+            byte[] ivvalue = el.GetIV(); 
             byte[] data = Encoding.UTF8.GetBytes(text);
             int datasize = data.Length;
 
@@ -832,19 +841,19 @@ namespace Quatetec.Encryption
             // ## Encryption
             // ############################
             int PaddedSize = GetPaddedSizeAES(data.Length);
-            byte[] enc_data = m_el.Encrypt(data, datasize);
-            byte[] macverifier = m_el.GetMAC();
+            byte[] enc_data = el.Encrypt(data, datasize);
+            byte[] macverifier = el.GetMAC();
 
             // Provide salt, iv, mac as well as password again.
-            m_el.SetSalt(saltvalue);
-            m_el.SetIV(ivvalue);
-            m_el.SetPassword(provisionalpin, provisionalpin.Length);
-            m_el.SetMAC(macverifier);
+            el.SetSalt(saltvalue);
+            el.SetIV(ivvalue);
+            el.SetPassword(provisionalpin, provisionalpin.Length);
+            el.SetMAC(macverifier);
 
             // ############################
             // ## Decryption
             // ############################
-            byte[] decrypted_data = m_el.Decrypt(enc_data, PaddedSize);
+            byte[] decrypted_data = el.Decrypt(enc_data, PaddedSize);
 
             return System.Text.Encoding.UTF8.GetString(decrypted_data);
         }

@@ -17,7 +17,8 @@ namespace Quatetec.Encryption
     public static class KeychainImportExportExtensions
     {
         /// <summary>
-        /// Import accepts a bundle only if its Format equals this tag exactly (ordinal comparison).
+        /// Import accepts a bundle only if its Format equals this tag exactly (ordinal comparison)
+        /// and its Version equals FORMAT_VERSION.
         /// </summary>
         public const string FORMAT_TAG = "SPMKeychainExport";
         public const int FORMAT_VERSION = 1;
@@ -69,6 +70,8 @@ namespace Quatetec.Encryption
             string attachmentsDir = Path.Combine(workDir, ATTACHMENTS_DIR);
 
             ExportFile export = new ExportFile();
+            export.Format = FORMAT_TAG;
+            export.Version = FORMAT_VERSION;
             export.KeychainName = kc.Name;
             export.ExportedAt = DateTime.UtcNow;
             export.Header = _SerializeHeader(kc.Header);
@@ -341,7 +344,7 @@ namespace Quatetec.Encryption
                 string json = reader.ReadJson();
                 if (json == null) throw new FileNotFoundException(JSON_NAME + " not found in " + source).WithCode("json_not_found");
                 ExportFile export = JsonConvert.DeserializeObject<ExportFile>(json);
-                if (export == null || !String.Equals(export.Format, FORMAT_TAG, StringComparison.Ordinal))
+                if (export == null || !String.Equals(export.Format, FORMAT_TAG, StringComparison.Ordinal) || export.Version != FORMAT_VERSION)
                 {
                     throw new InvalidDataException("Invalid export format.").WithCode("invalid_format");
                 }
@@ -527,8 +530,8 @@ namespace Quatetec.Encryption
 
         private class ExportFile
         {
-            public string Format = FORMAT_TAG;
-            public int Version = FORMAT_VERSION;
+            public string Format;
+            public int Version;
             public string KeychainName;
             public DateTime ExportedAt;
             public ExportedEntry Header;
