@@ -92,6 +92,14 @@ namespace Quatetec.Tests
                     key.SetValue(name, header);
             }
 
+            // the header tells the format: a plain keychain file in app data in the new one, a
+            // keychain folder whose header holds the old marker in the old one
+            Directory.CreateDirectory(KeychainListWindows.GetAppDataKeachainsPath());
+            File.Copy(Dll.HeaderPath("Listed"), Path.Combine(KeychainListWindows.GetAppDataKeachainsPath(), "Plain.spm"));
+            Dll.CreateKeychain("OldHeader");
+            using (FileStream s = File.OpenWrite(Dll.HeaderPath("OldHeader")))
+                s.Write(new byte[] { (byte)'E', (byte)'C', (byte)'0', (byte)'3' }, 0, 4);
+
             JArray list = (JArray)Dll.Ok("getList", new { })["keychains"];
             JToken listed = list.Single(k => (string)k["name"] == "Listed");
             Assert.Equal("new", (string)listed["type"]);
@@ -99,6 +107,8 @@ namespace Quatetec.Tests
             Assert.Equal("Documents", (string)listed["location"]);
             Assert.Equal("old", (string)list.Single(k => (string)k["name"] == "Old22")["type"]);
             Assert.Equal("old", (string)list.Single(k => (string)k["name"] == "Old26")["type"]);
+            Assert.Equal("new", (string)list.Single(k => (string)k["name"] == "Plain")["type"]);
+            Assert.Equal("old", (string)list.Single(k => (string)k["name"] == "OldHeader")["type"]);
             // without arguments the list is read as with empty ones
             Assert.Equal(list.Count, ((JArray)Dll.Ok("getList")["keychains"]).Count);
 

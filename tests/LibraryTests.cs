@@ -115,6 +115,25 @@ namespace Quatetec.Tests
             Assert.NotNull(KeychainInfoEx.MakeIndependentCopy(Path.Combine(copy, "Copied.spm"), "wrong"));
         }
 
+        [Fact]
+        public void CancelStopsWhatTheKeychainManagersRun()
+        {
+            Assert.NotNull(Dll.Instance);
+            var documents = new PasswordManager.KeychainFileManager();
+            var appData = new PasswordManager.KeychainFileManagerAppData();
+            using (var running = new System.Threading.CancellationTokenSource())
+            {
+                documents.CancellationToken = running.Token;
+                appData.CancellationToken = running.Token;
+                documents.Cancel();
+                appData.Cancel();
+                Assert.True(documents.CancellationToken.IsCancellationRequested);
+                Assert.True(appData.CancellationToken.IsCancellationRequested);
+            }
+            documents.Dispose();
+            appData.Dispose();
+        }
+
         private static string Fingerprint(string headerPath)
         {
             using (FileStream s = File.OpenRead(headerPath))

@@ -1756,7 +1756,12 @@ namespace Quatetec
           {
             foreach (string deletedFolder in Directory.GetDirectories(folder))
               if (File.Exists(Path.Combine(deletedFolder, JOURNAL_FILE)))
-                removed += new KeychainBackupJournal(deletedFolder).PurgeOldHeaderVersions(null);
+              {
+                var deletedJournal = new KeychainBackupJournal(deletedFolder);
+                removed += deletedJournal.PurgeOldHeaderVersions(null);
+                // The temporary instance's mutex is released at once, not at finalization.
+                deletedJournal._mutex?.Dispose();
+              }
             continue;
           }
           if (!File.Exists(Path.Combine(folder, JOURNAL_FILE)))
@@ -1765,7 +1770,9 @@ namespace Quatetec
           // Without a live header for this generation the list is null, and only the newest
           // version is kept.
           livePaths.TryGetValue(name, out generationHeaders);
-          removed += new KeychainBackupJournal(folder).PurgeOldHeaderVersions(generationHeaders);
+          var journal = new KeychainBackupJournal(folder);
+          removed += journal.PurgeOldHeaderVersions(generationHeaders);
+          journal._mutex?.Dispose();
         }
       }
       catch (Exception x)
@@ -2076,15 +2083,16 @@ namespace Quatetec
     {
       if (_ResolveFolderLocked() == null)
         return false;
+      // A folder that does not exist yet is not marked, so it is verified once it has arrived.
+      if (!Exists)
+        return false;
       lock (s_verifiedFolders)
       {
         // Add returns false once the folder was seen, so a repeated call returns false without
-        // verifying. The folder is marked even if it does not exist yet.
+        // verifying.
         if (!s_verifiedFolders.Add(_folder))
           return false;
       }
-      if (!Exists)
-        return false;
       try
       {
         _EnsureLoaded();

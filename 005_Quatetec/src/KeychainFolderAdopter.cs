@@ -18,6 +18,8 @@ namespace Quatetec
     /// <summary>Sync-Staging-Ordner direkt im Store-Root.</summary>
     private const string _STAGING_PREFIX = ".spm-adopt-";
     private const string _REPLACED_PREFIX = ".spm-replaced-";
+    /// <summary>Adoptions running in this process.</summary>
+    private static int _runningAdoptions = 0;
 
     /// <summary>
     /// Uebernimmt den fremden Ordner <paramref name="sourceDir"/> als lokalen Keychain
@@ -36,9 +38,11 @@ namespace Quatetec
         throw new ArgumentNullException("name");
       Directory.CreateDirectory(targetRoot);
       // Clears staging and parked folders left by aborted runs before a new staging folder is
-      // created. Both prefixes start with a dot, so they cannot equal a keychain name that lacks
+      // created, but only while no other adoption runs in this process, whose live folders they
+      // may be. Both prefixes start with a dot, so they cannot equal a keychain name that lacks
       // that prefix.
-      _RemoveLeftovers(targetRoot);
+      if (System.Threading.Interlocked.Increment(ref _runningAdoptions) == 1)
+        _RemoveLeftovers(targetRoot);
 
       // The staging folder sits inside the store root, so the later Directory.Move into place
       // stays on the same volume. A new Guid per run keeps concurrent or abandoned runs apart.
@@ -95,6 +99,7 @@ namespace Quatetec
         // This always runs. After a successful swap the staging folder has been moved, so the
         // delete finds nothing.
         _TryDelete(staging);
+        System.Threading.Interlocked.Decrement(ref _runningAdoptions);
       }
     }
 

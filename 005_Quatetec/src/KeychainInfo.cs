@@ -27,7 +27,7 @@ namespace Quatetec
     /// <summary>"Wörter.spm"</summary>
     public virtual string FileName { get { return System.IO.Path.GetFileName(m_sFilePath); } }
     /// <summary>"C:\KeyChains\Wörter.spm"</summary>
-    public string FilePath { get { return m_sFilePath; } internal set { m_sFilePath = value; } }
+    public string FilePath { get { return m_sFilePath; } internal set { m_sFilePath = value; _encryptionType = null; } }
     /// <summary>"Wörter" (auch bei ".esf"-Endung)</summary>
     public string Name
     {
@@ -122,17 +122,17 @@ namespace Quatetec
       return BasicSyncState.Unknown;
     }
     /// <summary>
-    /// Only the KeychainInfoEx subtype counts as using the new format. The header bytes are not
-    /// consulted here.
+    /// The header's marker decides the format. A keychain without a local header file counts as
+    /// new format when it is a KeychainInfoEx.
     /// </summary>
-    public bool UseNewEncryptionFormat => this is KeychainInfoEx;
+    public bool UseNewEncryptionFormat => IsAvailable ? EncryptionType == NEW_ENCRYPTION : this is KeychainInfoEx;
 
     string EncryptionType
     {
       get
       {
-        // The value is read once and cached. An empty string from a failed read is cached as well
-        // and is not retried.
+        // The value is read once per file path and cached. An empty string from a failed read is
+        // cached as well and is not retried.
         if (_encryptionType == null)
         {
           _encryptionType = GetEncryptionType(FilePath);

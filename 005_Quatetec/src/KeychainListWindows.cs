@@ -180,14 +180,14 @@ namespace Quatetec
                     {
                         if (onlyDirectKeychainsList.ContainsKey(oneKeychainInfo.Key))
                         {
-                            if(onlyDirectKeychainsList[oneKeychainInfo.Key].UseNewEncryptionFormat)
+                            if(onlyDirectKeychainsList[oneKeychainInfo.Key] is KeychainInfoEx)
                             {
-                                //Both new format: we keep the keychain from the manager scan but take over the file path
+                                //Both KeychainInfoEx: we keep the keychain from the manager scan but take over the file path
                                 onlyDirectKeychainsList[oneKeychainInfo.Key].FilePath = oneKeychainInfo.Value.FilePath;
                             }
                             else
                             {
-                                //Manager scan found legacy format: registry entry wins
+                                //Manager scan found a legacy keychain file: registry entry wins
                                 onlyDirectKeychainsList[oneKeychainInfo.Key] = oneKeychainInfo.Value;
                             }
                         }
@@ -294,11 +294,11 @@ namespace Quatetec
                             {
                                 cloudItem = _keychainManagerAppData.AllCloudFiles[info.Name];
                             }
+                        }
 
-                            if(cloudItem != null)
-                            {
-                                info.CloudItem = cloudItem;
-                            }
+                        if(cloudItem != null)
+                        {
+                            info.CloudItem = cloudItem;
                         }
                     }
                 }
@@ -409,11 +409,12 @@ namespace Quatetec
         {
             // Passed as the writable flag of OpenSubKey, so the key is opened read-only.
             bool wow64 = false;
+            RegistryKey profilAppRegKey = null;
 
             try
             {
                 AppBase.AppBase.Singleton.Logging.Log("Reading from Profile: " + sRegPath);
-                RegistryKey profilAppRegKey = Registry.CurrentUser.OpenSubKey(sRegPath, wow64);
+                profilAppRegKey = Registry.CurrentUser.OpenSubKey(sRegPath, wow64);
 
                 if (profilAppRegKey == null)
                 {
@@ -446,6 +447,11 @@ namespace Quatetec
             catch (Exception ex)
             {
                 AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Reading profiles");
+            }
+            finally
+            {
+                if (profilAppRegKey != null)
+                    profilAppRegKey.Close();
             }
         }
     }

@@ -133,14 +133,14 @@ namespace Quatetec
           selected.Add(dump);
       }
 
-      result.DumpsUsed = selected.Count;
+      // The baseline's events are discarded, so it does not count as used.
+      result.DumpsUsed = selected.Count(d => !importedUntil.HasValue || d.Time > importedUntil.Value);
 
-      // The baseline alone yields no events, so the boundary is simply moved to the newest folder.
-      // That means skipped dumps are not retried on the next run.
+      // The baseline alone yields no events. The boundary stays where it is, so the skipped dumps
+      // are checked again on the next run.
       if (!selected.Any(d => !importedUntil.HasValue || d.Time > importedUntil.Value))
       {
         // no usable dump newer than the import boundary
-        journal.SetImportedUntil(IMPORT_SOURCE, ordered[ordered.Count - 1].Time);
         return result;
       }
 

@@ -150,14 +150,21 @@ namespace Quatetec.PasswordManager
       return localKeychains;
     }
 
+    private CancellationTokenSource _cancellationTokenSource = null;
+
     /// <summary>
     /// Exposes the CancellationToken of the underlying CloudFileManager. 
-    /// Used to cancel ongoing operations like refresh or download.
+    /// Used to cancel ongoing operations like refresh or download. The given token is linked
+    /// to a source of this manager, so Cancel stops them too.
     /// </summary>
     public CancellationToken CancellationToken
     {
       get { return _cloudFileManager.CancellationToken; }
-      set { _cloudFileManager.CancellationToken = value;  }
+      set
+      {
+        _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(value);
+        _cloudFileManager.CancellationToken = _cancellationTokenSource.Token;
+      }
     }
 
     private List<string> _deletedKeychainNames = new List<string>();
@@ -239,11 +246,12 @@ namespace Quatetec.PasswordManager
       }
     }
 
+    /// <summary>
+    /// Cancels the operation that runs with the token last set; nothing when none was set.
+    /// </summary>
     public void Cancel()
     {
-      // Does not cancel anything; it only throws OperationCanceledException if the token is
-      // already cancelled.
-      _cloudFileManager.CancellationToken.ThrowIfCancellationRequested();
+      _cancellationTokenSource?.Cancel();
     }
 
     public List<string> DeletedKeychainNames

@@ -39,14 +39,21 @@ namespace Quatetec.PasswordManager
       return localKeychains;
     }
 
+    private System.Threading.CancellationTokenSource _cancellationTokenSource = null;
+
     /// <summary>
     /// Exposes the CancellationToken of the underlying CloudFileManager. 
-    /// Used to cancel ongoing operations like refresh or download.
+    /// Used to cancel ongoing operations like refresh or download. The given token is linked
+    /// to a source of this manager, so Cancel stops them too.
     /// </summary>
     public System.Threading.CancellationToken CancellationToken
     {
       get { return _cloudFileManager.CancellationToken; }
-      set { _cloudFileManager.CancellationToken = value;  }
+      set
+      {
+        _cancellationTokenSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(value);
+        _cloudFileManager.CancellationToken = _cancellationTokenSource.Token;
+      }
     }
 
     public string GetWebURL()
@@ -91,9 +98,12 @@ namespace Quatetec.PasswordManager
       }
     }
 
+    /// <summary>
+    /// Cancels the operation that runs with the token last set; nothing when none was set.
+    /// </summary>
     public void Cancel()
     {
-      _cloudFileManager.CancellationToken.ThrowIfCancellationRequested();
+      _cancellationTokenSource?.Cancel();
     }
 
     public List<string> DeletedKeychainNames
