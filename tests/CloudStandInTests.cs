@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Quatetec.Cloud;
 using Quatetec.Encryption;
 using Xunit;
 
@@ -21,6 +23,9 @@ namespace Quatetec.Tests
         private readonly string m_data = Path.Combine(Path.GetTempPath(), "quatetec-standin-" + Guid.NewGuid().ToString("N"));
         private readonly Process m_process;
         private readonly string m_path = Environment.GetEnvironmentVariable("PATH");
+
+        /// <summary>The folder of a service's files ("dropbox", "google", "microsoft").</summary>
+        public string Files(string service) => Path.Combine(m_data, service);
 
         public StandInServer()
         {
@@ -48,7 +53,22 @@ namespace Quatetec.Tests
 
     public class CloudStandInTests : IClassFixture<StandInServer>
     {
+        private readonly StandInServer m_server;
+
+        public CloudStandInTests(StandInServer server)
+        {
+            m_server = server;
+        }
+
         private static void WaitForTokenExpiry() => Thread.Sleep((StandInServer.TOKEN_SECONDS + 1) * 1000);
+
+        /// <summary>A host whose browser cannot be started.</summary>
+        private class NoBrowser : ICloudServiceAuthUI
+        {
+            public void OpenURL(string url) => throw new System.ComponentModel.Win32Exception(2);
+            public Task<Dictionary<string, string>> RequestCredentials(string titleResourceId, List<InputField> fields,
+                Func<Dictionary<string, string>, Task<string>> validator = null) => Task.FromResult<Dictionary<string, string>>(null);
+        }
 
         [Theory]
         [InlineData("Dropbox2", "user@example.com")]
@@ -67,7 +87,7 @@ namespace Quatetec.Tests
                 Assert.Equal(service != "Magenta", state["accessTokenExpires"] != null);
 
                 // up, then down again after the local copy is gone
-                string name = "Via" + service;
+                string name = "Via" + service + " #1 50%";
                 GenericEntry entry = Dll.CreateKeychain(name);
                 Dll.Sync(name);
                 Dll.Ok("selectKeychain", new { name = "" });
@@ -110,6 +130,47 @@ namespace Quatetec.Tests
             Assert.False((bool)state["isConnected"]);
             Assert.True((bool)state["reconnectRequired"]);
             Dll.Ok("disconnectCloud");
+        }
+
+        [Fact]
+        public async Task AReconnectWithoutBrowserKeepsTheTokenRefreshed()
+        {
+            Dll.Ok("connectCloud", new { servicename = "Microsoft" });
+            try
+            {
+                // the connected account; a reconnect fails before the sign-in, the account stays in use
+                ICloudServiceAsync cloud = ServiceFactory.Create("Microsoft");
+                var access = new AsyncCloudAccess(cloud);
+                await Assert.ThrowsAnyAsync<Exception>(() => access.ConnectCloudAsync(cloud, new NoBrowser()));
+                WaitForTokenExpiry();
+                Assert.NotNull(await access.GetListAsync(null));
+            }
+            finally
+            {
+                Dll.Ok("disconnectCloud");
+            }
+        }
+
+        [Theory]
+        [InlineData("Dropbox2", "dropbox")]
+        [InlineData("Google", "google")]
+        [InlineData("Microsoft", "microsoft")]
+        public async Task ListsAFileOf3GiB(string service, string files)
+        {
+            Dll.Ok("connectCloud", new { servicename = service });
+            string big = Path.Combine(m_server.Files(files), "big.bin");
+            try
+            {
+                using (FileStream file = File.Create(big))
+                    file.SetLength(3L << 30); // sparse: takes no room on disk
+                GetListCloudActionResult list = await new AsyncCloudAccess().GetListAsync(null);
+                Assert.Equal(3L << 30, list.Files.Single(f => f.FileName == "big.bin").FileSize);
+            }
+            finally
+            {
+                File.Delete(big);
+                Dll.Ok("disconnectCloud");
+            }
         }
 
         [Fact]

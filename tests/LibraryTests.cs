@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Quatetec.Cloud;
 using Quatetec.Encryption;
@@ -132,6 +135,31 @@ namespace Quatetec.Tests
             }
             documents.Dispose();
             appData.Dispose();
+        }
+
+        [Fact]
+        public async Task LocalFolderServiceServesTheFileSystemRoot()
+        {
+            string dir = NewFolder("below-root");
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            GetListCloudActionResult list = await new ServiceLocalFolder("/", true).GetListAsync(dir.TrimStart('/'), CancellationToken.None);
+            Assert.Equal("a.txt", Assert.Single(list.Files).FileName);
+        }
+
+        [Fact]
+        public async Task LoopbackCodeProviderGivesNoCodeWhenItsPortIsTaken()
+        {
+            var taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                var provider = new LocalLoopbackCodeProvider("127.0.0.1", ((IPEndPoint)taken.LocalEndpoint).Port);
+                Assert.Null(await provider.AwaitCode(CancellationToken.None));
+            }
+            finally
+            {
+                taken.Stop();
+            }
         }
 
         private static string Fingerprint(string headerPath)

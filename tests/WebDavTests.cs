@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Quatetec.Cloud;
 using Quatetec.Encryption;
 using Xunit;
 
@@ -179,6 +181,22 @@ namespace Quatetec.Tests
             Assert.Equal(own.Guid, kc.GetEntry("first").Guid);
             kc.Close();
             Assert.Equal(serverHeader, File.ReadAllBytes(m_dav.Remote("DavFamily")));
+        }
+
+        [Fact]
+        public async Task MovesAFileToTheTopFolder()
+        {
+            string local = Path.Combine(Dll.Home, "moved #1.txt");
+            File.WriteAllText(local, "moved");
+            var access = new AsyncCloudAccess();
+            CloudFolder folder = (await access.CreateFolderAsync("Umzüge", null)).Folder;
+            Assert.NotNull(await access.CreateFileAsync(local, "moved #1.txt", folder.ID, DateTime.UtcNow));
+            GetListCloudActionResult list = await access.GetListAsync(folder.ID);
+            Assert.Empty(list.Folders);
+            CloudFile file = list.Files.Single();
+            Assert.Equal("moved #1.txt", file.FileName);
+            Assert.NotNull(await access.MoveFileAsync(file.ID, null, access.Cloud.RootFolderAlias));
+            Assert.True(File.Exists(Path.Combine(m_dav.Data, "moved #1.txt")));
         }
 
         [Fact]

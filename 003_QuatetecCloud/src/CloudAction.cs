@@ -324,6 +324,8 @@ namespace Quatetec.Cloud
         private ICloudServiceAuthUI _authUI;
         // Authorization action carrying the authentication UI interface
         public ConnectCloudActionResult Result => _result as ConnectCloudActionResult;
+        public string CloudName => _cloudname;
+        public ICloudServiceAuthUI AuthUI => _authUI;
 
         public ConnectCloudAction(string cloudname, ICloudServiceAuthUI authUI) : base(ActionType.Authorizing)
         {

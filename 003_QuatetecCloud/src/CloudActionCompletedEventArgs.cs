@@ -38,8 +38,8 @@ namespace Quatetec.Cloud
                 return actionStr + " completed with Error " + Error.ToString();
             if (Cancelled)
                 return actionStr + " cancelled";
-            // GetResult can be null for an action that never completed, which would throw here.
-            return actionStr + " completed " + (Action != null ? Action.GetResult().ToString() : "NoAction");
+            // GetResult is null for an action that never completed, which shows as "incomplete".
+            return actionStr + " completed " + (Action != null ? Action.GetResult()?.ToString() ?? "incomplete" : "NoAction");
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Quatetec.Cloud
         /// <summary>
         /// The ID parameter is named as a revision, but it is stored as the item ID.
         /// </summary>
-        public CloudFile(string sFileName, int nFileSize, DateTime dtModified, string sRevisionID, string sParentID = "") : base(dtModified, sRevisionID, sParentID)
+        public CloudFile(string sFileName, long nFileSize, DateTime dtModified, string sRevisionID, string sParentID = "") : base(dtModified, sRevisionID, sParentID)
         {
             FileName = sFileName;
             FileSize = nFileSize;

@@ -48,7 +48,6 @@ public class LocalLoopbackCodeProvider : IAuthCodeProvider
         // The prefix must match RedirectUrl exactly, including the trailing slash, or HttpListener
         // won't route the redirect.
         listener.Prefixes.Add($"http://{_host}:{_port}/");
-        listener.Start();
 
         // Gives up after five minutes even if the caller never cancels.
         using var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
@@ -56,6 +55,7 @@ public class LocalLoopbackCodeProvider : IAuthCodeProvider
 
         try
         {
+            listener.Start();
             var contextTask     = listener.GetContextAsync();
             // The infinite delay only completes through linkedCts, so this waits for the first
             // request, the caller's cancellation or the timeout.
@@ -114,8 +114,9 @@ public class LocalLoopbackCodeProvider : IAuthCodeProvider
         catch
         {
             // Any failure, including a refused prefix at Start or a faulted request, ends the flow
-            // with null rather than an exception.
-            listener.Stop();
+            // with null rather than an exception. Close also releases a listener whose Start
+            // failed, where Stop throws under Mono.
+            listener.Close();
             return null;
         }
     }

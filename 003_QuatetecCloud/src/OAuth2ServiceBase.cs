@@ -458,10 +458,6 @@ namespace Quatetec.Cloud
 		#region ICloudServiceAuthAsync
 		public virtual async Task<bool> ConnectAsync(ICloudServiceAuthUI authUI, CancellationToken cancellationToken)
 		{
-            // _isAuthorizing suppresses the refresh and retired-client checks until
-            // _Auth_FinishConnect clears it. On every path below, _Auth_FinishConnect is reached
-            // only when AwaitCode has run.
-            _isAuthorizing = true;
 			await PrepareDiscoveryAsync(cancellationToken);
 			// The polling slot is reset before the browser opens, so AwaitCode only sees a code
 			// from this attempt.
@@ -480,6 +476,9 @@ namespace Quatetec.Cloud
 			// The browser is opened before waiting. AwaitCode blocks until the code arrives, the
 			// provider gives up, or the token is cancelled.
 			authUI.OpenURL(sUrl);
+            // _isAuthorizing suppresses the refresh and retired-client checks until
+            // _Auth_FinishConnect clears it, which every path of the try below reaches.
+            _isAuthorizing = true;
 			try
 			{
 				string sCode = await _authCodeProvider.AwaitCode(cancellationToken);

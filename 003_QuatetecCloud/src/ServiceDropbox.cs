@@ -670,6 +670,7 @@ namespace Quatetec.Cloud
         {
             Log("Start DownloadFile");
                 _lastAsyncException = null;
+            string sTempFile = null;
 
             try
             {
@@ -686,7 +687,7 @@ namespace Quatetec.Cloud
 
                 // The download lands in a temp file first, so the target is only replaced after a
                 // complete transfer.
-                string sTempFile = Path.GetTempFileName();
+                sTempFile = Path.GetTempFileName();
 
                 var sUrl = "https://content.dropboxapi.com/2/files/download";
                 await _webaccess.DownloadFileAsync(sUrl, sTempFile, headers, cancellationToken);
@@ -700,6 +701,9 @@ namespace Quatetec.Cloud
             catch (Exception oException)
             {
                 _lastAsyncException = oException;
+                // A failed download or move leaves no temp file behind.
+                if (sTempFile != null)
+                    File.Delete(sTempFile);
                 return null;
             }
         }
@@ -802,8 +806,7 @@ namespace Quatetec.Cloud
             {
                 CloudFile oFile = new CloudFile();
                 oFile.FileName = (string)aObject["name"];
-                // The size is read as int, so a file above about 2 GB makes this conversion throw.
-                oFile.FileSize = (int)aObject["size"];
+                oFile.FileSize = (long)aObject["size"];
 
                 var sModified = (string)aObject["client_modified"];
                 oFile.Modified = DateTime.MinValue;

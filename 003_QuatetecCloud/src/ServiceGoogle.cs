@@ -485,6 +485,7 @@ namespace Quatetec.Cloud
         {
             Log("Start DownloadFile");
             _lastAsyncException = null;
+            string tempFile = null;
 
             try
             {
@@ -493,7 +494,7 @@ namespace Quatetec.Cloud
                  Dictionary<string, string> headers = GetAuthHeaders();
 
                 // https://developers.google.com/drive/api/v2/reference/files/get
-                string tempFile = Path.GetTempFileName();
+                tempFile = Path.GetTempFileName();
 
                 string url = _rootUrl + "/files/" + sID + "?alt=media";
                 await _webaccess.DownloadFileAsync(url, tempFile, headers, cancellationToken);
@@ -508,6 +509,11 @@ namespace Quatetec.Cloud
             catch (Exception ex)
             {
                 _lastAsyncException = ex;
+                // A failed download or move leaves no temp file behind.
+                if (tempFile != null)
+                {
+                    File.Delete(tempFile);
+                }
             }
 
             return null;
@@ -762,7 +768,7 @@ namespace Quatetec.Cloud
             }
 
             // default type is file
-            int size = int.Parse((string)aObject["size"]);
+            long size = long.Parse((string)aObject["size"]);
             return new CloudFile(name, size, tModified, id, sParentID);
         }
 

@@ -23,8 +23,9 @@ namespace Quatetec.Cloud {
                 throw new ArgumentNullException(nameof(rootPath));
             }
             // Trailing separators are cut so the containment check in _FullPath can append exactly
-            // one.
-            _root = Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // one; a drive or file system root such as "C:\" or "/" keeps its separator.
+            _root = Path.GetFullPath(rootPath);
+            _root = _root.Length > Path.GetPathRoot(_root).Length ? _root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : _root;
             _readOnly = readOnly;
             _honourTrackedTimes = honourTrackedTimes;
         }
@@ -257,8 +258,8 @@ namespace Quatetec.Cloud {
             }
             var p = Path.GetFullPath(Path.Combine(_root, id.Replace('/', Path.DirectorySeparatorChar)));
             // Comparing with root plus separator stops a sibling such as "C:\data2" from passing
-            // for root "C:\data".
-            if (!p.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && p != _root) {
+            // for root "C:\data"; a root that ends in its separator gets none added.
+            if (!p.StartsWith(_root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal) && p != _root) {
                 throw new ArgumentException("ID outside the root folder: " + id);
             }
             return p;

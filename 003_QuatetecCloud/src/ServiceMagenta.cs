@@ -90,8 +90,8 @@ namespace Quatetec.Cloud
                 // cancelled.
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    // Waits 2 seconds between polls. A cancel during the delay throws
-                    // OperationCanceledException, which escapes the inner catch filter only via
+                    // Waits 2 seconds between polls. A cancel during the delay or a poll throws
+                    // OperationCanceledException, which the inner catch's filter lets through to
                     // the outer handler below.
                     await Task.Delay(2000, cancellationToken);
                     try
@@ -121,7 +121,7 @@ namespace Quatetec.Cloud
                             break;
                         }
                     }
-                    catch (Exception) { /* poll again */ }
+                    catch (Exception ex) when (!(ex is OperationCanceledException)) { /* poll again */ }
                 }
 
                 // Reached only when the loop ended by cancellation without credentials.

@@ -239,7 +239,7 @@ namespace Quatetec.Cloud
                     Log("Start CreateFile (directPUT, " + size + " bytes)");
                     // The path-style address "items/{parent}:/{name}:/content" creates the file by
                     // name under the parent, or replaces it if a file with that name exists.
-                    string url = _rootUrl + "/drive/items/" + parentID + ":/" + sName + ":/content";
+                    string url = _rootUrl + "/drive/items/" + parentID + ":/" + Uri.EscapeDataString(sName) + ":/content";
                     // The direct PUT does not send tModified, so only session uploads carry the
                     // local modified time.
                     result = await PutFileContentAsync(url, sLocalFilePath, cancellationToken);
@@ -247,7 +247,7 @@ namespace Quatetec.Cloud
                 else
                 {
                     Log("Start CreateFile (createUploadSession, " + size + " bytes)");
-                    string uploadSessionUrl = _rootUrl + "/drive/items/" + parentID + ":/" + sName + ":/createUploadSession";
+                    string uploadSessionUrl = _rootUrl + "/drive/items/" + parentID + ":/" + Uri.EscapeDataString(sName) + ":/createUploadSession";
                     result = await UploadViaSessionAsync(uploadSessionUrl, sLocalFilePath, tModified, cancellationToken);
                 }
 
@@ -404,13 +404,14 @@ namespace Quatetec.Cloud
         {
             Log("Start DownloadFile");
             _lastAsyncException = null;
+            string tempFile = null;
             try
             {
                 await PrepareAsync(cancellationToken);
 
                 var headers = GetAuthHeaders();
                 // Download to a temp file first, then replace the target.
-                string tempFile = Path.GetTempFileName();
+                tempFile = Path.GetTempFileName();
                 string url = _rootUrl + "/drive/items/" + sID + "/content";
                 // The target file is touched only after the download finishes, so a failed
                 // download leaves the old file in place.
@@ -425,6 +426,9 @@ namespace Quatetec.Cloud
             catch (Exception ex)
             {
                 _lastAsyncException = ex;
+                // A failed download or move leaves no temp file behind.
+                if (tempFile != null)
+                    File.Delete(tempFile);
             }
             return null;
         }
@@ -609,11 +613,10 @@ namespace Quatetec.Cloud
 
             if (item_obj.ContainsKey("file"))
             {
-                // The size cast to int throws for files of 2 GiB or more.
                 return new CloudFile
                 {
                     FileName = name,
-                    FileSize = (int)aObject["size"],
+                    FileSize = (long)aObject["size"],
                     ID = id,
                     ParentID = parentId,
                     Modified = modified

@@ -234,16 +234,16 @@ namespace Quatetec.Cloud {
                 return null;
             }
 
-            // The href is unescaped here and again inside the name helper, so a literal "%" in a
-            // name is decoded twice.
-            var href = Uri.UnescapeDataString(xmlHRef.InnerText);
+            // The href stays escaped as the server sent it, so IDs can be joined into request URLs;
+            // only the name helper unescapes it.
+            var href = xmlHRef.InnerText;
             if (string.IsNullOrEmpty(href)) {
                 return null;
             }
 
             // Missing or unparsable date and size stay at MinValue and 0.
             DateTime lastModified = DateTime.MinValue;
-            int size = 0;
+            long size = 0;
 
             var xmlPropstat = xmlResponse["propstat", "DAV:"];
             if (xmlPropstat != null) {
@@ -255,7 +255,7 @@ namespace Quatetec.Cloud {
                     }
                     var xmlSize = xmlProp["getcontentlength", "DAV:"];
                     if (xmlSize != null) {
-                        int.TryParse(xmlSize.InnerText, out size);
+                        long.TryParse(xmlSize.InnerText, out size);
                     }
                 }
             }
@@ -330,9 +330,10 @@ namespace Quatetec.Cloud {
                         actionResult.Files.Add(file);
                     } else if (item is CloudFolder folder) {
                         // The server lists the requested folder as its own first response; it is
-                        // dropped by comparing slash-trimmed IDs.
+                        // dropped by comparing slash-trimmed IDs, unescaped, as the server may
+                        // escape other characters, or in other case, than the IDs built here.
                         var currentFolderId = folderPath.TrimEnd('/');
-                        if (folder.ID == currentFolderId || folder.Name == "") {
+                        if (Uri.UnescapeDataString(folder.ID) == Uri.UnescapeDataString(currentFolderId) || folder.Name == "") {
                             continue;
                         }
                         actionResult.Folders.Add(folder);
@@ -352,10 +353,10 @@ namespace Quatetec.Cloud {
             try {
                 EnsureConnected();
 
-                // File IDs are server-relative paths, e.g. parent "/dav/x" and name "a.txt" give
-                // "/dav/x/a.txt".
+                // File IDs are escaped server-relative paths, e.g. parent "/dav/x" and name "a b.txt"
+                // give "/dav/x/a%20b.txt".
                 var parentPath = string.IsNullOrEmpty(sParentID) ? _davPath : EnsureTrailingSlash(sParentID);
-                var filePath = parentPath + sName;
+                var filePath = parentPath + Uri.EscapeDataString(sName);
                 var requestUrl = _serverUrl + filePath;
 
                 var fileInfo = new System.IO.FileInfo(sLocalFilePath);
@@ -373,7 +374,7 @@ namespace Quatetec.Cloud {
 
                 // The returned item is built locally from the request, not read back from the
                 // server.
-                return new FileCloudActionResult(new CloudFile(sName, (int)fileSize, tModified, filePath, parentPath.TrimEnd('/')));
+                return new FileCloudActionResult(new CloudFile(sName, fileSize, tModified, filePath, parentPath.TrimEnd('/')));
             } catch (Exception e) {
                 _lastAsyncException = e;
                 return null;
@@ -400,7 +401,7 @@ namespace Quatetec.Cloud {
 
                 var fileName = GetNameFromHref(sID);
                 var parentId = GetParentFromHref(sID);
-                return new FileCloudActionResult(new CloudFile(fileName, (int)fileSize, tModified, sID, parentId));
+                return new FileCloudActionResult(new CloudFile(fileName, fileSize, tModified, sID, parentId));
             } catch (Exception e) {
                 _lastAsyncException = e;
                 return null;
@@ -409,6 +410,7 @@ namespace Quatetec.Cloud {
 
         public async Task<DownloadFileCloudActionResult> DownloadFileAsync(string sID, string sLocalFilePath, CancellationToken cancellationToken) {
             _lastAsyncException = null;
+            string tempFile = null;
 
             try {
                 EnsureConnected();
@@ -416,7 +418,7 @@ namespace Quatetec.Cloud {
                 var headers = GetAuthHeaders();
                 // Downloads into a temp file first so a failed or cancelled transfer leaves the
                 // existing local file in place.
-                var tempFile = System.IO.Path.GetTempFileName();
+                tempFile = System.IO.Path.GetTempFileName();
                 var requestUrl = _serverUrl + sID;
 
                 await _webaccess.DownloadFileAsync(requestUrl, tempFile, headers, cancellationToken);
@@ -428,6 +430,10 @@ namespace Quatetec.Cloud {
                 return new DownloadFileCloudActionResult(sID);
             } catch (Exception e) {
                 _lastAsyncException = e;
+                // A failed download or move leaves no temp file behind.
+                if (tempFile != null) {
+                    System.IO.File.Delete(tempFile);
+                }
                 return null;
             }
         }
@@ -485,12 +491,12 @@ namespace Quatetec.Cloud {
         }
 
         /// <summary>
-        /// A null new name or parent keeps the current one; folders get a trailing slash on the
-        /// destination.
+        /// A null new name or parent keeps the current one, an empty parent is the DAV root; folders
+        /// get a trailing slash on the destination.
         /// </summary>
         private async Task<CloudItem> _MoveItemAsync(string sID, string sNewName, string sNewParentID, bool isFolder, CancellationToken cancellationToken) {
-            var itemName = sNewName ?? GetNameFromHref(sID);
-            var parentPath = EnsureTrailingSlash(sNewParentID ?? GetParentFromHref(sID));
+            var itemName = Uri.EscapeDataString(sNewName ?? GetNameFromHref(sID));
+            var parentPath = sNewParentID == "" ? _davPath : EnsureTrailingSlash(sNewParentID ?? GetParentFromHref(sID));
             var destPath = parentPath + itemName;
             if (isFolder) {
                 destPath = EnsureTrailingSlash(destPath);
@@ -531,7 +537,7 @@ namespace Quatetec.Cloud {
                 EnsureConnected();
 
                 var parentPath = string.IsNullOrEmpty(sParentID) ? _davPath : EnsureTrailingSlash(sParentID);
-                var folderPath = parentPath + sFolderName;
+                var folderPath = parentPath + Uri.EscapeDataString(sFolderName);
                 var requestUrl = _serverUrl + folderPath;
 
                 var headers = GetAuthHeaders();

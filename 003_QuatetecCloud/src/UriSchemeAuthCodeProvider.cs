@@ -26,11 +26,11 @@ namespace Quatetec.Cloud
         {
             // Each call replaces the pending source. A callback always completes the latest
             // awaiter.
-            _tcs = new TaskCompletionSource<string>();
+            var tcs = _tcs = new TaskCompletionSource<string>();
             // The registration is never disposed. Canceling after completion does nothing, because
-            // TrySetCanceled is used.
-            cancellationToken.Register(() => _tcs.TrySetCanceled());
-            return _tcs.Task;
+            // TrySetCanceled is used; the callback cancels only this call's source.
+            cancellationToken.Register(() => tcs.TrySetCanceled());
+            return tcs.Task;
         }
 
         /// <summary>

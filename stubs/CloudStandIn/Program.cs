@@ -256,7 +256,8 @@ namespace CloudStandIn
 		{
 			Context = context;
 			Method = context.Request.HttpMethod;
-			string[] url = context.Request.RawUrl.Split(new[] { '?' }, 2);
+			// A '#' starts the fragment, which the real hosts never get (Mono's client sends it): cut it off.
+			string[] url = context.Request.RawUrl.Split('#')[0].Split(new[] { '?' }, 2);
 			Path = url[0];
 			Query = HttpUtility.ParseQueryString(url.Length > 1 ? url[1] : "");
 			using (MemoryStream body = new MemoryStream())
