@@ -107,6 +107,13 @@ namespace Quatetec.Util
 			return new Uri(url);
 		}
 
+		/// <summary>The caller's content type under "ContentType" or "Content-Type", else text/plain.</summary>
+		static string _ContentType(Dictionary<string, string> headers)
+		{
+			return headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
+				(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
+		}
+
 		static string _MapHeaderName(string name)
 		{
 			string mapped;
@@ -125,9 +132,7 @@ namespace Quatetec.Util
 
 			try
 			{
-				// Like _SetHeaders, this accepts both "ContentType" and "Content-Type".
-				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
-					(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
+				string contentType = _ContentType(headers);
 
 				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
@@ -226,8 +231,7 @@ namespace Quatetec.Util
 			try
 			{
 				// This mirrors _RequestStringAsync.
-				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
-					(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
+				string contentType = _ContentType(headers);
 
 				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
@@ -271,9 +275,7 @@ namespace Quatetec.Util
 
 		private void _SetHeaders(HttpRequestMessage message, Dictionary<string, string> headers)
 		{
-			// This accepts both "ContentType" and "Content-Type", and defaults to text/plain.
-			string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
-				(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
+			string contentType = _ContentType(headers);
 
 			// Start from an empty header set before adding the caller's headers.
 			// Mirrors _RequestStringAsync.
@@ -345,8 +347,7 @@ namespace Quatetec.Util
 
 			try
 			{
-				string contentType = headers != null && headers.ContainsKey(HttpRequestHeader.ContentType.ToString()) ? headers[HttpRequestHeader.ContentType.ToString()] :
-					(headers != null && headers.ContainsKey("Content-Type") ? headers["Content-Type"] : "text/plain");
+				string contentType = _ContentType(headers);
 
 				HttpRequestMessage message = new HttpRequestMessage(method, _MapUri(url));
 				// Start from an empty header set before adding the caller's headers.
