@@ -1,5 +1,5 @@
 // CloudStandIn: a stand-in for the Dropbox, Google Drive, OneDrive (Microsoft Graph) and MagentaCLOUD hosts,
-// for tests and local runs, written from what the app's services (003_QuatetecCloud) send and read. It keeps
+// for tests and local runs, written from what the app's services (QuatetecCloud) send and read. It keeps
 // the files under <dataDir>, one tree per service, and signs in at once, without a user.
 //   mono CloudStandIn.exe <port> <dataDir> [<webdavUrl> [<tokenLifetimeSeconds>]]
 // <webdavUrl> (http://login:appPassword@host:port) is what MagentaCLOUD's login flow hands out; without it,
