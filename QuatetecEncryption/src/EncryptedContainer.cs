@@ -32,15 +32,12 @@ namespace Quatetec.Encryption
         /// </summary>
         public EncryptedContainer()
         {
-            m_header = new ENCRYPTED_CONTAINER_HEADER { magic = new byte[4] };
-            m_header.magic = Encoding.UTF8.GetBytes("EC04");
-            m_header.rounds = 600000;
+            m_header = new ENCRYPTED_CONTAINER_HEADER();
 
             m_el = new EncryptionLayer();
 
             m_el.Init();
 
-            m_header.magic = new byte[4];
             m_header.magic = Encoding.UTF8.GetBytes("EC04");
             m_header.flags = 0;
             // 4 magic + 4 flags + 4 headersize + 4 realdatasize + 4 rounds + 32 salt + 32 IV + 32
@@ -55,8 +52,6 @@ namespace Quatetec.Encryption
             m_header.realdatasize = 0;
             
             m_paddedsize = 0;
-
-            return;
         }
 
         /// <summary>
