@@ -148,39 +148,39 @@ namespace Quatetec.Encryption
         public int ReadHeader(Stream s, long size)
         {
             
-            byte[] ab = new byte[4];
-            if (s.Read(ab, 0, ab.Length) != ab.Length)
+            byte[] magic = new byte[4];
+            if (s.Read(magic, 0, magic.Length) != magic.Length)
             {
                 throw new SystemException("Stream did not contain properly formatted byte array");
             }
-            m_header.magic = ab;
+            m_header.magic = magic;
 
 
-            byte[] ab1 = new byte[4];
-            if (s.Read(ab1, 0, ab1.Length) != ab1.Length)
+            byte[] flags = new byte[4];
+            if (s.Read(flags, 0, flags.Length) != flags.Length)
             {
                 throw new SystemException("Stream did not contain properly formatted byte array");
             }
-            m_header.flags = (int)(BitConverter.ToInt32(ab1, 0));
+            m_header.flags = BitConverter.ToInt32(flags, 0);
 
-            byte[] ab2 = new byte[4];
-            if (s.Read(ab2, 0, ab2.Length) != ab2.Length)
+            byte[] headersize = new byte[4];
+            if (s.Read(headersize, 0, headersize.Length) != headersize.Length)
             {
                 throw new SystemException("Stream did not contain properly formatted byte array");
             }
-            m_header.headersize = (int)(BitConverter.ToInt32(ab2, 0));
+            m_header.headersize = BitConverter.ToInt32(headersize, 0);
             
             /* Real Data Size */
-            byte[] ab3 = new byte[4];
-            if (s.Read(ab3, 0, ab3.Length) != ab3.Length)
+            byte[] realdatasize = new byte[4];
+            if (s.Read(realdatasize, 0, realdatasize.Length) != realdatasize.Length)
             {
                 throw new SystemException("Stream did not contain properly formatted byte array");
             }
             
-            /* Rounds for PBDKF2 */
-            byte[] ab4 = new byte[4];
+            /* Rounds for PBKDF2 */
+            byte[] rounds = new byte[4];
 
-            if (s.Read(ab4, 0, ab4.Length) != ab4.Length)
+            if (s.Read(rounds, 0, rounds.Length) != rounds.Length)
             {
                 throw new SystemException("Stream did not contain properly formatted byte array");
             }
@@ -188,50 +188,50 @@ namespace Quatetec.Encryption
             // The 4th byte marks Argon2id; then the first three bytes store the
             // Argon2 parameters [parallelism, memory exponent, t_cost] instead of
             // the PBKDF2_SHA256 iteration count.
-            if (ab4[3] == 97)
+            if (rounds[3] == 97)
             {
-                m_header.argon2id_params = ab4;
+                m_header.argon2id_params = rounds;
                 m_header.rounds = 0;
                 m_el.UsePasswordDerivationFunction(PasswordDerivationFunction.Argon2id);
                 // The stored order is [parallelism, m_cost, t_cost], while SetArgon2idParameters
                 // takes (t_cost, m_cost, parallelism).
-                m_el.SetArgon2idParameters(ab4[2], ab4[1], ab4[0]);
+                m_el.SetArgon2idParameters(rounds[2], rounds[1], rounds[0]);
             }
             else
             {
-                m_header.rounds = (int)(BitConverter.ToInt32(ab4, 0));
+                m_header.rounds = BitConverter.ToInt32(rounds, 0);
                 m_header.argon2id_params = null;
                 m_el.UsePasswordDerivationFunction(PasswordDerivationFunction.PBKDF2_Sha256);
                 m_el.SetRounds(m_header.rounds);
             }
             
             /* Salt */
-            byte[] ab5 = new byte[32];
-            if (s.Read(ab5, 0, ab5.Length) != ab5.Length)
+            byte[] salt = new byte[32];
+            if (s.Read(salt, 0, salt.Length) != salt.Length)
             {
                 throw new SystemException("Did not read byte array properly");
             }
-            m_header.salt = ab5;
+            m_header.salt = salt;
             // The salt and IV are pushed into the layer as soon as they are read, so a later
             // SetPassword derives against this file's values.
-            m_el.SetSalt(ab5);
+            m_el.SetSalt(salt);
 
             /* IV */
-            byte[] ab6 = new byte[32];
-            if (s.Read(ab6, 0, ab6.Length) != ab6.Length)
+            byte[] iv = new byte[32];
+            if (s.Read(iv, 0, iv.Length) != iv.Length)
             {
                 throw new SystemException("Did not read byte array properly");
             }
-            m_header.iv = ab6;
-            m_el.SetIV(ab6);
+            m_header.iv = iv;
+            m_el.SetIV(iv);
            
             /* Verifier */
-            byte[] ab7 = new byte[32];
-            if (s.Read(ab7, 0, ab7.Length) != ab7.Length)
+            byte[] verifier = new byte[32];
+            if (s.Read(verifier, 0, verifier.Length) != verifier.Length)
             {
                 throw new SystemException("Did not read header properly");
             }
-            m_header.verifier = ab7;
+            m_header.verifier = verifier;
             // The stored verifier becomes the MAC that VerifyMAC compares against.
             m_el.SetMAC(m_header.verifier);
 
@@ -245,12 +245,12 @@ namespace Quatetec.Encryption
             else
             {
                 // Read Keydevice GUID
-                byte[] ab8 = new byte[16];
-                if (s.Read(ab8, 0, ab8.Length) != ab8.Length)
+                byte[] keydeviceguid = new byte[16];
+                if (s.Read(keydeviceguid, 0, keydeviceguid.Length) != keydeviceguid.Length)
                 {
                     throw new SystemException("Did not read header properly");
                 }
-                m_header.keydeviceguid = ab8;
+                m_header.keydeviceguid = keydeviceguid;
             }
 
             if (Enumerable.SequenceEqual(m_header.magic, Encoding.UTF8.GetBytes("EC02")))
@@ -271,7 +271,7 @@ namespace Quatetec.Encryption
             {
                 throw new System.InvalidOperationException("Invalid Encryption Format");
             }
-            // realdatasize is reset to zero rather than taken from the value read into ab3.
+            // realdatasize is reset to zero rather than taken from the field just read.
             m_header.realdatasize = 0;
             long payloadsize = size - m_header.headersize;
             // This rejects a negative header size, a stream shorter than its header, and a payload
