@@ -364,18 +364,12 @@ namespace Quatetec.Encryption
             {
                 for (int i = 0; i < m_data.Length; ++i)
                     m_data[i] = 0;
-
-                if (m_data.Length > 0)
-                    Array.Clear(m_data, 0, m_data.Length);
             }
 
             if (m_chunk != null && m_chunk.Length > 0)
             {
                 for (int i = 0; i < m_chunk.Length; ++i)
                     m_chunk[i] = 0;
-
-                if (m_chunk.Length > 0)
-                    Array.Clear(m_chunk, 0, m_chunk.Length);
             }
 
             m_header.realdatasize = 0;
