@@ -269,7 +269,7 @@ namespace Quatetec.Encryption
             }
             else
             {
-                throw new System.InvalidOperationException("Invalid Encryption Format");
+                throw new InvalidOperationException("Invalid Encryption Format");
             }
             // realdatasize is reset to zero rather than taken from the field just read.
             m_header.realdatasize = 0;
@@ -304,7 +304,7 @@ namespace Quatetec.Encryption
         }
 
 
-        private int ReadVerifierChunk(System.IO.Stream s)
+        private int ReadVerifierChunk(Stream s)
         {
             m_chunk = new byte[256];
 
@@ -844,7 +844,7 @@ namespace Quatetec.Encryption
             // ############################
             byte[] decrypted_data = el.Decrypt(enc_data, PaddedSize);
 
-            return System.Text.Encoding.UTF8.GetString(decrypted_data);
+            return Encoding.UTF8.GetString(decrypted_data);
         }
 
 

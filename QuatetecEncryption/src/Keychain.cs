@@ -247,7 +247,7 @@ namespace Quatetec.Encryption
         /// <returns>RESULT_SUCCESS if successful</returns>
         public ResultCode ChangePassword(string spassword)
         {
-            byte[] password = System.Text.Encoding.UTF8.GetBytes(spassword);
+            byte[] password = Encoding.UTF8.GetBytes(spassword);
             return(this.ChangePassword(password));
         }
         private ResultCode ChangePassword(byte[] newpassword)
@@ -319,7 +319,7 @@ namespace Quatetec.Encryption
                 // (2) re-derive like ChangePassword does, with the new salt
                 int derived_rounds = this.m_header.Rounds > 1000 || this.m_header.Rounds == 0 ? 1000 : this.m_header.Rounds;
                 byte[] newPassword = this.m_header._DerivePassword(
-                    System.Text.Encoding.UTF8.GetBytes(spassword), newSalt, derived_rounds, false );
+                    Encoding.UTF8.GetBytes(spassword), newSalt, derived_rounds, false );
 
                 // (3) re-encrypt and save the header with the new password
                 ResultCode rc = this.m_header.ChangePassword( newPassword );
@@ -812,7 +812,7 @@ namespace Quatetec.Encryption
         /// <param name="spassword">Password</param>
         public void SetPassword( string spassword )
         {
-            byte[] password = System.Text.Encoding.UTF8.GetBytes( spassword );
+            byte[] password = Encoding.UTF8.GetBytes( spassword );
             this.SetPassword(password);
         }
         public void SetPassword( byte[] password )
@@ -899,7 +899,7 @@ namespace Quatetec.Encryption
             // the 8-4-4-4-12 layout.
             if( guid == null || guid.Length != 16 )
                 return( string.Empty );
-            var sb = new System.Text.StringBuilder(36);
+            var sb = new StringBuilder(36);
             for( int i = 0; i < 16; i++ )
             {
                 sb.Append( guid[i].ToString("x2") );
@@ -990,7 +990,7 @@ namespace Quatetec.Encryption
             // returns null.
             if( pre == null || pre.Length != 32 )
                 return null;
-            var sb = new System.Text.StringBuilder(64);
+            var sb = new StringBuilder(64);
             for( int i = 0; i < 32; i++ )
                 sb.Append(pre[i].ToString("x2"));
             return sb.ToString();
@@ -1020,7 +1020,7 @@ namespace Quatetec.Encryption
             Buffer.BlockCopy(passwordUtf8, 0, concatenated, 0, passwordUtf8.Length);
             Buffer.BlockCopy(salt, 0, concatenated, passwordUtf8.Length, salt.Length);
 
-            using( var sha = System.Security.Cryptography.SHA256.Create() )
+            using( var sha = SHA256.Create() )
             {
                 // Iteration 1
                 byte[] x = sha.ComputeHash(concatenated);
@@ -1031,14 +1031,14 @@ namespace Quatetec.Encryption
                 }
 
                 // Convert to lowercase hex string with 64 chars
-                var hexBuilder = new System.Text.StringBuilder(64);
+                var hexBuilder = new StringBuilder(64);
                 for( int i = 0; i < x.Length; i++ )
                     hexBuilder.Append(x[i].ToString("x2"));
                 string hex = hexBuilder.ToString();
 
                 // 10 characters starting at index 8
                 string tenChars = hex.Substring(8, 10);
-                return System.Text.Encoding.ASCII.GetBytes(tenChars);
+                return Encoding.ASCII.GetBytes(tenChars);
             }
         }
 
@@ -1087,7 +1087,7 @@ namespace Quatetec.Encryption
 
             // The capacity is the number of output characters, rounded up: 10 bytes give (80+4)/5
             // = 16.
-            var result = new System.Text.StringBuilder((data.Length * 8 + 4) / 5);
+            var result = new StringBuilder((data.Length * 8 + 4) / 5);
             int buffer = 0;
             int bitsInBuffer = 0;
 
@@ -1210,11 +1210,11 @@ namespace Quatetec.Encryption
                 byte[] dk = new byte[32];
                 Array.Copy(pub, 20, dk, 0, 32);
                 byte[] hash;
-                using (var sha = System.Security.Cryptography.SHA256.Create())
+                using (var sha = SHA256.Create())
                     hash = sha.ComputeHash(dk);
                 Array.Clear(dk, 0, dk.Length);
 
-                var sb = new System.Text.StringBuilder(GENERATION_FINGERPRINT_HEX_LENGTH);
+                var sb = new StringBuilder(GENERATION_FINGERPRINT_HEX_LENGTH);
                 // Each hash byte yields two hex characters, so half of
                 // GENERATION_FINGERPRINT_HEX_LENGTH bytes are needed: 8 bytes give 16 characters.
                 for (int i = 0; i < GENERATION_FINGERPRINT_HEX_LENGTH / 2; i++)
