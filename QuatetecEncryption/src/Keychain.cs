@@ -450,7 +450,7 @@ namespace Quatetec.Encryption
                         {
                             if( !bMetaOnly && oGenericEntry.Rounds >= 1000 )
                             {         
-                                oGenericEntry.Rounds = MaxKeychainNameLength;
+                                oGenericEntry.Rounds = 50;
                                 oGenericEntry.Save( true, false );  // Save it NOW with the new rounds
                             }
                             // Metadata-only loads count as loaded but are not kept in m_entries.
@@ -571,7 +571,7 @@ namespace Quatetec.Encryption
             error = null;
             EncryptedContainer oContainer = new EncryptedContainer();
             oContainer.Bind( store );
-            oContainer.Rounds = MaxKeychainNameLength;
+            oContainer.Rounds = 50;
 
             // The same key object is passed on to the entry below as its password, so the entry is
             // created with the current key even when a fallback key unlocked it.
@@ -1280,7 +1280,7 @@ namespace Quatetec.Encryption
             try
             {
                 entry.UseNewEncryptionFormat();
-                entry.Rounds = MaxKeychainNameLength;
+                entry.Rounds = 50;
 
                 entry.SetKeychain( this, "" );
                 entry.SetPassword( GetEntryPassword() );
