@@ -333,10 +333,10 @@ namespace Quatetec.Encryption
                 }
                 return( rc );
             }
-            catch( Exception s )
+            catch( Exception x )
             {
                 this.m_header.Salt = oldSalt;
-                _SetLastError( s );
+                _SetLastError( x );
                 return( ResultCode.RESULT_ERROR );
             }
         }
@@ -455,7 +455,7 @@ namespace Quatetec.Encryption
                             }
                             // Metadata-only loads count as loaded but are not kept in m_entries.
                             if( !bMetaOnly )
-                                m_entries[guid] = (GenericEntry) oGenericEntry;
+                                m_entries[guid] = oGenericEntry;
                             oReport.LoadedCount++;
                         }
                         else
@@ -743,8 +743,8 @@ namespace Quatetec.Encryption
         /// or null on success (also when there is no cache) — OpenEntries() records it in the
         /// open report, a corrupt cache must not brick the keychain
         /// </summary>
-		/// <param name="oMetaDataOnly">True if only meta data should be opened</param>
-		private Exception _OpenCache( bool oMetaDataOnly )
+		/// <param name="bMetaDataOnly">True if only meta data should be opened</param>
+		private Exception _OpenCache( bool bMetaDataOnly )
         {
          	Stopwatch timer = new Stopwatch();
         	timer.Start();
