@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json;
+using Quatetec.Util;
 
 namespace Quatetec.Encryption
 {

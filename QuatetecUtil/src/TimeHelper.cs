@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 
+namespace Quatetec.Util
+{
 /// <summary>
 /// Converts between DateTime and Unix timestamps in seconds or milliseconds, and reads timestamps
 /// from file names.
@@ -77,4 +79,5 @@ public class TimeHelper
             return null;
         return nTimestamp;
     }
+}
 }
