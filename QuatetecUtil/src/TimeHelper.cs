@@ -39,21 +39,21 @@ public class TimeHelper
         return ret;
     }
 
-    public static string GetString(long nTimeStamp, bool bUserMilliseconds)
+    public static string GetString(long nTimeStamp, bool bUseMilliseconds)
     {
         // Pads with zeros to 10 digits for seconds or 13 for milliseconds, so 42 becomes
         // "0000000042".
-        if (!bUserMilliseconds)
+        if (!bUseMilliseconds)
             return nTimeStamp.ToString("D10");
 
         return nTimeStamp.ToString("D13");		// Fill with leading zeros
     }
 
-    public static DateTime NormalizeDateTime(DateTime dt, bool bUserMilliseconds)
+    public static DateTime NormalizeDateTime(DateTime dt, bool bUseMilliseconds)
     {
         // A round trip through a timestamp drops sub-millisecond ticks, or sub-second ticks
         // without milliseconds, and returns a UTC DateTime.
-        return GetDateTime(GetTimestamp(dt, bUserMilliseconds), bUserMilliseconds);
+        return GetDateTime(GetTimestamp(dt, bUseMilliseconds), bUseMilliseconds);
     }
 
     ////////////////////////////////////////////////////////////////////////////////
