@@ -26,7 +26,7 @@ namespace Quatetec.Util
 		/// </summary>
 		static readonly HttpClient _httpClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(30) };
 		private Exception _lastException;
-		private bool _throwExceotions;
+		private bool _throwExceptions;
 
 		/// <summary>True when the last operation was cancelled.</summary>
 		public bool LastWasCancelled { get { return _lastException is OperationCanceledException; } }
@@ -52,9 +52,9 @@ namespace Quatetec.Util
 		/// When this is false, failures are swallowed, the method returns null, and callers must
 		/// check HasLastFailed.
 		/// </summary>
-		public HttpClientAsyncWebAccess(bool throwExceotions = true)
+		public HttpClientAsyncWebAccess(bool throwExceptions = true)
 		{
-			_throwExceotions = throwExceotions;
+			_throwExceptions = throwExceptions;
 		}
 
 		void _BeginRequest()
@@ -173,7 +173,7 @@ namespace Quatetec.Util
 			catch (Exception ex)
 			{
 				_lastException = ex;
-				if (_throwExceotions) throw;
+				if (_throwExceptions) throw;
 			}
 
 			return result;
@@ -267,7 +267,7 @@ namespace Quatetec.Util
 			catch (Exception ex)
 			{
 				_lastException = ex;
-				if (_throwExceotions) throw;
+				if (_throwExceptions) throw;
 			}
 
 			return result;
@@ -333,7 +333,7 @@ namespace Quatetec.Util
 			catch (Exception ex)
 			{
 				_lastException = ex;
-				if (_throwExceotions) throw;
+				if (_throwExceptions) throw;
 			}
 
 			return result;
@@ -384,7 +384,7 @@ namespace Quatetec.Util
 			catch (Exception ex)
 			{
 				_lastException = ex;
-				if (_throwExceotions) throw;
+				if (_throwExceptions) throw;
 			}
 
 			// When exceptions are off and the request fails, this returns (null, null) or (body,
@@ -394,8 +394,8 @@ namespace Quatetec.Util
 
 		public async Task DownloadFileAsync(string url, string filePath, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			Stream androidWebStream = await _RequestStreamAsync(HttpMethod.Get, url, null, headers, cancellationToken);
-			if (androidWebStream != null)
+			Stream webStream = await _RequestStreamAsync(HttpMethod.Get, url, null, headers, cancellationToken);
+			if (webStream != null)
 			{
 				try
 				{
@@ -405,16 +405,16 @@ namespace Quatetec.Util
 					// Any existing file is overwritten. The streams are closed also when the copy
 					// throws.
 					using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
-						await androidWebStream.CopyToAsync(fileStream, 81920, cancellationToken);
+						await webStream.CopyToAsync(fileStream, 81920, cancellationToken);
 				}
 				catch (Exception ex)
 				{
 					_lastException = ex;
-					if (_throwExceotions) throw;
+					if (_throwExceptions) throw;
 				}
 				finally
 				{
-					androidWebStream.Close();
+					webStream.Close();
 				}
 			}
 		}
