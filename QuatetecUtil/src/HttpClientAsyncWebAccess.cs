@@ -421,69 +421,58 @@ namespace Quatetec.Util
 
 		public async Task<string> GetAsync(string url, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _RequestStringAsync(HttpMethod.Get, url, null, headers, cancellationToken);
-			return result;
+			return await _RequestStringAsync(HttpMethod.Get, url, null, headers, cancellationToken);
 		}
 
 		public async Task<string> PostAsync(string url, string data, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _RequestStringAsync(HttpMethod.Post, url, data, headers, cancellationToken);
-			return result;
+			return await _RequestStringAsync(HttpMethod.Post, url, data, headers, cancellationToken);
 		}
 
 		public async Task<string> PostDataAsync(string url, Stream data, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _UploadDataAsync(HttpMethod.Post, url, data, headers, cancellationToken);
-			return result;
+			return await _UploadDataAsync(HttpMethod.Post, url, data, headers, cancellationToken);
 		}
 
 		public async Task<string> PutDataAsync(string url, Stream data, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _UploadDataAsync(HttpMethod.Put, url, data, headers, cancellationToken);
-			return result;
+			return await _UploadDataAsync(HttpMethod.Put, url, data, headers, cancellationToken);
 		}
 
 		public async Task<string> PatchAsync(string url, string data, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _RequestStringAsync(new HttpMethod("PATCH"), url, data, headers, cancellationToken);
-			return result;
+			return await _RequestStringAsync(new HttpMethod("PATCH"), url, data, headers, cancellationToken);
 		}
 
 		public async Task<string> PatchDataAsync(string url, Stream data, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _UploadDataAsync(new HttpMethod("PATCH"), url, data, headers, cancellationToken);
-			return result;
+			return await _UploadDataAsync(new HttpMethod("PATCH"), url, data, headers, cancellationToken);
 		}
 
 		public async Task<string> DeleteAsync(string url, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _RequestStringAsync(HttpMethod.Delete, url, null, headers, cancellationToken);
-			return result;
+			return await _RequestStringAsync(HttpMethod.Delete, url, null, headers, cancellationToken);
 		}
 
 		public async Task<string> PropfindAsync(string url, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
 			// An empty string body still creates content with Content-Type text/plain.
-			string result = await _RequestStringAsync(new HttpMethod("PROPFIND"), url, "", headers, cancellationToken);
-			return result;
+			return await _RequestStringAsync(new HttpMethod("PROPFIND"), url, "", headers, cancellationToken);
 		}
 
 		public async Task<string> MkcolAsync(string url, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _RequestStringAsync(new HttpMethod("MKCOL"), url, null, headers, cancellationToken);
-			return result;
+			return await _RequestStringAsync(new HttpMethod("MKCOL"), url, null, headers, cancellationToken);
 		}
 
 		public async Task<string> MoveAsync(string url, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _RequestStringAsync(new HttpMethod("MOVE"), url, null, headers, cancellationToken);
-			return result;
+			return await _RequestStringAsync(new HttpMethod("MOVE"), url, null, headers, cancellationToken);
 		}
 
 		public async Task<string> PutDataAsync(string url, byte[] data, Dictionary<string, string> headers, CancellationToken cancellationToken)
 		{
-			string result = await _UploadDataAsync(HttpMethod.Put, url, new MemoryStream(data), headers, cancellationToken);
-			return result;
+			return await _UploadDataAsync(HttpMethod.Put, url, new MemoryStream(data), headers, cancellationToken);
 		}
 
 	}
