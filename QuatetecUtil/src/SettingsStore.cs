@@ -301,8 +301,7 @@ namespace Quatetec.Util
 
         public void SetEnumValue<T>(string sValueName, T value) where T : Enum
         {
-            var str = value.ToString();
-            _Write(sValueName, str);
+            _Write(sValueName, value.ToString());
         }
 
         public void SetValue(string sValueName, string sValue)
@@ -357,10 +356,10 @@ namespace Quatetec.Util
                     return null;
 
                 JToken data = _ParseJsonNoDates(js);
-                string hashStr2 = data != null ? ObjectHash.GetObjectHash(data, sAdditional, true) : "";
+                string computedHashStr = data != null ? ObjectHash.GetObjectHash(data, sAdditional, true) : "";
 
                 // A different sAdditional than the one used on write also makes the check fail.
-                return hashStr2 == hashStr ? js : null;
+                return computedHashStr == hashStr ? js : null;
             }
             catch
             {
