@@ -140,20 +140,19 @@ namespace Quatetec.Util
 
     public static DateTime GetNetworkTime()
     {
-      DateTime dt = DateTime.MinValue;
       for (int i = 0; i < m_vServers.Length; i++)
       {
         string srv = m_vServers[i];
-        DateTime dt2 = GetNetworkTime(DateTime.MinValue, srv);
+        DateTime dt = GetNetworkTime(DateTime.MinValue, srv);
         // Servers are tried in order, and the first answer wins.
-        if (dt2 != DateTime.MinValue)
+        if (dt != DateTime.MinValue)
         {
           lock (_lock)
             m_sLastServer = srv;
-          return dt2;
+          return dt;
         }
       }
-      return dt;
+      return DateTime.MinValue;
     }
 
     /// <summary>
