@@ -28,12 +28,12 @@ public class TimeHelper
             // The milliseconds go into the constructor and the whole seconds are added after. For
             // 1700000000123 that gives .123 plus 1700000000 s.
             ret = new DateTime(1970, 1, 1, 0, 0, 0, (int)(nTimeStamp % 1000L), DateTimeKind.Utc);
-            ret = ret.AddSeconds((double)(nTimeStamp / 1000L));
+            ret = ret.AddSeconds(nTimeStamp / 1000L);
         }
         else
         {
             ret = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            ret = ret.AddSeconds((double)nTimeStamp);
+            ret = ret.AddSeconds(nTimeStamp);
         }
 
         return ret;
