@@ -92,7 +92,7 @@ namespace Quatetec.Cloud
             // without it.
             if (string.IsNullOrEmpty(clientId))
             {
-                (AppBase.AppBase.Singleton).Logging.Error("CloudCredentials", "no client id for " + serviceName + " on " + os.ToString() + " (credentials '" + baseName + "' / '" + idKey + "') - credentials file not loaded or incomplete");
+                AppBase.AppBase.Singleton.Logging.Error("CloudCredentials", "no client id for " + serviceName + " on " + os.ToString() + " (credentials '" + baseName + "' / '" + idKey + "') - credentials file not loaded or incomplete");
                 return null;
             }
 

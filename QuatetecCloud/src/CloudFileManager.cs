@@ -307,7 +307,7 @@ namespace Quatetec.Cloud
 
         public void Log(string msg)
         {
-            ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log(LOGTAG, msg);
+            AppBase.AppBase.Singleton.Logging.Log(LOGTAG, msg);
         }
 
         /// <summary>
@@ -671,7 +671,7 @@ namespace Quatetec.Cloud
             {
                 _stateChangedArgs.Update(subState, itemCount);
                 if (StateChanged == null)
-                    ((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Log("CLOUDSTATE", _stateChangedArgs.ToString());
+                    AppBase.AppBase.Singleton.Logging.Log("CLOUDSTATE", _stateChangedArgs.ToString());
                 StateChanged?.Invoke(this, _stateChangedArgs);
             });
         }

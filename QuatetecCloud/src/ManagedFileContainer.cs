@@ -68,7 +68,7 @@ namespace Quatetec.Cloud {
                 }
             }
 
-            ((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Log("SYNC", "Container: IsThresholdExceeded modified: " + count);
+            AppBase.AppBase.Singleton.Logging.Log("SYNC", "Container: IsThresholdExceeded modified: " + count);
             // With a threshold of 5 and 3 changed files out of 10 eligible, no container is built.
             return count >= _settings.CreationThreshold;
         }
@@ -140,7 +140,7 @@ namespace Quatetec.Cloud {
                 if (validateContent) {
                     var invalidMsg = _folder.Manager.Settings.ValidateFileContent(file.Name, file.LocalFilePath);
                     if (invalidMsg != null) {
-                        ((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Log("SYNC", "Container: not packing " + file.Name + ": " + invalidMsg);
+                        AppBase.AppBase.Singleton.Logging.Log("SYNC", "Container: not packing " + file.Name + ": " + invalidMsg);
                         _folder.Manager.SetWarning("local_file_invalid");
                         continue;
                     }

@@ -57,8 +57,8 @@ namespace Quatetec.Cloud
 
 			_urls = new Dictionary<string, string>();
 
-			_settings = ((AppBase.AppBase)AppBase.AppBase.Singleton).Settings;
-			_secureSettings = ((AppBase.AppBase)AppBase.AppBase.Singleton).SecureSettings;
+			_settings = AppBase.AppBase.Singleton.Settings;
+			_secureSettings = AppBase.AppBase.Singleton.SecureSettings;
 			// Every settings key of this service starts with this name, so two services with the
 			// same _name share stored tokens.
 			_settingName = _name + "_TokenSecret";
@@ -104,7 +104,7 @@ namespace Quatetec.Cloud
 			if (useSlash)
 				prodBase = prodBase + "/";
 			prodBase = prodBase + "?servicename="+_name;
-			_stateParam = "guid=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).AppInstallationGUID + "&lang=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).LanguageID;
+			_stateParam = "guid=" + AppBase.AppBase.Singleton.AppInstallationGUID + "&lang=" + AppBase.AppBase.Singleton.LanguageID;
 			_redirectUrl = prodBase+"&command=save";
 			if (useLocalLoopback)
 			{
@@ -119,8 +119,8 @@ namespace Quatetec.Cloud
 			}
 			else
 			{
-				string getUrl = prodBase+"&command=get&guid="+((AppBase.AppBase)AppBase.AppBase.Singleton).AppInstallationGUID;
-				string resetUrl = prodBase+"&command=reset&guid="+((AppBase.AppBase)AppBase.AppBase.Singleton).AppInstallationGUID;
+				string getUrl = prodBase+"&command=get&guid="+AppBase.AppBase.Singleton.AppInstallationGUID;
+				string resetUrl = prodBase+"&command=reset&guid="+AppBase.AppBase.Singleton.AppInstallationGUID;
 				_authCodeProvider = new UrlPollingAuthCodeProvider(getUrl, resetUrl, UserAgent);
 			}
 			// Without a separate state parameter, the guid, language and any forward URI travel
@@ -132,7 +132,7 @@ namespace Quatetec.Cloud
 
 		protected void Log(string sMessage)
 		{
-			((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log(_name, sMessage);
+			AppBase.AppBase.Singleton.Logging.Log(_name, sMessage);
 		}
 
 
@@ -268,7 +268,7 @@ namespace Quatetec.Cloud
 		{
 			get
 			{
-				return ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppBaseName + "/" + ((AppBase.AppBase)AppBase.AppBase.Singleton).AppBuild;
+				return AppBase.AppBase.Singleton.Manifest.AppBaseName + "/" + AppBase.AppBase.Singleton.AppBuild;
 			}
 		}
 		

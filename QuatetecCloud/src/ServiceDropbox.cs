@@ -332,7 +332,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception oException)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(SERVICENAME, oException, "CreateFile");
+                AppBase.AppBase.Singleton.Logging.Exception(SERVICENAME, oException, "CreateFile");
                 _lastAsyncException = oException;
                 return null;
             }
@@ -351,7 +351,7 @@ namespace Quatetec.Cloud
             }
             catch(Exception oException)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(SERVICENAME, oException, "UpdateFile");
+                AppBase.AppBase.Singleton.Logging.Exception(SERVICENAME, oException, "UpdateFile");
                 _lastAsyncException = oException;
                 return null;
             }
@@ -544,7 +544,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception oException)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(SERVICENAME, oException, "DeleteFile");
+                AppBase.AppBase.Singleton.Logging.Exception(SERVICENAME, oException, "DeleteFile");
                 _lastAsyncException = oException;
                 return null;
             }
@@ -569,7 +569,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception oException)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(SERVICENAME, oException, "MoveFile");
+                AppBase.AppBase.Singleton.Logging.Exception(SERVICENAME, oException, "MoveFile");
                 _lastAsyncException = oException;
                 return null;
             }
@@ -592,7 +592,7 @@ namespace Quatetec.Cloud
             }
             catch (Exception oException)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(SERVICENAME, oException, "MoveFolder");
+                AppBase.AppBase.Singleton.Logging.Exception(SERVICENAME, oException, "MoveFolder");
                 _lastAsyncException = oException;
                 return null;
             }

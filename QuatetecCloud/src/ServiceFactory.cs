@@ -36,7 +36,7 @@ namespace Quatetec.Cloud
         /// <returns>The service instance or null.</returns>
         public static ICloudServiceAsync Create(string serviceName)
         {
-            (AppBase.AppBase.Singleton).Logging.Log(serviceName, "ServiceFactory.Create service " + serviceName);
+            AppBase.AppBase.Singleton.Logging.Log(serviceName, "ServiceFactory.Create service " + serviceName);
             try
             {
                 // Both the "NONE" marker and null mean that no service is selected, and both yield
@@ -81,7 +81,7 @@ namespace Quatetec.Cloud
             }
             catch (System.Exception ex)
             {
-                (AppBase.AppBase.Singleton).Logging.Exception("CloudAsync", ex, "Create", Util.LogLevel.Error);
+                AppBase.AppBase.Singleton.Logging.Exception("CloudAsync", ex, "Create", Util.LogLevel.Error);
             }
             // Any exception during construction is logged and swallowed, so callers see null for
             // an unknown service, missing credentials or a failure alike.

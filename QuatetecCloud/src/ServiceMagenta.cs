@@ -63,7 +63,7 @@ namespace Quatetec.Cloud
                 string initUrl = _serverUrl + "/index.php/login/v2";
                 var initHeaders = new Dictionary<string, string> {
                     { HttpRequestHeader.ContentType.ToString(), "application/x-www-form-urlencoded" },
-                    { HttpRequestHeader.UserAgent.ToString(), ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppName } };
+                    { HttpRequestHeader.UserAgent.ToString(), AppBase.AppBase.Singleton.Manifest.AppName } };
                 // The init POST carries an empty body; only the headers matter here.
                 string initResponse = await _webaccess.PostAsync(initUrl, "", initHeaders, cancellationToken);
                 if (initResponse == null)
@@ -98,7 +98,7 @@ namespace Quatetec.Cloud
                     {
                         var pollHeaders = new Dictionary<string, string> {
                             { HttpRequestHeader.ContentType.ToString(), "application/x-www-form-urlencoded" },
-                            { HttpRequestHeader.UserAgent.ToString(), ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppName } };
+                            { HttpRequestHeader.UserAgent.ToString(), AppBase.AppBase.Singleton.Manifest.AppName } };
                         // The token is form-encoded because the poll body is sent as
                         // application/x-www-form-urlencoded.
                         string pollBody = "token=" + Uri.EscapeDataString(pollToken);

@@ -69,8 +69,7 @@ namespace Quatetec.Cloud {
         /// </summary>
         public ServiceWebDAV(WebDAVPreset preset = WebDAVPreset.Custom) {
             _preset = preset;
-            // Assumes the application singleton is an AppBase; the cast throws otherwise.
-            _secureSettings = ((AppBase.AppBase)AppBase.AppBase.Singleton).SecureSettings;
+            _secureSettings = AppBase.AppBase.Singleton.SecureSettings;
             _settingPrefix = "WebDAV_" + preset.ToString();
             LoadStoredCredentials();
         }
