@@ -12,9 +12,9 @@ namespace Quatetec.Cloud
         /// <summary>
         /// The ID parameter is named as a revision, but it is stored as the item ID.
         /// </summary>
-        public CloudFolder(string sMame, DateTime dtModified, string sRevisionID, string sParentID) : base(dtModified, sRevisionID, sParentID)
+        public CloudFolder(string sName, DateTime dtModified, string sRevisionID, string sParentID) : base(dtModified, sRevisionID, sParentID)
         {
-            Name = sMame;
+            Name = sName;
         }
 
         public CloudFolder(CloudFolder aSource) : base(aSource)

@@ -29,11 +29,11 @@ namespace Quatetec.Cloud
             public string FileName { get { return _fileName; } }
             public long Size { get { return _size; } }
 
-            public Item(string sFilename, long size, DateTime dtModied)
+            public Item(string sFilename, long size, DateTime dtModified)
             {
                 _fileName = sFilename;
                 _size = size;
-                _modified = dtModied;
+                _modified = dtModified;
             }
 
             public override string ToString() {

@@ -173,17 +173,17 @@ namespace Quatetec.Cloud
         /// migrate entries between key/file names if file has been renamed
         /// </summary>
         protected void _MigrateKey(string legacyFileName, string newFileName) {
-            var ketOld = GetKey(legacyFileName);
-            if (!_times.ContainsKey(ketOld))
+            var keyOld = GetKey(legacyFileName);
+            if (!_times.ContainsKey(keyOld))
                 return;
-            var ketNew = GetKey(newFileName);
-            if (!_times.ContainsKey(ketNew)) {
-                var fti = _times[ketOld];
+            var keyNew = GetKey(newFileName);
+            if (!_times.ContainsKey(keyNew)) {
+                var fti = _times[keyOld];
                 fti.FileName = newFileName;
-                _times[ketNew] = fti;
+                _times[keyNew] = fti;
             }
             // If the new key already exists, its entry wins and the old entry is simply dropped.
-            _times.Remove(ketOld);
+            _times.Remove(keyOld);
             m_fDirty = true;
         }
 
