@@ -33,9 +33,9 @@ namespace Quatetec.Cloud
         public Exception Error { get; set; }
         public bool Cancelled { get; set; }
 
-        public CloudAction(ActionType state)
+        public CloudAction(ActionType type)
         {
-            Type = state;
+            Type = type;
         }
 
 
@@ -60,10 +60,10 @@ namespace Quatetec.Cloud
     {
         public string ID;
 
-        public ItemCloudAction(ActionType state) : base(state)
+        public ItemCloudAction(ActionType type) : base(type)
         {
         }
-        public ItemCloudAction(string sID, ActionType state) : base(state)
+        public ItemCloudAction(string sID, ActionType type) : base(type)
         {
             ID = sID;
         }

@@ -10,10 +10,7 @@ namespace Quatetec.Cloud
 
         public CloudFile() { }
 
-        /// <summary>
-        /// The ID parameter is named as a revision, but it is stored as the item ID.
-        /// </summary>
-        public CloudFile(string sFileName, long nFileSize, DateTime dtModified, string sRevisionID, string sParentID = "") : base(dtModified, sRevisionID, sParentID)
+        public CloudFile(string sFileName, long nFileSize, DateTime dtModified, string sID, string sParentID = "") : base(dtModified, sID, sParentID)
         {
             FileName = sFileName;
             FileSize = nFileSize;

@@ -9,10 +9,7 @@ namespace Quatetec.Cloud
 
         public CloudFolder() { }
 
-        /// <summary>
-        /// The ID parameter is named as a revision, but it is stored as the item ID.
-        /// </summary>
-        public CloudFolder(string sName, DateTime dtModified, string sRevisionID, string sParentID) : base(dtModified, sRevisionID, sParentID)
+        public CloudFolder(string sName, DateTime dtModified, string sID, string sParentID) : base(dtModified, sID, sParentID)
         {
             Name = sName;
         }
