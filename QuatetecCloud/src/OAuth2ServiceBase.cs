@@ -25,7 +25,7 @@ namespace Quatetec.Cloud
 
 		protected string _name, _clientId, _clientSecret, _discoveryUrl, _requestedScope, _redirectUrl, _forwardUri, _stateParam, _claims, _codeVerifier;
 		protected IAuthCodeProvider _authCodeProvider;
-        protected bool _userState, _useClaims, _isAuthorized, _isAuthorizing;
+        protected bool _useState, _useClaims, _isAuthorized, _isAuthorizing;
         protected string _responseType = "code";
         protected string _accessToken = "", _refreshToken = "";
         protected DateTime _accessTokenExpires = DateTime.MinValue, _refreshTokenExpires = DateTime.MinValue;
@@ -52,7 +52,7 @@ namespace Quatetec.Cloud
 			_name = sName;
 			_clientId = sClientId;
 			_clientSecret = sClientSecret;
-			_userState = bUseState;
+			_useState = bUseState;
 			_useClaims = bUseClaims;
 
 			_urls = new Dictionary<string, string>();
@@ -115,7 +115,7 @@ namespace Quatetec.Cloud
 				// The loopback provider receives the state as its own query parameter, so state is
 				// forced on here. As a result, the check below does not append _stateParam to the
 				// redirect URL.
-				_userState = true; // loopback codeProvider is a urischeme code provider
+				_useState = true; // loopback codeProvider is a urischeme code provider
 			}
 			else
 			{
@@ -125,7 +125,7 @@ namespace Quatetec.Cloud
 			}
 			// Without a separate state parameter, the guid, language and any forward URI travel
 			// inside the redirect URL instead.
-			if (!_userState)
+			if (!_useState)
 				_redirectUrl = _redirectUrl + "&" + _stateParam;
 		}
 
@@ -464,7 +464,7 @@ namespace Quatetec.Cloud
 			if (_authCodeProvider is UrlPollingAuthCodeProvider)
 				await ((UrlPollingAuthCodeProvider)_authCodeProvider).ResetAsync(cancellationToken);
             _oauthState  = OAuthState.TemporaryCredentials;
-			if (_userState && _authCodeProvider is UriSchemeAuthCodeProvider uriSchemeProvider)
+			if (_useState && _authCodeProvider is UriSchemeAuthCodeProvider uriSchemeProvider)
 			{
 				// New CodeVerifier
 				_stateParam = CreateCodeVerifier();
@@ -537,7 +537,7 @@ namespace Quatetec.Cloud
                 throw new InvalidOperationException();
 
 			string url = _urls["authnz.oauth2.authorize"] + "?client_id=" + _clientId + "&response_type=" + _responseType + "&scope=" + UrlQueryParams.PercentEncode(_requestedScope) + "&redirect_uri=" + UrlQueryParams.PercentEncode(_redirectUrl);
-			if (_userState)
+			if (_useState)
 				url = url + "&state=" + UrlQueryParams.PercentEncode(_stateParam);
 
 			if (_useClaims)
@@ -568,8 +568,8 @@ namespace Quatetec.Cloud
 			string sResult = await _webaccess.PostAsync(_urls["authnz.oauth2.tokens"], UrlQueryParams.ToQueryString(postParameters), headers, cancellationToken);
 
 			string sAccessToken = "", sRefreshToken = "", sGrantedScope = "";
-			DateTime dtNow = DateTime.Now, dtAccessTokenExpires = DateTime.MinValue, dtRefreshTokenExpires = DateTime.MinValue;
-			bool bOk = _ParseTokensResponse(sResult, ref sAccessToken, ref sRefreshToken, ref dtNow, ref dtAccessTokenExpires, ref sGrantedScope);
+			DateTime dtAccessTokenExpires = DateTime.Now, dtRefreshTokenExpires = DateTime.MinValue;
+			bool bOk = _ParseTokensResponse(sResult, ref sAccessToken, ref sRefreshToken, ref dtAccessTokenExpires, ref dtRefreshTokenExpires, ref sGrantedScope);
 			Log("Token parse result: " + bOk);
 			if (!bOk)
 			{
@@ -580,7 +580,7 @@ namespace Quatetec.Cloud
 			}
 			_SetGrantedScope(sGrantedScope);
 
-			_HandleCheckForAccessToken(sAccessToken, sRefreshToken, dtNow, dtAccessTokenExpires);
+			_HandleCheckForAccessToken(sAccessToken, sRefreshToken, dtAccessTokenExpires, dtRefreshTokenExpires);
 			_StoreTokens();
             _oauthState = OAuthState.Authorized;
 
@@ -855,7 +855,7 @@ namespace Quatetec.Cloud
 			{
 				SimulateNextRefreshFailure = false;
 				Log("_Prepare_RefreshTokenAsync: SIMULATED failure (dev switch)");
-				throw new RefreshTokenFailedException("Simulated refresh failure (dev switch)", exhausted: true);
+				throw new RefreshTokenFailedException("Simulated refresh failure (dev switch)", simulated: true);
 			}
 
 			if (SimulateNextRefreshTransient)
@@ -868,7 +868,7 @@ namespace Quatetec.Cloud
 				if (simStreak >= MAX_TRANSIENT_REFRESH_FAILURES)
 				{
 					Log("_Prepare_RefreshTokenAsync: simulated streak " + simStreak + " — escalating to permanent");
-					throw new RefreshTokenFailedException("Simulated transient refresh failure escalated after " + simStreak + " consecutive failures (dev switch)", exhausted: true);
+					throw new RefreshTokenFailedException("Simulated transient refresh failure escalated after " + simStreak + " consecutive failures (dev switch)", simulated: true);
 				}
 				throw new CloudUnavailableException("Simulated transient refresh failure (dev switch, streak " + simStreak + ")");
 			}
@@ -879,7 +879,7 @@ namespace Quatetec.Cloud
 			if (!_isAuthorizing && !string.IsNullOrEmpty(_refreshToken) && IsTokenFromRetiredClient())
 			{
 				Log("_Prepare_RefreshTokenAsync: token was issued to a retired client - reconnect required");
-				throw new RefreshTokenFailedException("Token was issued to a retired OAuth client", exhausted: false)
+				throw new RefreshTokenFailedException("Token was issued to a retired OAuth client", simulated: false)
 				{
 					IsClientRetired = true,
 				};
@@ -899,7 +899,7 @@ namespace Quatetec.Cloud
 				&& _refreshTokenExpires <= DateTime.Now)
 			{
 				Log("_Prepare_RefreshTokenAsync: refresh token expired at " + _refreshTokenExpires);
-				throw new RefreshTokenFailedException("Refresh token expired at " + _refreshTokenExpires.ToString("o"), exhausted: false, expired: true);
+				throw new RefreshTokenFailedException("Refresh token expired at " + _refreshTokenExpires.ToString("o"), simulated: false, expired: true);
 			}
 
 			// Two attempts with a short pause in between: a transient network blip then
@@ -928,7 +928,7 @@ namespace Quatetec.Cloud
 					if (_IsPermanentRefreshError(_webaccess.LastStatusCode, _webaccess.LastErrorBody))
 					{
 						Log("_Prepare_RefreshTokenAsync: permanent failure (status " + (int)_webaccess.LastStatusCode + ") — refresh token unusable");
-						throw new RefreshTokenFailedException("Refresh token rejected by provider (status " + (int)_webaccess.LastStatusCode + "): " + ex.Message, ex, exhausted: false, expired: false);
+						throw new RefreshTokenFailedException("Refresh token rejected by provider (status " + (int)_webaccess.LastStatusCode + "): " + ex.Message, ex, simulated: false, expired: false);
 					}
 
 					if (attempt == 1)
@@ -955,7 +955,7 @@ namespace Quatetec.Cloud
 			{
 				Log("_Prepare_RefreshTokenAsync: " + failStreak + " consecutive transient failures — treating as permanent");
 				// The last underlying error is kept as the inner exception for logging.
-				throw new RefreshTokenFailedException("Refresh token request failed " + failStreak + " times in a row: " + (lastError?.Message ?? "unknown"), lastError, exhausted: false, expired: false);
+				throw new RefreshTokenFailedException("Refresh token request failed " + failStreak + " times in a row: " + (lastError?.Message ?? "unknown"), lastError, simulated: false, expired: false);
 			}
 
 			// A transient failure leaves the tokens in place, so the next call tries again.
@@ -1044,12 +1044,12 @@ namespace Quatetec.Cloud
 
 			string sResult = await _webaccess.PostAsync(_urls["authnz.oauth2.tokens"], UrlQueryParams.ToQueryString(postParameters), headers, cancellationToken);
 			string sAccessToken = "", sRefreshToken = "", sGrantedScope = "";
-			DateTime dtNow = DateTime.Now, dtAccessTokenExpires = DateTime.MinValue, dtRefreshTokenExpires = DateTime.MinValue;
-			if (!_ParseTokensResponse(sResult, ref sAccessToken, ref sRefreshToken, ref dtNow, ref dtAccessTokenExpires, ref sGrantedScope))
+			DateTime dtAccessTokenExpires = DateTime.Now, dtRefreshTokenExpires = DateTime.MinValue;
+			if (!_ParseTokensResponse(sResult, ref sAccessToken, ref sRefreshToken, ref dtAccessTokenExpires, ref dtRefreshTokenExpires, ref sGrantedScope))
 				throw new Exception("Error refreshing token");
 			_SetGrantedScope(sGrantedScope);
 
-			_HandleCheckForAccessToken(sAccessToken, sRefreshToken, dtNow, dtAccessTokenExpires);
+			_HandleCheckForAccessToken(sAccessToken, sRefreshToken, dtAccessTokenExpires, dtRefreshTokenExpires);
 			_StoreTokens();
 			this._oauthState = OAuthState.Authorized;
 		}

@@ -29,16 +29,16 @@ namespace Quatetec.Cloud
         public bool IsExpired { get; }
         public bool IsClientRetired { get; set; } = false;
 
-        public RefreshTokenFailedException(string message, bool exhausted = false, bool expired = false) : base(message)
+        public RefreshTokenFailedException(string message, bool simulated = false, bool expired = false) : base(message)
         {
-            IsSimulated = exhausted;
+            IsSimulated = simulated;
             IsExpired = expired;
         }
 
-        public RefreshTokenFailedException(string message, Exception innerException, bool exhausted = false, bool expired = false)
+        public RefreshTokenFailedException(string message, Exception innerException, bool simulated = false, bool expired = false)
             : base(message, innerException)
         {
-            IsSimulated = exhausted;
+            IsSimulated = simulated;
             IsExpired = expired;
         }
     }
