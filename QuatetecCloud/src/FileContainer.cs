@@ -112,11 +112,9 @@ namespace Quatetec.Cloud
         }
 
         protected virtual void OnExtractedFileReplacing(string fileName, string filePath) {
-            return;
         }
 
         protected virtual void OnExtractedFileReplaced(string fileName, string filePath) {
-            return;
         }
 
         /// <summary>
@@ -340,7 +338,6 @@ namespace Quatetec.Cloud
                     AppBase.AppBase.Singleton.Logging.Warn("SYNC", "FileContainer: Error loading file header. No Array");
                     return;
                 }
-                int nCount = joNames.Count;
                 for (int i = 0; i < joNames.Count; i++)
                 {
                     var joItem = (JObject)joNames[i];

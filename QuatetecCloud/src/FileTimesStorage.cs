@@ -97,15 +97,14 @@ namespace Quatetec.Cloud
             var tostore = new List<FileTimesInfo>();
             foreach(var kvp in _times)
             {
-                var sFilename = kvp.Key;
-                var fieldinfo = kvp.Value;
+                var tinfo = kvp.Value;
                 if (_skipMissingFilesOnSave) {
-                    var pathLocal = Path.Combine(_path, fieldinfo.FileName);
+                    var pathLocal = Path.Combine(_path, tinfo.FileName);
                     if (File.Exists(pathLocal))
-                        tostore.Add(fieldinfo);
+                        tostore.Add(tinfo);
                 }
                 else {
-                    tostore.Add(fieldinfo);
+                    tostore.Add(tinfo);
                 }
             }
 
@@ -137,7 +136,6 @@ namespace Quatetec.Cloud
             catch (Exception e)
             {
                 AppBase.AppBase.Singleton.Logging.Exception(e, "FileModifiedTimes.Save", LogLevel.Error);
-                return;
             }
         }
 
@@ -188,7 +186,6 @@ namespace Quatetec.Cloud
         }
 
         protected virtual void _OnLoaded() {
-            return;
         }
 
         /// <summary>

@@ -676,10 +676,8 @@ namespace Quatetec.Cloud
             {
                 await PrepareAsync(cancellationToken);
 
-                var sFile = sID;
-
                 var oArgs = new JObject();
-                oArgs.Add("path", sFile);
+                oArgs.Add("path", sID);
                 var sArgJson = _ToHeaderSafeJson(oArgs);
 
                 var headers = _GetHTTPClientAuthHeaders();

@@ -591,7 +591,7 @@ namespace Quatetec.Cloud
         /// neither a "file" nor a "folder" facet. Missing id, parentReference or fileSystemInfo
         /// make the indexers throw.
         /// </summary>
-        internal static new CloudItem _GetItemInfo(JToken aObject)
+        internal static CloudItem _GetItemInfo(JToken aObject)
         {
             JObject item_obj = (JObject)aObject;
 

@@ -44,11 +44,11 @@ public class UrlPollingAuthCodeProvider : IAuthCodeProvider
                 new Dictionary<string, string> { { HttpRequestHeader.UserAgent.ToString(), _userAgent } }, cancellationToken));
             // Any status other than "fail" with an object result ends the loop; an empty code
             // returns null instead of polling again.
-            if ((string) jsonResponse["status"]                        != "fail")
-            if (jsonResponse["result"]                                 is JObject jToken)
+            if ((string) jsonResponse["status"] != "fail")
+            if (jsonResponse["result"] is JObject jToken)
             {
                 var code = (string) jToken["code"];
-                if (code                                               != "")
+                if (code != "")
                     return code;
                 return null;
             }
