@@ -463,15 +463,15 @@ namespace Quatetec.Cloud
                 {
                     // The returned stack is expected to have the deepest folder, the base itself,
                     // on top, which is why Peek is used.
-                    var foldersstack2 = await _access.ForceCloudFolderAsync(cloudBasePath, doCreate);
-                    if (foldersstack2 != null)
+                    var foldersStack = await _access.ForceCloudFolderAsync(cloudBasePath, doCreate);
+                    if (foldersStack != null)
                     {
-                        var folder2 = foldersstack2.Peek();
-                        _base.SetCloudFolder(folder2);
+                        var cloudBaseFolder = foldersStack.Peek();
+                        _base.SetCloudFolder(cloudBaseFolder);
 
                         // Save cache on success
                         if (UseCloudFolderCache && _access.Cloud != null)
-                            CloudFolderCache.SaveCache(_localBasePath, _access.Cloud.Name, cloudBasePath, folder2);
+                            CloudFolderCache.SaveCache(_localBasePath, _access.Cloud.Name, cloudBasePath, cloudBaseFolder);
                     }
                     else if (doCreate && IsCloudAuthorized)
                     {

@@ -510,9 +510,9 @@ namespace Quatetec.Cloud {
             await _webaccess.MoveAsync(_serverUrl + sID, headers, cancellationToken);
 
             // Return item info by doing a PROPFIND on the destination
-            var headers2 = GetAuthHeaders();
-            headers2["Depth"] = "0";
-            string responseText = await _webaccess.PropfindAsync(_serverUrl + destPath, headers2, cancellationToken);
+            var propfindHeaders = GetAuthHeaders();
+            propfindHeaders["Depth"] = "0";
+            string responseText = await _webaccess.PropfindAsync(_serverUrl + destPath, propfindHeaders, cancellationToken);
             var xmlDoc = ParseXml(responseText);
             var xmlRoot = xmlDoc?.DocumentElement;
             if (xmlRoot != null) {
