@@ -79,8 +79,8 @@ namespace Quatetec.Cloud
             Log("InitCloud");
             // The stored name is "NONE" when nothing is chosen or after a disconnect, and then
             // _cloud stays null.
-            string cloudservicename = AppBase.AppBase.Singleton.Settings.GetValue(SETTINGS_KEY_SELECTEDCLOUDSERVICE, "NONE"); //From user settings
-            if (cloudservicename != "NONE")
+            string cloudservicename = AppBase.AppBase.Singleton.Settings.GetValue(SETTINGS_KEY_SELECTEDCLOUDSERVICE, ServiceFactory.SERVICENAME_NONE); //From user settings
+            if (cloudservicename != ServiceFactory.SERVICENAME_NONE)
             {
                 _cloud = ServiceFactory.Create(cloudservicename);
             }
@@ -475,7 +475,7 @@ namespace Quatetec.Cloud
                     authCloud.Disconnect();
             }
             _cloud = cloud;
-            string name = cloud?.Name ?? "NONE";
+            string name = cloud?.Name ?? ServiceFactory.SERVICENAME_NONE;
             AppBase.AppBase.Singleton.Logging.Log(LOGTAG, "ConnectCloud Setting Cloud Service " + name);
             // The choice is saved so that the parameterless constructor restores this service next
             // time.

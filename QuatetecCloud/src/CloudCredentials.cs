@@ -41,7 +41,7 @@ namespace Quatetec.Cloud
             // selects which id and secret keys to read; unsupported pairs return null.
             switch (serviceName)
             {
-                case "Dropbox2":
+                case ServiceDropbox.SERVICENAME:
                     baseName = DROPBOX;
                     switch (os)
                     {
@@ -75,7 +75,7 @@ namespace Quatetec.Cloud
                     }
                     break;
 
-                case "Microsoft":
+                case ServiceMicrosoft.SERVICENAME:
                     baseName = ONEDRIVE;
                     // Microsoft ignores the operating system, so every platform resolves the same
                     // id and secret keys.

@@ -48,11 +48,11 @@ namespace Quatetec.Cloud
 
                 // Magenta and WebDAV are created before the credential lookup, so they work even
                 // when no OAuth client id is configured for this platform.
-                if (serviceName == "Magenta")
+                if (serviceName == ServiceMagenta.SERVICENAME)
                 {
                     return new ServiceMagenta();
                 }
-                if (serviceName == "WebDAVBasicAuth")
+                if (serviceName == ServiceWebDAVBasicAuth.SERVICENAME)
                 {
                     return new ServiceWebDAVBasicAuth();
                 }
@@ -69,11 +69,11 @@ namespace Quatetec.Cloud
                 // default then returns null, the same as a missing credential.
                 switch (serviceName)
                 {
-                    case "Dropbox2":
+                    case ServiceDropbox.SERVICENAME:
                         return new ServiceDropbox(credential.ClientId, credential.ClientSecret);
                     case ServiceGoogle.SERVICENAME:
                         return new ServiceGoogle(credential.ClientId, credential.ClientSecret);
-                    case "Microsoft":
+                    case ServiceMicrosoft.SERVICENAME:
                         return new ServiceMicrosoft(credential.ClientId, credential.ClientSecret);
                     default:
                         return null;
@@ -91,11 +91,11 @@ namespace Quatetec.Cloud
         // serviceName, displayname
         public static System.Collections.Generic.Dictionary<string, string> AvailableServices = new System.Collections.Generic.Dictionary<string, string>
         {
-            { "Dropbox2", "Dropbox" },
+            { ServiceDropbox.SERVICENAME, ServiceDropbox.SERVICEDISPLAYNAME },
             { ServiceGoogle.SERVICENAME, ServiceGoogle.SERVICEDISPLAYNAME },
-            { "Microsoft", "OneDrive" },
-            { "Magenta", "MagentaCLOUD" },
-            { "WebDAVBasicAuth", "WebDAV" },
+            { ServiceMicrosoft.SERVICENAME, ServiceMicrosoft.SERVICEDISPLAYNAME },
+            { ServiceMagenta.SERVICENAME, ServiceMagenta.SERVICEDISPLAYNAME },
+            { ServiceWebDAVBasicAuth.SERVICENAME, ServiceWebDAVBasicAuth.SERVICEDISPLAYNAME },
         };
     }
 }

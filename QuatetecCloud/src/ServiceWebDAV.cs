@@ -35,8 +35,8 @@ namespace Quatetec.Cloud {
         /// </summary>
         protected static readonly HttpClientAsyncWebAccess _webaccess = new HttpClientAsyncWebAccess(true);
 
-        public virtual string Name => "WebDAV";
-        public virtual string DisplayName => "WebDAV";
+        public virtual string Name => SERVICENAME;
+        public virtual string DisplayName => SERVICEDISPLAYNAME;
         public bool IsAuthorized => _isAuthorized;
 
         public string AccountName {
