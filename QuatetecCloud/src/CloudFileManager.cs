@@ -238,7 +238,7 @@ namespace Quatetec.Cloud
         Dictionary<string, ManagedFolder> _cloudfolders = new Dictionary<string, ManagedFolder>();
 
         // Not synced
-        private List<string> _internalFileNamesNotSynced = new List<string> { "_Quatetec_LocalModifiedTimes.filesync", "_Quatetec_CloudCache.filesync", "_LocalModifiedTimes.json", "_cloudcache.json", "_DeletedItems.json" };
+        private List<string> _internalFileNamesNotSynced = new List<string> { FileModifiedStorage.FILENAME, CloudFolderCache.FILENAME, FileModifiedStorage.LEGACY_FILENAME, CloudFolderCache.LEGACY_FILENAME, DeletedItems.LEGACY_FILENAME };
 
         private bool _forceLocalBaseFolder = true;
 
@@ -587,7 +587,7 @@ namespace Quatetec.Cloud
                 return TrackDeletedItems;
 
             // File container
-            if (name == "_FileContainer.pak")
+            if (name == FileContainer.FILENAME)
                 return true;
 
             // internal files

@@ -27,7 +27,7 @@ namespace Quatetec.Cloud
         protected override void _OnLoaded() {
             // Renames an entry whose tracked file was itself renamed, so its recorded time is
             // kept.
-            _MigrateKey("_DeletedItems.json", "_Quatetec_DeletedItems.filesync");
+            _MigrateKey(DeletedItems.LEGACY_FILENAME, DeletedItems.FILENAME);
         }
 
         public override DateTime this[string sFileName]

@@ -80,7 +80,7 @@ namespace Quatetec.Cloud {
             if (invalidMessage != null) {
                 // The warning is raised but the message is still returned, so the base class
                 // decides whether the file is skipped.
-                _folder.Manager.SetWarning("local_file_invalid");
+                _folder.Manager.SetWarning(CloudFileManager.WARNING_LOCAL_FILE_INVALID);
             }
             return invalidMessage;
         }
@@ -141,7 +141,7 @@ namespace Quatetec.Cloud {
                     var invalidMsg = _folder.Manager.Settings.ValidateFileContent(file.Name, file.LocalFilePath);
                     if (invalidMsg != null) {
                         AppBase.AppBase.Singleton.Logging.Log("SYNC", "Container: not packing " + file.Name + ": " + invalidMsg);
-                        _folder.Manager.SetWarning("local_file_invalid");
+                        _folder.Manager.SetWarning(CloudFileManager.WARNING_LOCAL_FILE_INVALID);
                         continue;
                     }
                 }

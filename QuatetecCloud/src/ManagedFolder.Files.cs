@@ -77,7 +77,7 @@ namespace Quatetec.Cloud
             if (error != null)
             {
                 _manager.Log("ManagedFolder: upload of " + file.Name + " skipped: " + error);
-                _manager.SetWarning("local_file_invalid");
+                _manager.SetWarning(CloudFileManager.WARNING_LOCAL_FILE_INVALID);
                 return false;
             }
             return true;
@@ -115,7 +115,7 @@ namespace Quatetec.Cloud
                 if (error != null)
                 {
                     Quatetec.AppBase.AppBase.Singleton.Logging.Warn("SYNC", "ManagedFolder: downloaded copy of " + file.Name + " rejected: " + error);
-                    _manager.SetWarning("local_file_invalid");
+                    _manager.SetWarning(CloudFileManager.WARNING_LOCAL_FILE_INVALID);
                     return false;
                 }
 

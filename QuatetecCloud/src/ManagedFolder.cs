@@ -323,7 +323,7 @@ namespace Quatetec.Cloud
         /// </summary>
         private void _DeleteLocalDeletedItemsFiles()
         {
-            foreach (string fileName in new[] { "_Quatetec_DeletedItems.filesync", "_DeletedItems.json" })
+            foreach (string fileName in new[] { DeletedItems.FILENAME, DeletedItems.LEGACY_FILENAME })
             {
                 try
                 {
@@ -494,7 +494,7 @@ namespace Quatetec.Cloud
 
                 // The container and the deleted-items file are tracked apart from the user files,
                 // so they never appear in _files.
-                if (newlocalfile.Name == "_FileContainer.pak")
+                if (newlocalfile.Name == FileContainer.FILENAME)
                 {
                     _containerFile = _RefreshFile(_containerFile, newlocalfile, false);
                     containerFileMissing = false;
@@ -658,13 +658,13 @@ namespace Quatetec.Cloud
             CloudFile legacyDeletedItemsCloudFile = null;
             foreach (CloudFile file in result.Files)
             {
-                if (file.FileName == "_FileContainer.pak")
+                if (file.FileName == FileContainer.FILENAME)
                 {
                     _containerFile = _RefreshFile(_containerFile, file, false);
                     containerFileMissing = false;
                 }
-                else if (file.FileName == "_Quatetec_DeletedItems.filesync" ||
-                         file.FileName == "_DeletedItems.json")
+                else if (file.FileName == DeletedItems.FILENAME ||
+                         file.FileName == DeletedItems.LEGACY_FILENAME)
                 {
                     // With tracking off, the root folder deletes both deleted-items cloud files
                     // when writing is allowed. In subfolders they are ignored and never become
@@ -680,7 +680,7 @@ namespace Quatetec.Cloud
                             _CheckLastAccessResult(true);
                         }
                     }
-                    else if (file.FileName == "_Quatetec_DeletedItems.filesync")
+                    else if (file.FileName == DeletedItems.FILENAME)
                     {
                         _deletedItemsFile = _RefreshFile(_deletedItemsFile, file, false);
                         deletedFilesFileMissing = false;
@@ -731,7 +731,7 @@ namespace Quatetec.Cloud
                 else
                 {
                     _manager.Log("Cloud migration: renaming _DeletedItems.json -> _Quatetec_DeletedItems.filesync in [" + this.Name + "]");
-                    FileCloudActionResult renameResult = await _manager.Access.RenameFileAsync(legacyDeletedItemsCloudFile.ID, "_Quatetec_DeletedItems.filesync");
+                    FileCloudActionResult renameResult = await _manager.Access.RenameFileAsync(legacyDeletedItemsCloudFile.ID, DeletedItems.FILENAME);
                     _CheckLastAccessResult(true);
                     // The entry is switched to the renamed cloud file only when the rename
                     // succeeded; on failure the legacy file stays for the next refresh.
@@ -941,7 +941,7 @@ namespace Quatetec.Cloud
                 if (_manager.CanWriteRemote && (_container.IsThresholdExceeded() || containerOnlyLocal) && _container.Create())
                 {
                     _manager.OnStateChanged(this.Name + " Sync container");
-                    _modifiedTimes["_FileContainer.pak"] = _container.Created;
+                    _modifiedTimes[FileContainer.FILENAME] = _container.Created;
                     _containerFile = _RefreshFile(_containerFile, new FileInfo(_container.FilePath), false);
                     bool uploaded = await _UploadFileAsync(_containerFile);
                     containerUploadHandled = true;

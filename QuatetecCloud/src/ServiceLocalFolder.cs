@@ -67,7 +67,7 @@ namespace Quatetec.Cloud {
                 FileModifiedStorage tracked = null;
                 // Per-folder times recorded earlier are preferred over file system times only when
                 // enabled and present.
-                var trackedFile = Path.Combine(dir, "_Quatetec_LocalModifiedTimes.filesync");
+                var trackedFile = Path.Combine(dir, FileModifiedStorage.FILENAME);
                 if (_honourTrackedTimes && File.Exists(trackedFile)) {
                     tracked = new FileModifiedStorage(dir, dir);
                 }
@@ -212,10 +212,10 @@ namespace Quatetec.Cloud {
         /// compared case-insensitively.
         /// </summary>
         private static bool _IsLocalOnly(string name) {
-            return string.Equals(name, "_Quatetec_LocalModifiedTimes.filesync", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "_LocalModifiedTimes.json", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "_Quatetec_CloudCache.filesync", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "_cloudcache.json", StringComparison.OrdinalIgnoreCase)
+            return string.Equals(name, FileModifiedStorage.FILENAME, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(name, FileModifiedStorage.LEGACY_FILENAME, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(name, CloudFolderCache.FILENAME, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(name, CloudFolderCache.LEGACY_FILENAME, StringComparison.OrdinalIgnoreCase)
                 || name.EndsWith(".downloading", StringComparison.OrdinalIgnoreCase);
         }
 
