@@ -767,7 +767,7 @@ namespace Quatetec.Cloud
 				// through _ClearReconnectRequired, so marking first would erase the reason again.
 				Disconnect();
 				// The refresh token is unusable; mark the service so the UI can offer a reconnect
-				_MarkReconnectRequired(ex.IsClientRetired ? "refresh_token_failed.client_retired" : "refresh_token_failed");
+				_MarkReconnectRequired(ex.IsClientRetired ? CloudFileManager.WARNING_REFRESH_TOKEN_CLIENT_RETIRED : CloudFileManager.WARNING_REFRESH_TOKEN_FAILED);
 				throw;
 			}
 		}
@@ -817,7 +817,7 @@ namespace Quatetec.Cloud
 			// Same order as in PrepareAsync: Disconnect clears any reconnect flag, so the reason
 			// is written only afterwards.
 			Disconnect();
-			_MarkReconnectRequired("refresh_token_failed.client_retired");
+			_MarkReconnectRequired(CloudFileManager.WARNING_REFRESH_TOKEN_CLIENT_RETIRED);
 			return true;
 		}
 
