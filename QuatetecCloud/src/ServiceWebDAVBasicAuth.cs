@@ -54,8 +54,8 @@ namespace Quatetec.Cloud
                     // Appends the last async error message on a new line after the localization
                     // key, e.g. "Cloud_WebDAV_ConnectionFailed\n<message>"; with no message only
                     // the key is returned.
-                    var ex = _lastAsyncException?.Message ?? "";
-                    return "Cloud_WebDAV_ConnectionFailed" + (string.IsNullOrEmpty(ex) ? "" : "\n" + ex);
+                    var message = _lastAsyncException?.Message ?? "";
+                    return "Cloud_WebDAV_ConnectionFailed" + (string.IsNullOrEmpty(message) ? "" : "\n" + message);
                 }
                 return null;
             });
