@@ -217,11 +217,11 @@ namespace Quatetec.Cloud
                     AppBase.AppBase.Singleton.Logging.Warn("SYNC", "FileTimesStorage.Load, Cannot read file " + FilePath);
                 }
 
-                var jii = JToken.Parse(sData);
+                var jtData = JToken.Parse(sData);
                 _times.Clear();
 
-                JArray joItems = jii as JArray;
-                //_times must be cleared before, even if deserialized jii results null, 
+                JArray joItems = jtData as JArray;
+                //_times must be cleared before, even if deserialized jtData results null, 
                 //because clearing MUST happen after a logout.
                 if (joItems == null) {
                     AppBase.AppBase.Singleton.Logging.Warn("SYNC", "FileTimesStorage: Error loading modifiedtimes. No Array");
