@@ -114,7 +114,7 @@ namespace Quatetec.Cloud
                 string error = _manager.Settings.ValidateFileContent(file.Name, tempPath);
                 if (error != null)
                 {
-                    Quatetec.AppBase.AppBase.Singleton.Logging.Warn("SYNC", "ManagedFolder: downloaded copy of " + file.Name + " rejected: " + error);
+                    AppBase.AppBase.Singleton.Logging.Warn("SYNC", "ManagedFolder: downloaded copy of " + file.Name + " rejected: " + error);
                     _manager.SetWarning(CloudFileManager.WARNING_LOCAL_FILE_INVALID);
                     return false;
                 }
