@@ -358,10 +358,10 @@ namespace Quatetec.AppBase
         /// <param name="sMethodName"></param>
         /// <param name="sMessage"></param>
         /// <param name="vProperties"></param>
-        /// <param name="fAddStatTrace"></param>
+        /// <param name="fAddStackTrace"></param>
         public void SendToRemote(string sMethodName, string sMessage,
                                  Dictionary<string, string> vProperties = null,
-                                 bool fAddStatTrace = false)
+                                 bool fAddStackTrace = false)
         {
             // Always tagged with the method name at Info level, so it is gated by LogLevel like
             // tagged Info.
