@@ -56,10 +56,9 @@ namespace Quatetec.AppBase
             }
 
             // load global LogLevel
-            LogLevel loglevel = LogLevel.Log;
             // Requires AppBase.Singleton and its Settings to exist before this constructor runs,
             // as does the default target factory.
-            _logLevel = AppBase.Singleton.Settings.GetEnumValue(LOGLEVEL_SETTINGSNAME, loglevel);
+            _logLevel = AppBase.Singleton.Settings.GetEnumValue(LOGLEVEL_SETTINGSNAME, LogLevel.Log);
 
             // tell every target a new session started
             foreach (var t in _targets)
