@@ -122,7 +122,7 @@ namespace Quatetec.AppBase
                 string[] exes = Directory.GetFiles( dir, "*.exe" );
                 // Sorting makes the fallback deterministic, because GetFiles returns files in no
                 // guaranteed order.
-                System.Array.Sort( exes, StringComparer.OrdinalIgnoreCase );
+                Array.Sort( exes, StringComparer.OrdinalIgnoreCase );
                 foreach( string exe in exes )
                 {
                     string v = _FileVersionOrNull( exe );
@@ -141,7 +141,7 @@ namespace Quatetec.AppBase
         {
             try
             {
-                string v = System.Diagnostics.FileVersionInfo.GetVersionInfo( exePath ).FileVersion;
+                string v = FileVersionInfo.GetVersionInfo( exePath ).FileVersion;
                 // A blank version resource counts as missing, so the scan moves on to the next
                 // exe.
                 return string.IsNullOrWhiteSpace( v ) ? null : v.Trim();
