@@ -3,9 +3,6 @@ using Quatetec.Util;
 
 namespace Quatetec
 {
-  /// <summary>
-  /// These enums are only declared here; their meaning depends on the code that uses them.
-  /// </summary>
   public enum AdoptMode
   {
     Merge,
