@@ -94,8 +94,8 @@ namespace Quatetec.Tests
 
             // the header tells the format: a plain keychain file in app data in the new one, a
             // keychain folder whose header holds the old marker in the old one
-            Directory.CreateDirectory(KeychainListWindows.GetAppDataKeachainsPath());
-            File.Copy(Dll.HeaderPath("Listed"), Path.Combine(KeychainListWindows.GetAppDataKeachainsPath(), "Plain.spm"));
+            Directory.CreateDirectory(KeychainListWindows.GetAppDataKeychainsPath());
+            File.Copy(Dll.HeaderPath("Listed"), Path.Combine(KeychainListWindows.GetAppDataKeychainsPath(), "Plain.spm"));
             Dll.CreateKeychain("OldHeader");
             using (FileStream s = File.OpenWrite(Dll.HeaderPath("OldHeader")))
                 s.Write(new byte[] { (byte)'E', (byte)'C', (byte)'0', (byte)'3' }, 0, 4);

@@ -287,7 +287,7 @@ namespace Quatetec
                 // the AppData keychains path counts as Custom, and so does any exception.
                 if (System.IO.Path.Combine(AppBase.AppBase.Singleton.MyDocumentsPath, System.IO.Path.GetFileNameWithoutExtension(sFilePath)) == dir)
                     return KeychainLocation.Documents;
-                if (KeychainListWindows.GetAppDataKeachainsPath() == dir)
+                if (KeychainListWindows.GetAppDataKeychainsPath() == dir)
                     return KeychainLocation.AppData;
             }
             catch { }

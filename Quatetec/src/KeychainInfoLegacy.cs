@@ -69,7 +69,7 @@ namespace Quatetec
                     return KeychainLocation.Documents;
                 }
 
-                string sAppData = KeychainListWindows.GetAppDataKeachainsPath();
+                string sAppData = KeychainListWindows.GetAppDataKeychainsPath();
                 if (!string.IsNullOrEmpty(sAppData) &&
                     sDir.StartsWith(sAppData, StringComparison.OrdinalIgnoreCase))
                 {
@@ -163,7 +163,7 @@ namespace Quatetec
 
             string sFolder = (Location == KeychainLocation.Documents) 
                 ? AppBase.AppBase.Singleton.MyDocumentsPath
-                : KeychainListWindows.GetAppDataKeachainsPath();
+                : KeychainListWindows.GetAppDataKeychainsPath();
 
             // Creates the folder first so WriteAllText does not fail on a missing AppData keychain
             // folder.

@@ -326,7 +326,7 @@ namespace Quatetec
             return Path.Combine(sDocuments, "Quatetec Password Manager");
         }
 
-        public static string GetAppDataKeachainsPath()
+        public static string GetAppDataKeychainsPath()
         {
             string sAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
             // Depends on the manifest's publisher name; the same path is used by
@@ -338,7 +338,7 @@ namespace Quatetec
         {
             List<string> items = new List<string>();
 
-            string sPath = GetAppDataKeachainsPath();
+            string sPath = GetAppDataKeychainsPath();
             if (!System.IO.Directory.Exists(sPath))
                 return items.ToArray();
 
@@ -353,7 +353,7 @@ namespace Quatetec
 
         protected string[] _GetKeychainsFromLocalDefault()
         {
-            string sPath = GetAppDataKeachainsPath();
+            string sPath = GetAppDataKeychainsPath();
 
             if (!System.IO.Directory.Exists(sPath))
                 return (new string[0]);

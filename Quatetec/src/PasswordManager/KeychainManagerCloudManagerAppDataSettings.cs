@@ -21,7 +21,7 @@ namespace Quatetec.PasswordManager
     {
       get
       {
-        return KeychainListWindows.GetAppDataKeachainsPath();
+        return KeychainListWindows.GetAppDataKeychainsPath();
       }
     }
 
