@@ -1624,10 +1624,10 @@ namespace Quatetec
             public string CloudAppBase => KeychainInfoEx.CloudKeychainsBase + "/" + _info.Name;
             public int Depth => 0;
             public KeychainSyncMode SyncMode { get; set; }
-            public KeychainCloudManagerSettings(KeychainInfo info, List<string> attachmentsToSynced)
+            public KeychainCloudManagerSettings(KeychainInfo info, List<string> attachmentsToSync)
             {
                 _info = info;
-                _attachmentsToSync = attachmentsToSynced;
+                _attachmentsToSync = attachmentsToSync;
             }
             public List<string> AttachmentsToSync { get => _attachmentsToSync; set => _attachmentsToSync = value; }
 

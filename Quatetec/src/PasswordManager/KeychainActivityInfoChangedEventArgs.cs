@@ -27,12 +27,12 @@ namespace Quatetec.PasswordManager
         public KeychainActivityInfoChangedEventArgs(StateType type
             , int totalItemCount = -1
             , int completedItemCount = -1
-            , int failedItemCound = -1)
+            , int failedItemCount = -1)
         {
             Type = type;
             TotalItemCount = totalItemCount;
             CompletedItemCount = completedItemCount;
-            FailedItemCount = failedItemCound;
+            FailedItemCount = failedItemCount;
         }
 
         public string GetCountString()

@@ -229,7 +229,7 @@ namespace Quatetec.PasswordManager
 
     public async Task InitAsync()
     {
-      // _base is set only here, so DeletedItems, AllCLoudFiles and refreshes need InitAsync to
+      // _base is set only here, so DeletedItems, AllCloudFiles and refreshes need InitAsync to
       // have run first.
       bool firstInit = (_base == null);
       _base = _cloudFileManager.Base;
@@ -259,7 +259,7 @@ namespace Quatetec.PasswordManager
       get { return _deletedKeychainNames; }
     }
 
-    public Dictionary<string, CloudFile> AllCLoudFiles
+    public Dictionary<string, CloudFile> AllCloudFiles
     {
       get
       {
