@@ -408,13 +408,13 @@ namespace Quatetec
         private void _ReadKeychainsFromProfilePath(string sRegPath, Dictionary<string, KeychainInfo> items)
         {
             // Passed as the writable flag of OpenSubKey, so the key is opened read-only.
-            bool wow64 = false;
+            bool writable = false;
             RegistryKey profilAppRegKey = null;
 
             try
             {
                 AppBase.AppBase.Singleton.Logging.Log("Reading from Profile: " + sRegPath);
-                profilAppRegKey = Registry.CurrentUser.OpenSubKey(sRegPath, wow64);
+                profilAppRegKey = Registry.CurrentUser.OpenSubKey(sRegPath, writable);
 
                 if (profilAppRegKey == null)
                 {
@@ -434,7 +434,7 @@ namespace Quatetec
 
                     // The EC04 header marks the new encryption format; any other header is treated
                     // as the legacy format.
-                    if (KeychainInfo.GetEncryptionType(path) == "EC04")
+                    if (KeychainInfo.GetEncryptionType(path) == KeychainInfo.NEW_ENCRYPTION)
                     {
                         items[name] = new KeychainInfoEx(path);
                     }
