@@ -86,7 +86,7 @@ namespace Quatetec
           foreach (var key in ownTombstones.GetFilenames())
             own[key] = ownTombstones[key];
           own.Save(true);
-          ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Info(_LOGTAG, "adopted '" + name + "' (merged into the existing folder)");
+          AppBase.AppBase.Singleton.Logging.Info(_LOGTAG, "adopted '" + name + "' (merged into the existing folder)");
           return existingMerge;
         }
 
@@ -199,7 +199,7 @@ namespace Quatetec
       // The parked copy is deleted only after the new folder is in place. If the delete fails, it
       // is only logged, and the next run's _RemoveLeftovers removes the folder.
       if (parked != null) _TryDelete(parked);
-      ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Info(_LOGTAG, "adopted '" + name + "'" + (existing != null ? " (replaced the existing folder)" : ""));
+      AppBase.AppBase.Singleton.Logging.Info(_LOGTAG, "adopted '" + name + "'" + (existing != null ? " (replaced the existing folder)" : ""));
       return target;
     }
 
@@ -224,7 +224,7 @@ namespace Quatetec
       }
       catch (Exception ex)
       {
-        ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(_LOGTAG, ex, "KeychainFolderAdopter._TryDelete", Util.LogLevel.Warn);
+        AppBase.AppBase.Singleton.Logging.Exception(_LOGTAG, ex, "KeychainFolderAdopter._TryDelete", Util.LogLevel.Warn);
       }
     }
 
@@ -261,7 +261,7 @@ namespace Quatetec
         // Warnings are only logged and do not fail the adoption.
         string warning = manager.CheckWarning(false);
         if (warning != null)
-          ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Info(_LOGTAG, "sync '" + name + "' " + sourceDir + " -> " + localDir + ": warning " + warning);
+          AppBase.AppBase.Singleton.Logging.Info(_LOGTAG, "sync '" + name + "' " + sourceDir + " -> " + localDir + ": warning " + warning);
       }
     }
   }

@@ -154,7 +154,7 @@ namespace Quatetec
       }
       catch (Exception ex)
       {
-        ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(ex, "KeychainInfo: Cannot read or open file: " + filePath, Quatetec.Util.LogLevel.Warn);
+        AppBase.AppBase.Singleton.Logging.Exception(ex, "KeychainInfo: Cannot read or open file: " + filePath, Quatetec.Util.LogLevel.Warn);
       }
       finally
       {

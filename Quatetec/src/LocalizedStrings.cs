@@ -71,7 +71,7 @@ namespace Quatetec
             // If Singleton is null, the ?. yields a null language ID and the two-argument Get
             // answers in English. The language is read on every call, so a UI language change
             // takes effect on the next lookup without any reload.
-            return Get(key, ((AppBase.AppBase)AppBase.AppBase.Singleton)?.LanguageID);
+            return Get(key, AppBase.AppBase.Singleton?.LanguageID);
         }
 
         /// <summary>

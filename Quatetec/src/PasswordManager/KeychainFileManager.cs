@@ -57,11 +57,11 @@ namespace Quatetec.PasswordManager
       get
       {
         // Returns null when no default has been stored; callers treat null and empty alike.
-        return (string)((AppBase.AppBase)AppBase.AppBase.Singleton).SecureSettings.GetValue("DefaultKeychainName", (string)null);
+        return AppBase.AppBase.Singleton.SecureSettings.GetValue("DefaultKeychainName", null);
       }
       set
       {
-        ((AppBase.AppBase)AppBase.AppBase.Singleton).SecureSettings.SetValue("DefaultKeychainName", value);
+        AppBase.AppBase.Singleton.SecureSettings.SetValue("DefaultKeychainName", value);
       }
     }
 
@@ -185,7 +185,7 @@ namespace Quatetec.PasswordManager
       // itself.
       _cloudFileManager.AuthLost += (s, e) =>
       {
-        ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Info(LOGTAG, "AuthLost from CloudFileManager — forwarding (subscribers: " + (AuthLost == null ? "0" : AuthLost.GetInvocationList().Length.ToString()) + ")");
+        AppBase.AppBase.Singleton.Logging.Info(LOGTAG, "AuthLost from CloudFileManager — forwarding (subscribers: " + (AuthLost == null ? "0" : AuthLost.GetInvocationList().Length.ToString()) + ")");
         AuthLost?.Invoke(this, EventArgs.Empty);
       };
 
@@ -199,7 +199,7 @@ namespace Quatetec.PasswordManager
           cloudAuthMsg += " (Access Token expires: " + oAuth2Service.AccessTokenExpires.ToString() + ")";
         }
       }
-      ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log(LOGTAG, "Cloud: " + cloudAuthMsg);
+      AppBase.AppBase.Singleton.Logging.Log(LOGTAG, "Cloud: " + cloudAuthMsg);
 
       // Before the first refresh the list holds at most the default keychain, and only if its
       // header file exists on disk.
@@ -321,7 +321,7 @@ namespace Quatetec.PasswordManager
         string keychainName = kvp.Value.Name;
         // The keychain's own header file lives INSIDE the keychain folder: <docs>/<name>/<header>
         string headerFileName = FileKeychainStorage.HeaderFileName(keychainName);
-        string docsDir = ((AppBase.AppBase)AppBase.AppBase.Singleton).MyDocumentsPath;
+        string docsDir = AppBase.AppBase.Singleton.MyDocumentsPath;
         // The path is built from MyDocumentsPath, not LocalBasePath; both point to the same folder
         // only through KeychainManagerCloudManagerSettings.
         string keychainFilePath = System.IO.Path.Combine(docsDir, keychainName, headerFileName);
@@ -372,7 +372,7 @@ namespace Quatetec.PasswordManager
     public bool DetachLocalKeychain(KeychainInfoEx info, string newName, out string error)
     {
       error = null;
-      AppLogging log = ((AppBase.AppBase)AppBase.AppBase.Singleton)?.Logging;
+      AppLogging log = AppBase.AppBase.Singleton?.Logging;
       if (info == null) { error = "no keychain"; return false; }
       if (string.IsNullOrEmpty(info.FilePath)) { error = "keychain has no local file"; return false; }
       FileNameValidation validation = Keychain.ValidateKeychainName(newName);
@@ -560,7 +560,7 @@ namespace Quatetec.PasswordManager
       }
       catch (Exception ex)
       {
-        ((AppBase.AppBase)AppBase.AppBase.Singleton)?.Logging?.Warn(LOGTAG, "DetachLocalKeychain: could not delete " + dir + ": " + ex.Message);
+        AppBase.AppBase.Singleton?.Logging?.Warn(LOGTAG, "DetachLocalKeychain: could not delete " + dir + ": " + ex.Message);
       }
     }
 
@@ -579,20 +579,20 @@ namespace Quatetec.PasswordManager
           string name = Path.GetFileName(entryDir);
           if (name.StartsWith(DETACH_STAGING_PREFIX, StringComparison.Ordinal) || name.StartsWith(DETACH_TRASH_PREFIX, StringComparison.Ordinal))
           {
-            ((AppBase.AppBase)AppBase.AppBase.Singleton)?.Logging?.Info(LOGTAG, "DetachLocalKeychain: removing leftover " + name);
+            AppBase.AppBase.Singleton?.Logging?.Info(LOGTAG, "DetachLocalKeychain: removing leftover " + name);
             _TryDeleteDirectory(entryDir);
           }
         }
       }
       catch (Exception ex)
       {
-        ((AppBase.AppBase)AppBase.AppBase.Singleton)?.Logging?.Warn(LOGTAG, "CleanupDetachLeftovers: " + ex.Message);
+        AppBase.AppBase.Singleton?.Logging?.Warn(LOGTAG, "CleanupDetachLeftovers: " + ex.Message);
       }
     }
 
     public async Task<bool> DeleteKeychainAsync(KeychainInfoEx info, bool deleteOnlyLocalCopy)
     {
-      AppLogging log = ((AppBase.AppBase)AppBase.AppBase.Singleton)?.Logging;
+      AppLogging log = AppBase.AppBase.Singleton?.Logging;
       log?.ForceInfo("[DeleteKeychain] enter info=" + (info == null ? "<null>" : "'" + info.Name + "' file='" + info.FilePath + "'") + " localOnly=" + deleteOnlyLocalCopy + " baseNull=" + (_base == null));
       if (info == null)
       {

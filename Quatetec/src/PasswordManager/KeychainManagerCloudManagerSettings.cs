@@ -15,7 +15,7 @@ namespace Quatetec.PasswordManager
     {
       get
       {
-        return ((AppBase.AppBase)AppBase.AppBase.Singleton).MyDocumentsPath;
+        return AppBase.AppBase.Singleton.MyDocumentsPath;
       }
     }
 
