@@ -150,7 +150,6 @@ namespace Quatetec
             : base(file.LocalFilePath)
         {
             CloudFile = file.CloudFile;
-            CloudFile = file.CloudFile;
             Location = KeychainLocation.AppData;
         }
 

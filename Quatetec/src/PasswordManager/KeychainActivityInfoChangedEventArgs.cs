@@ -60,7 +60,7 @@ namespace Quatetec.PasswordManager
                 result += " Failed: " + FailedItemCount;
             }
 
-            return result.ToString();
+            return result;
         }
 
         public override string ToString()
