@@ -185,9 +185,9 @@ namespace Quatetec.PasswordManager
     }
 
     /// <summary>
-    /// Despite the name this is synchronous and only stores the selection.
+    /// Only stores the selection.
     /// </summary>
-    public void _SelectKeychainAsync(KeychainInfo info)
+    public void SelectKeychain(KeychainInfo info)
     {
       _selectedKeychain = info;
     }
