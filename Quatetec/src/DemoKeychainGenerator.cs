@@ -76,103 +76,103 @@ namespace Quatetec
                 else
                 {
                     DateTime day = At(0, 9);
-                    GenericEntry amazon = Create(5, "Amazon", day, BackupOrigin.Baseline,
+                    GenericEntry amazon = Create(SpmEntryType.Password, "Amazon", day, BackupOrigin.Baseline,
                         ("category", Cat("Shopping", null)),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(14)),
                         ("url", "https://www.amazon.de"));
-                    GenericEntry github = Create(5, "GitHub", day, BackupOrigin.Baseline,
+                    GenericEntry github = Create(SpmEntryType.Password, "GitHub", day, BackupOrigin.Baseline,
                         ("category", Cat("Arbeit", "Entwicklung")),
                         ("username", "lhoffmann"),
                         ("password", RandomPassword(20)),
                         ("url", "https://github.com"),
                         ("totp_account", OtpAuthToJsonForDemo("GitHub", "lhoffmann", "JBSWY3DPEHPK3PXP")));
-                    GenericEntry sparkasse = Create(5, "Berliner Sparkasse Online-Banking", day, BackupOrigin.Baseline,
+                    GenericEntry sparkasse = Create(SpmEntryType.Password, "Berliner Sparkasse Online-Banking", day, BackupOrigin.Baseline,
                         ("category", Cat("Finanzen", "Banking")),
                         ("pinned", "1"),
                         ("username", "1029384756"),
                         ("password", RandomPassword(12)),
                         ("url", "https://www.berliner-sparkasse.de"),
                         ("note", "Anmeldename = Legitimations-ID. pushTAN auf dem iPhone."));
-                    GenericEntry gmx = Create(5, "GMX Postfach", day, BackupOrigin.Baseline,
+                    GenericEntry gmx = Create(SpmEntryType.Password, "GMX Postfach", day, BackupOrigin.Baseline,
                         ("category", Cat("Kommunikation", null)),
                         ("pinned", "1"),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(16)),
                         ("url", "https://www.gmx.net"));
-                    GenericEntry netflix = Create(5, "Netflix", day, BackupOrigin.Baseline,
+                    GenericEntry netflix = Create(SpmEntryType.Password, "Netflix", day, BackupOrigin.Baseline,
                         ("category", Cat("Streaming", null)),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(14)),
                         ("url", "https://www.netflix.com"));
-                    GenericEntry spotify = Create(5, "Spotify", day, BackupOrigin.Baseline,
+                    GenericEntry spotify = Create(SpmEntryType.Password, "Spotify", day, BackupOrigin.Baseline,
                         ("category", Cat("Streaming", null)),
                         ("username", "lena.hoffmann"),
                         ("password", RandomPassword(14)),
                         ("url", "https://www.spotify.com"));
-                    Create(5, "PayPal", day, BackupOrigin.Baseline,
+                    Create(SpmEntryType.Password, "PayPal", day, BackupOrigin.Baseline,
                         ("category", Cat("Finanzen", "Bezahldienste")),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(18)),
                         ("url", "https://www.paypal.com"),
                         ("totp_account", OtpAuthToJsonForDemo("PayPal", "lena.hoffmann@gmx.de", "KRSXG5CTMVRXEZLUKRSXG5CTMVRXEZLU")));
-                    GenericEntry bahn = Create(5, "Deutsche Bahn", day, BackupOrigin.Baseline,
+                    GenericEntry bahn = Create(SpmEntryType.Password, "Deutsche Bahn", day, BackupOrigin.Baseline,
                         ("category", Cat("Reisen", null)),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(12)),
                         ("url", "https://www.bahn.de"),
                         ("note", "BahnCard 25, gültig bis 03/27"));
-                    GenericEntry kleinanzeigen = Create(5, "Kleinanzeigen", day, BackupOrigin.Baseline,
+                    GenericEntry kleinanzeigen = Create(SpmEntryType.Password, "Kleinanzeigen", day, BackupOrigin.Baseline,
                         ("category", Cat("Shopping", null)),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(12)),
                         ("url", "https://www.kleinanzeigen.de"));
-                    GenericEntry linkedin = Create(5, "LinkedIn", day, BackupOrigin.Baseline,
+                    GenericEntry linkedin = Create(SpmEntryType.Password, "LinkedIn", day, BackupOrigin.Baseline,
                         ("category", Cat("Arbeit", null)),
                         ("username", "l.hoffmann@work.example"),
                         ("password", RandomPassword(16)),
                         ("url", "https://www.linkedin.com"));
-                    GenericEntry apple = Create(5, "Apple Account", day, BackupOrigin.Baseline,
+                    GenericEntry apple = Create(SpmEntryType.Password, "Apple Account", day, BackupOrigin.Baseline,
                         ("category", Cat("Kommunikation", "Konten")),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(16)),
                         ("url", "https://account.apple.com"));
-                    Create(5, "Google", day, BackupOrigin.Baseline,
+                    Create(SpmEntryType.Password, "Google", day, BackupOrigin.Baseline,
                         ("category", Cat("Kommunikation", "Konten")),
                         ("pinned", "1"),
                         ("username", "lena.hoffmann.berlin@gmail.com"),
                         ("password", RandomPassword(16)),
                         ("url", "https://accounts.google.com"),
                         ("totp_account", OtpAuthToJsonForDemo("Google", "lena.hoffmann.berlin@gmail.com", "GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ")));
-                    GenericEntry telekom = Create(5, "Telekom Kundencenter", day, BackupOrigin.Baseline,
+                    GenericEntry telekom = Create(SpmEntryType.Password, "Telekom Kundencenter", day, BackupOrigin.Baseline,
                         ("category", Cat("Zuhause", "Verträge")),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(12)),
                         ("url", "https://www.telekom.de/kundencenter"),
                         ("note", "Kundennummer 0049 1234 5678"));
-                    GenericEntry tk = Create(5, "Techniker Krankenkasse", day, BackupOrigin.Baseline,
+                    GenericEntry tk = Create(SpmEntryType.Password, "Techniker Krankenkasse", day, BackupOrigin.Baseline,
                         ("category", Cat("Behörden & Versicherungen", null)),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(14)),
                         ("url", "https://www.tk.de/meine-tk"));
-                    GenericEntry elster = Create(5, "ELSTER", day, BackupOrigin.Baseline,
+                    GenericEntry elster = Create(SpmEntryType.Password, "ELSTER", day, BackupOrigin.Baseline,
                         ("category", Cat("Behörden & Versicherungen", "Steuer")),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(20)),
                         ("url", "https://www.elster.de"),
                         ("note", "Login mit Zertifikatsdatei + Passwort. Zertifikat läuft 11/2027 ab."));
-                    GenericEntry visa = Create(7, "Visa · DKB", day, BackupOrigin.Baseline,
+                    GenericEntry visa = Create(SpmEntryType.CreditCard, "Visa · DKB", day, BackupOrigin.Baseline,
                         ("category", Cat("Finanzen", "Karten")),
                         ("card_holder", "Lena Hoffmann"),
                         ("card_number", "4111 1111 1111 1111"), // test Visa, no real card number
                         ("valid_thru", "09/28"),
                         ("card_verification_code", "123"));
-                    GenericEntry giro = Create(6, "Girokonto DKB", day, BackupOrigin.Baseline,
+                    GenericEntry giro = Create(SpmEntryType.BankAccount, "Girokonto DKB", day, BackupOrigin.Baseline,
                         ("category", Cat("Finanzen", "Banking")),
                         ("iban", "DE02 1203 0000 0000 2020 51"),
                         ("bic", "BYLADEM1001"),
                         ("banking_pin", RandomPassword(5)));
-                    GenericEntry personal = Create(8, "Lena privat", day, BackupOrigin.Baseline,
+                    GenericEntry personal = Create(SpmEntryType.PersonalIdentity, "Lena privat", day, BackupOrigin.Baseline,
                         ("firstname", "Lena"),
                         ("name", "Hoffmann"),
                         ("street", "Kastanienallee"),
@@ -180,27 +180,27 @@ namespace Quatetec
                         ("zip", "10435"),
                         ("city", "Berlin"),
                         ("email", "lena.hoffmann@gmx.de"));
-                    GenericEntry tax = Create(10, "Steuer 2025", day, BackupOrigin.Baseline,
+                    GenericEntry tax = Create(SpmEntryType.Note, "Steuer 2025", day, BackupOrigin.Baseline,
                         ("category", Cat("Behörden & Versicherungen", "Steuer")),
                         ("note", "Belege bis 31.7. sammeln. Homeoffice-Pauschale 210 Tage. Handwerkerrechnung Bad (Lohnanteil 1.240 €)."));
                     // The same variable holds either the Wi-Fi entry or a Booking.com login. That
                     // is why the last ModifyAt below picks its field by the same option.
-                    GenericEntry wifi = options.WithWifi ? Create(11, "WLAN Zuhause", day, BackupOrigin.Baseline,
+                    GenericEntry wifi = options.WithWifi ? Create(SpmEntryType.WiFi, "WLAN Zuhause", day, BackupOrigin.Baseline,
                         ("category", Cat("Zuhause", null)),
                         ("wifi_ssid", "Hoffmann-Home"),
                         ("wifi_password", RandomPassword(16)),
                         ("wifi_security", "WPA"))
-                        : Create(5, "Booking.com", day, BackupOrigin.Baseline,
+                        : Create(SpmEntryType.Password, "Booking.com", day, BackupOrigin.Baseline,
                             ("category", Cat("Reisen", null)),
                             ("username", "lena.hoffmann@gmx.de"),
                             ("password", RandomPassword(14)),
                             ("url", "https://www.booking.com"));
-                    GenericEntry abo = Create(5, "Zeitungs-Abo (alt)", day, BackupOrigin.Baseline,
+                    GenericEntry abo = Create(SpmEntryType.Password, "Zeitungs-Abo (alt)", day, BackupOrigin.Baseline,
                         ("category", Cat("Shopping", null)),
                         ("username", "leser-4711"),
                         ("password", RandomPassword(10)),
                         ("url", "https://abo.tagesspiegel.de"));
-                    GenericEntry dropbox = Create(5, "Dropbox (alt)", day, BackupOrigin.Baseline,
+                    GenericEntry dropbox = Create(SpmEntryType.Password, "Dropbox (alt)", day, BackupOrigin.Baseline,
                         ("category", Cat("Arbeit", null)),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(12)),
@@ -213,7 +213,7 @@ namespace Quatetec
                         ("note", "Prime bis 2027"));
                     ModifyAt(spotify, At(8, 22, 5), BackupOrigin.Cloud,
                         ("username", "lena.hoffmann@gmx.de"));
-                    Create(5, "Disney+", At(9, 21, 2), BackupOrigin.Cloud,
+                    Create(SpmEntryType.Password, "Disney+", At(9, 21, 2), BackupOrigin.Cloud,
                         ("category", Cat("Streaming", null)),
                         ("username", "lena.hoffmann@gmx.de"),
                         ("password", RandomPassword(14)),
@@ -522,12 +522,12 @@ namespace Quatetec
                     {
                         case 7:
                         case 17:
-                            Create(10, title + " – Notiz", at, BackupOrigin.Baseline,
+                            Create(SpmEntryType.Note, title + " – Notiz", at, BackupOrigin.Baseline,
                                 ("category", category),
                                 ("note", "Kundennummer " + rnd.Next(100000, 999999) + ". Kündigungsfrist 3 Monate."));
                             continue;
                         case 11:
-                            Create(7, "Karte " + title, at, BackupOrigin.Baseline,
+                            Create(SpmEntryType.CreditCard, "Karte " + title, at, BackupOrigin.Baseline,
                                 ("category", Cat("Finanzen", "Karten")),
                                 ("card_holder", "Lena Hoffmann"),
                                 ("card_number", "4111 1111 1111 1111"),
@@ -535,21 +535,21 @@ namespace Quatetec
                                 ("card_verification_code", rnd.Next(100, 1000).ToString()));
                             continue;
                         case 13:
-                            Create(6, "Konto " + title, at, BackupOrigin.Baseline,
+                            Create(SpmEntryType.BankAccount, "Konto " + title, at, BackupOrigin.Baseline,
                                 ("category", Cat("Finanzen", "Banking")),
                                 ("iban", "DE02 1203 0000 0000 2020 51"),
                                 ("bic", "BYLADEM1001"),
                                 ("banking_pin", RandomPassword(5)));
                             continue;
                         case 19:
-                            Create(8, "Adresse " + title, at, BackupOrigin.Baseline,
+                            Create(SpmEntryType.PersonalIdentity, "Adresse " + title, at, BackupOrigin.Baseline,
                                 ("firstname", "Lena"),
                                 ("name", "Hoffmann"),
                                 ("city", "Berlin"),
                                 ("email", "lena.hoffmann@gmx.de"));
                             continue;
                     }
-                    Create(5, title, at, BackupOrigin.Baseline,
+                    Create(SpmEntryType.Password, title, at, BackupOrigin.Baseline,
                         ("category", category),
                         ("username", users[rnd.Next(users.Length)]),
                         ("password", RandomPassword(12 + rnd.Next(9))),
