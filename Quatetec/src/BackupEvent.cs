@@ -15,7 +15,7 @@ namespace Quatetec
 		public string ContentHash;
 		public string Detail;
 
-		public bool IsTombstone => Kind == "entry.deleted" || Kind == "attachment.deleted";
+		public bool IsTombstone => Kind == KeychainBackupJournal.KIND_ENTRY_DELETED || Kind == KeychainBackupJournal.KIND_ATTACHMENT_DELETED;
 
 		// The size of this event's version file; -1 is not yet resolved.
 		public long Size = -1;
@@ -52,14 +52,14 @@ namespace Quatetec
 				if (Newest == null || e.Time > Newest) Newest = e.Time;
 				// Restore events and events without a version file still move the time range but
 				// are not counted as versions or sized.
-				if (e.VersionFile == null || e.Kind == "restore.entry" || e.Kind == "restore.keychain") continue;
+				if (e.VersionFile == null || e.Kind == KeychainBackupJournal.KIND_RESTORE_ENTRY || e.Kind == KeychainBackupJournal.KIND_RESTORE_KEYCHAIN) continue;
 
 				VersionFiles++;
 				// Deletion tombstones occupy a version file yet hold no entry version.
 				if (!e.IsTombstone) Versions++;
 
 				// An entry that was only deleted still counts, and duplicate GUIDs count once.
-				if (e.Guid != null && (e.Kind == "entry.saved" || e.Kind == "entry.deleted")) saved.Add(e.Guid);
+				if (e.Guid != null && (e.Kind == KeychainBackupJournal.KIND_ENTRY_SAVED || e.Kind == KeychainBackupJournal.KIND_ENTRY_DELETED)) saved.Add(e.Guid);
 
 				long size = e.Size;
 				// With a null folder, unresolved sizes add nothing.

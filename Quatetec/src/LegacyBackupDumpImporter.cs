@@ -160,7 +160,7 @@ namespace Quatetec
         if (lastHeader == null || !_SameBytes(headerFile, lastHeader))
           target.Add(new BackupImportItem
           {
-            Kind = "header.saved",
+            Kind = KeychainBackupJournal.KIND_HEADER_SAVED,
             SourcePath = headerFile,
             Time = _VersionTime(headerFile, previousDump, dump.Time),
             KnownAt = dump.Time
@@ -206,7 +206,7 @@ namespace Quatetec
           {
             target.Add(new BackupImportItem
             {
-              Kind = "entry.saved",
+              Kind = KeychainBackupJournal.KIND_ENTRY_SAVED,
               Guid = entry.Key,
               SourcePath = entry.Value,
               Time = _VersionTime(entry.Value, previousDump, dump.Time),
@@ -222,7 +222,7 @@ namespace Quatetec
           {
             target.Add(new BackupImportItem
             {
-              Kind = "attachment.saved",
+              Kind = KeychainBackupJournal.KIND_ATTACHMENT_SAVED,
               Guid = entry.Key,
               SourcePath = entry.Value,
               Time = _VersionTime(entry.Value, previousDump, dump.Time),
@@ -233,11 +233,11 @@ namespace Quatetec
 
         // deletions are detected by comparing two consecutive dumps
         foreach (string guid in last.Keys.Where(g => !current.ContainsKey(g)))
-          target.Add(new BackupImportItem { Kind = "entry.deleted", Guid = guid, Time = dump.Time });
+          target.Add(new BackupImportItem { Kind = KeychainBackupJournal.KIND_ENTRY_DELETED, Guid = guid, Time = dump.Time });
 
         // AN ATTACHMENT THAT DISAPPEARED BUT NOT ITS ENTRY WAS DELETED ON PURPOSE
         foreach (string guid in lastAttachments.Keys.Where(g => !currentAttachments.ContainsKey(g) && current.ContainsKey(g)))
-          target.Add(new BackupImportItem { Kind = "attachment.deleted", Guid = guid, Time = dump.Time });
+          target.Add(new BackupImportItem { Kind = KeychainBackupJournal.KIND_ATTACHMENT_DELETED, Guid = guid, Time = dump.Time });
 
         last = current;
         lastAttachments = currentAttachments;
@@ -264,10 +264,10 @@ namespace Quatetec
 
         // JOURNALED AFTER THE LAST DUMP
         bool afterDump = events.Any(e => e.Guid != null && string.Equals(e.Guid, guid, StringComparison.OrdinalIgnoreCase)
-          && e.Time > lastDump && (e.Kind == "entry.saved" || e.Kind == "entry.deleted"));
+          && e.Time > lastDump && (e.Kind == KeychainBackupJournal.KIND_ENTRY_SAVED || e.Kind == KeychainBackupJournal.KIND_ENTRY_DELETED));
 
         if (!live && !afterDump)
-          items.Add(new BackupImportItem { Kind = "entry.deleted", Guid = guid, Time = importTime });
+          items.Add(new BackupImportItem { Kind = KeychainBackupJournal.KIND_ENTRY_DELETED, Guid = guid, Time = importTime });
       }
 
       result.EventsWritten = journal.ImportVersions(items);
