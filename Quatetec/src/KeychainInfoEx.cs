@@ -36,7 +36,7 @@ namespace Quatetec
 
         private string _passwordHash = null; // used to check password during weak activities
         private string _passwordHashSalt;
-        public System.Collections.Generic.Dictionary<string, string> OpenInfos = new System.Collections.Generic.Dictionary<string, string>();
+        public Dictionary<string, string> OpenInfos = new Dictionary<string, string>();
 
         public KeychainInfoEx(Keychain keychain)
             : base(KeychainFileExtensions.GetFilePath(keychain))
@@ -86,7 +86,7 @@ namespace Quatetec
         /// Progress is reported as activity events, timings and failures are recorded in infos,
         /// and partial loads are logged. The returned result is always success.
         /// </summary>
-        private async Task<KeychainOpenResult> _OpenEntriesReportedAsync(string context, System.Collections.Generic.Dictionary<string, string> infos)
+        private async Task<KeychainOpenResult> _OpenEntriesReportedAsync(string context, Dictionary<string, string> infos)
         {
             System.Diagnostics.Stopwatch swOpenEntries = System.Diagnostics.Stopwatch.StartNew();
             // Starts at -1 so the first callback, with completed 0, always passes the throttle.
@@ -168,7 +168,7 @@ namespace Quatetec
         /// never repair). The rewritten header is then recorded as saved and, when the
         /// cloud is available, synced right away (best effort).
         /// </summary>
-        private async Task _RepairMissingEntryKeyAsync(string context, Quatetec.Encryption.OpenEntriesReport report, System.Collections.Generic.Dictionary<string, string> infos)
+        private async Task _RepairMissingEntryKeyAsync(string context, Quatetec.Encryption.OpenEntriesReport report, Dictionary<string, string> infos)
         {
             if (!report.UsedDerivedKeyAsEntryKey)
             {
@@ -332,7 +332,7 @@ namespace Quatetec
         /// </summary>
         public async Task<KeychainOpenResult> SyncAndOpenAsync(string password, bool headerIsAlreadySynced)
         {
-            System.Collections.Generic.Dictionary<string, string> infos = OpenInfos;
+            Dictionary<string, string> infos = OpenInfos;
             infos.Clear();
             try
             {
@@ -773,7 +773,7 @@ namespace Quatetec
 
         public async Task<KeychainOpenResult> SyncAndOpenWithDerivedKeyAsync(byte[] headerDerivedKey, bool headerIsAlreadySynced)
         {
-            System.Collections.Generic.Dictionary<string, string> infos = OpenInfos;
+            Dictionary<string, string> infos = OpenInfos;
             infos.Clear();
             infos["derived_keys"] = "yes";
             try
@@ -846,7 +846,7 @@ namespace Quatetec
 
         public async Task<KeychainOpenResult> SyncAndOpenWithKeyDeviceAsync(byte[] headerPreKey, bool headerIsAlreadySynced)
         {
-            System.Collections.Generic.Dictionary<string, string> infos = OpenInfos;
+            Dictionary<string, string> infos = OpenInfos;
             infos.Clear();
             infos["keydevice"] = "yes";
             try
@@ -954,7 +954,7 @@ namespace Quatetec
                 if (changed)
                 {
                     // A fresh dictionary keeps the infos of the original open in OpenInfos.
-                    await _OpenEntriesReportedAsync("ReSyncAndReopenAsync", new System.Collections.Generic.Dictionary<string, string>());
+                    await _OpenEntriesReportedAsync("ReSyncAndReopenAsync", new Dictionary<string, string>());
                 }
                 return changed;
             }
