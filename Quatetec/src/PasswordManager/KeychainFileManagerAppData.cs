@@ -154,7 +154,7 @@ namespace Quatetec.PasswordManager
         string keychainName = System.IO.Path.GetFileNameWithoutExtension(fileName);
         string ext = System.IO.Path.GetExtension(fileName).TrimStart('.');
 
-        if (ext == "deleted")
+        if (ext == KeychainInfoLegacy.DELETEDMARKER_EXTENSION)
         {
           _deletedKeychainNames.Add(keychainName);
         }
@@ -162,7 +162,7 @@ namespace Quatetec.PasswordManager
         {
           // A .deleted marker with the same name hides the keychain, and the trailing slash in the
           // key marks it as a deleted item.
-          if (_base.Files.ContainsKey(keychainName + ".deleted"))
+          if (_base.Files.ContainsKey(keychainName + "." + KeychainInfoLegacy.DELETEDMARKER_EXTENSION))
           {
             // deleted by other machine
             _base.DeletedItems[keychainName + "/"] = DateTime.MinValue;

@@ -64,7 +64,7 @@ namespace Quatetec.PasswordManager
     {
       // Only the .deleted markers are synced, since other machines read them to learn which
       // keychains were deleted.
-      return (Path.GetExtension(file.Name).TrimStart('.') == "deleted"); // only .deleted files
+      return (Path.GetExtension(file.Name).TrimStart('.') == KeychainInfoLegacy.DELETEDMARKER_EXTENSION); // only .deleted files
     }
 
     public bool ShouldFolderBeSynced(ManagedFolder folder)
