@@ -59,7 +59,7 @@ namespace KeychainManagerExDLL
             }
             catch (Exception ex)
             {
-                ((AppBase)AppBase.Singleton).Logging.Warn(LOGTAG, "Could not maintain the sync advice file: " + ex.Message);
+                AppBase.Singleton.Logging.Warn(LOGTAG, "Could not maintain the sync advice file: " + ex.Message);
             }
         }
     }
