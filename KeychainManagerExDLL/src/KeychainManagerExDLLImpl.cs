@@ -19,8 +19,6 @@ using System.Globalization;
 using System.Net;
 using System.IO;
 using AppBase = Quatetec.AppBase;
-using Util = Quatetec.Util;
-using Encryption = Quatetec.Encryption;
 
 namespace KeychainManagerExDLL
 {
@@ -726,7 +724,7 @@ namespace KeychainManagerExDLL
             try
             {
                 using (FileStream stream = File.OpenRead(headerPath))
-                    return Quatetec.Encryption.Keychain.GetGenerationFingerprint(stream);
+                    return Keychain.GetGenerationFingerprint(stream);
             }
             catch (Exception)
             {
@@ -973,7 +971,7 @@ namespace KeychainManagerExDLL
             _ReInit();
             return _CreateSuccessResult();
         }
-        private async System.Threading.Tasks.Task<JObject> _ConnectCloudAsync(string cloudname)
+        private async Task<JObject> _ConnectCloudAsync(string cloudname)
         {
             // Stored in a field so that Cancel, called from another host call, can abort the
             // connect.
@@ -1286,10 +1284,10 @@ namespace KeychainManagerExDLL
 
             string filename = (string)args["filename"];
             // Only a bare file name is accepted, so the path cannot leave the keychain folder.
-            if(filename != System.IO.Path.GetFileName(filename))
+            if(filename != Path.GetFileName(filename))
                 return _CreateFailedResult("invalid_filename", "Use only filname, not full path");
 
-            if(!System.IO.File.Exists(System.IO.Path.Combine(_keychainList.SelectedKeychainInfo.Path, filename)))
+            if(!File.Exists(Path.Combine(_keychainList.SelectedKeychainInfo.Path, filename)))
                 return _CreateFailedResult("file_not_found", "File does not exist: " + filename);
 
             AppBase.AppBase.Singleton.Logging.Log(LOGTAG, "Execute Args Command OnFileSaved Filename " + filename.ToString());
@@ -1329,8 +1327,8 @@ namespace KeychainManagerExDLL
                 return checkResult;
 
             string entryguid = (string)args["entryguid"];
-            string filename = Encryption.FileKeychainStorage.EntryFileName(_keychainList.SelectedKeychainInfo.Name, entryguid);
-            if(!System.IO.File.Exists(System.IO.Path.Combine(_keychainList.SelectedKeychainInfo.Path, filename)))
+            string filename = FileKeychainStorage.EntryFileName(_keychainList.SelectedKeychainInfo.Name, entryguid);
+            if(!File.Exists(Path.Combine(_keychainList.SelectedKeychainInfo.Path, filename)))
                 return _CreateFailedResult("file_not_found", "Entry file does not exist: " + filename);
 
             _keychainList.SelectedKeychainInfo.OnEntrySaved(entryguid, modified);
@@ -1344,8 +1342,8 @@ namespace KeychainManagerExDLL
             if(!_TryGetModifiedArg(args, out DateTime? modified, out checkResult))
                 return checkResult;
             string entryguid = (string)args["entryguid"];
-            string filename = Encryption.FileKeychainStorage.AttachmentFileName(_keychainList.SelectedKeychainInfo.Name, entryguid);
-            if(!System.IO.File.Exists(System.IO.Path.Combine(_keychainList.SelectedKeychainInfo.Path, filename)))
+            string filename = FileKeychainStorage.AttachmentFileName(_keychainList.SelectedKeychainInfo.Name, entryguid);
+            if(!File.Exists(Path.Combine(_keychainList.SelectedKeychainInfo.Path, filename)))
                 return _CreateFailedResult("file_not_found", "Attachment file does not exist: " + filename);
             _keychainList.SelectedKeychainInfo.OnAttachmentSaved(entryguid, modified);
             return _CreateSuccessResult();
@@ -1356,7 +1354,7 @@ namespace KeychainManagerExDLL
             if(checkResult != null)
                 return checkResult;
             string filename = (string)args["filename"];
-            if(filename != System.IO.Path.GetFileName(filename))
+            if(filename != Path.GetFileName(filename))
                 return _CreateFailedResult("invalid_filename", "Use only filname, not full path");
 
             string savemode = "immediate";
@@ -1403,7 +1401,7 @@ namespace KeychainManagerExDLL
         public JObject SetLogLevel(JObject args)
         {
             string levelStr = (string)args["level"];
-            if(!Enum.TryParse<Quatetec.Util.LogLevel>(levelStr, ignoreCase: true, out var level))
+            if(!Enum.TryParse<LogLevel>(levelStr, ignoreCase: true, out var level))
                 return _CreateFailedResult("invalid_loglevel", "Invalid log level: " + levelStr + ". Use: DEBUG, INFO, WARN, ERROR, CRITICAL");
             AppBase.AppBase.Singleton.Logging.LogLevel = level;
             return _CreateSuccessResult();
@@ -1509,7 +1507,7 @@ namespace KeychainManagerExDLL
                     // register OAuth credential selection
                     SpmAppCredentials.Register();
                     AppBase.AppBase.Singleton.Logging.IsWebLogEnabled = AppBase.AppBase.Singleton.Settings.GetBoolValue("IsWeblogEnabled", false);
-                    AppBase.AppBase.Singleton.Logging.LogLevel = AppBase.AppBase.Singleton.Settings.GetEnumValue<Util.LogLevel>("LogLevel", Util.LogLevel.Warn);
+                    AppBase.AppBase.Singleton.Logging.LogLevel = AppBase.AppBase.Singleton.Settings.GetEnumValue<LogLevel>("LogLevel", LogLevel.Warn);
 
                     // language passed by the host
                     string spmLanguage = AppBase.AppBase.Singleton.Args.GetStringOption("-SpmLanguage");
@@ -1532,10 +1530,10 @@ namespace KeychainManagerExDLL
                 AppBase.AppBase.Singleton.Logging.ForceInfo("Installation GUID: " + AppBase.AppBase.Singleton.AppInstallationGUID);
 
                 if (Array.IndexOf(args, "check-ntp") >= 0)
-                    System.Windows.Forms.MessageBox.Show(Quatetec.Util.NTPServerRequest.CheckAllServers(), "NTP Check");
+                    MessageBox.Show(NTPServerRequest.CheckAllServers(), "NTP Check");
 
                 // resyncing ntp here causes timeouts of the dll and therfore of pluginhost
-                Quatetec.Util.NTPServerRequest.Get(); // async and cached also for outdated cache
+                NTPServerRequest.Get(); // async and cached also for outdated cache
 
                 _ReInit();
 
@@ -1545,7 +1543,7 @@ namespace KeychainManagerExDLL
             {
                 // The failure is shown to the user, and the exception is logged rather than
                 // rethrown to the host.
-                System.Windows.Forms.MessageBox.Show(ex.Message, "Could not create singleton");
+                MessageBox.Show(ex.Message, "Could not create singleton");
                 Console.WriteLine("Manifest Exception {0}", ex.Message);
                 AppBase.AppBase.Singleton.Logging.Exception(LOGTAG, ex, "Could not create singleton", LogLevel.Critical);
             }
@@ -1886,7 +1884,7 @@ namespace KeychainManagerExDLL
                 return false;
             // The test passes when more than one header file is found; the keychain name is not
             // considered.
-            return Directory.EnumerateFiles(path, Encryption.FileKeychainStorage.HeaderSearchPattern()).Count() > 1;
+            return Directory.EnumerateFiles(path, FileKeychainStorage.HeaderSearchPattern()).Count() > 1;
         }
         private CancellationTokenSource _connectCancellationTokenSource;
         private const string LOGTAG = "DLL";
