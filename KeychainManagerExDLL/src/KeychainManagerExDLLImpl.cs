@@ -1079,7 +1079,7 @@ namespace KeychainManagerExDLL
             // InitSync runs before the keychain is selected and before the journal is attached.
             // The journal is then in place before the first refresh can change files.
             infoEx.InitSync();
-            _keychainList.SelectedKeychainInfo = keychainInfo as KeychainInfoEx;
+            _keychainList.SelectedKeychainInfo = infoEx;
             _AttachBackupJournal(infoEx);
 
             JObject refreshResult = _DoSimpleInfoTask(async () =>
@@ -1536,8 +1536,6 @@ namespace KeychainManagerExDLL
                 NTPServerRequest.Get(); // async and cached also for outdated cache
 
                 _ReInit();
-
-                return;
             }
             catch (Exception ex)
             {
