@@ -756,9 +756,9 @@ namespace KeychainManagerExDLL
             }
 
             // legacy dump imports would recreate the history - block them
-            var finalAfterDelete = info.BackupJournal ?? _GetReadJournal(info);
-            if (finalAfterDelete != null)
-                finalAfterDelete.SetImportedUntil("win32-dumps", DateTime.UtcNow);
+            var journalAfterDelete = info.BackupJournal ?? _GetReadJournal(info);
+            if (journalAfterDelete != null)
+                journalAfterDelete.SetImportedUntil("win32-dumps", DateTime.UtcNow);
             return _CreateSuccessResult();
         }
 
