@@ -356,10 +356,10 @@ namespace Quatetec.Util
                     return null;
 
                 JToken data = _ParseJsonNoDates(js);
-                string computedHashStr = data != null ? ObjectHash.GetObjectHash(data, sAdditional, true) : "";
+                string hashStr2 = data != null ? ObjectHash.GetObjectHash(data, sAdditional, true) : "";
 
                 // A different sAdditional than the one used on write also makes the check fail.
-                return computedHashStr == hashStr ? js : null;
+                return hashStr2 == hashStr ? js : null;
             }
             catch
             {
